@@ -1,0 +1,12 @@
+using Bralalia.Core;
+
+namespace API.Web.Models
+{
+    public class DDLXService : ServiceBase<DDLX>
+    {
+        public DDLXService() :
+            base()
+        { }
+
+    }
+}

@@ -1,0 +1,9 @@
+using Grady.Core;
+
+namespace API.Web.Models
+{
+    
+    public class FZXXService : ServiceBase<FZXX>
+    {
+    }
+}

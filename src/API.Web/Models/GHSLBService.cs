@@ -1,0 +1,11 @@
+/** GHSLB Service定制代码入口 **/
+
+using Grady.Core;
+
+namespace API.Web.Models
+{
+	public class GHSLBService : ServiceBase<GHSLB>
+	{
+		
+	}
+}

@@ -1,0 +1,13 @@
+using Grady.Core;
+
+
+namespace API.Web.Models
+{
+	public class GHSWLZ : ModelBase
+	{
+		public GHSWLZ()
+		{
+		}
+
+	}
+}

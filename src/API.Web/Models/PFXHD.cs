@@ -1,0 +1,60 @@
+using System;
+using Bralalia.Core;
+
+namespace API.Web.Models
+{
+    public class PFXHD : ModelBase
+    {
+        [PrimaryKey]
+        public string DJBH { get; set; }
+
+        public DateTime? RQ { get; set; }
+        public string YDJH { get; set; }
+        public string QDDM { get; set; }
+        public string DM1 { get; set; }
+        public string DM3 { get; set; }
+        public string DM3_1 { get; set; }
+        public string DM2 { get; set; }
+        public string DM2_1 { get; set; }
+        public string YGDM { get; set; }
+        public string BYZD3 { get; set; }
+        public string LXDJ { get; set; }
+        public string DM4 { get; set; }
+        public string DM4_1 { get; set; }
+        public string BYZD1 { get; set; }
+        public decimal? BYZD12 { get; set; }
+        public DateTime? YXRQ { get; set; }
+        public string DJXZ { get; set; }
+        public string LL { get; set; }
+        public string DM5 { get; set; }
+        public string FZXX { get; set; }
+        public decimal? SL { get; set; }
+        public decimal? JE { get; set; }
+        public decimal? BZJE { get; set; }
+        public decimal? SCQKJE { get; set; }
+        public decimal? ZRJE { get; set; }
+        public decimal? ZRHJE { get; set; }
+        public decimal? FYJE { get; set; }
+        public decimal? YSJE { get; set; }
+        public decimal? SSJE { get; set; }
+        public decimal? JE_3 { get; set; }
+        public string FPLX { get; set; }
+        public string SFKFS { get; set; }
+        public string SH { get; set; }
+        public string SHR { get; set; }
+        public DateTime? SHRQ { get; set; }
+        public string JZ { get; set; }
+        public string JZR { get; set; }
+        public DateTime? JZRQ { get; set; }
+        public string ZS { get; set; }
+        public string ZSR { get; set; }
+        public DateTime? ZSRQ { get; set; }
+        public decimal? BYZD9 { get; set; }
+        public string LLR { get; set; }
+        public string ZDR { get; set; }
+        public DateTime? RQ_4 { get; set; }
+        public string BYZD5 { get; set; }
+        public DateTime? RQ_3 { get; set; }
+        public string BZ { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Bralalia.Core;
+
+namespace API.Web.Models
+{
+	public class SFKFS : ModelBase
+	{
+		public string FSDM { get; set; }
+		public string FSMC { get; set; }
+		public string XTMR { get; set; }
+	}
+}

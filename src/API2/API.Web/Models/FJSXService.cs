@@ -1,0 +1,8 @@
+   using Bralalia.Core;
+
+namespace API.Web.Models
+{
+    public class FJSXService : ServiceBase<ModelBase>
+    {
+    }
+}

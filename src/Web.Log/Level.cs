@@ -1,0 +1,7 @@
+namespace Web.Log {
+    public enum Level {
+        All,
+        Info,
+        Error
+    }
+}

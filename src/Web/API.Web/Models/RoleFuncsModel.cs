@@ -1,0 +1,9 @@
+using Bralalia.Core;
+
+namespace API.Web.Models
+{
+    public class RoleFuncs : ModelBase
+    {
+        public RoleFuncs() { }
+    }
+}
