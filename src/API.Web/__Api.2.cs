@@ -3,9 +3,9 @@ using System.Web;
 using System.Web.Http;
 using Newtonsoft.Json;
 
-using Bralalia.Core;
-using Bralalia.Data;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 
 using API.Web.Models;
 

@@ -2,9 +2,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using Bralalia.Core;
+using Grady.Core;
 using System.Web.Script.Serialization;
-using Bralalia.Data.Model;
 using API.Web.Models;
 
 namespace API.Web.Controllers

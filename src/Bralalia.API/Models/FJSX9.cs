@@ -1,6 +1,6 @@
 namespace API.Web.Models
 {
-    public class FJSX9Service : Bralalia.Core.ServiceBase<FJSX9>
+    public class FJSX9Service : Grady.Core.ServiceBase<FJSX9>
     {
         #region 指令模式
 
@@ -17,13 +17,13 @@ namespace API.Web.Models
                               </where>
                          </settings>";
 
-            Bralalia.Core.RequestWrapper request = Bralalia.Core.RequestWrapper.Instance().LoadSettingXmlString(sxml);
+            Grady.Core.RequestWrapper request = Grady.Core.RequestWrapper.Instance().LoadSettingXmlString(sxml);
             int r = this.Edit(request, null, data);
             var form = data["form"];
-            return Bralalia.Core.GenRet.Msg(this.Msg, form);
+            return Grady.Core.GenRet.Msg(this.Msg, form);
         }
 
-        protected override bool OnBeforEditMaster(Bralalia.Core.EditEventArgs arg)
+        protected override bool OnBeforEditMaster(Grady.Core.EditEventArgs arg)
         {
             #region 自动生成单号
             if (arg.form.Value<int>("IsNew") == 1 && string.IsNullOrEmpty(arg.form.Value<string>("SXDM")))
@@ -35,7 +35,7 @@ namespace API.Web.Models
             return base.OnBeforEditMaster(arg);
         }
 
-        private string GetAutoCode(Bralalia.Core.EditEventArgs arg, int qty)
+        private string GetAutoCode(Grady.Core.EditEventArgs arg, int qty)
         {
             string sql = "select count(1) from FJSX9";
             int count = this.db.Sql(sql).QuerySingle<int>();
@@ -59,7 +59,7 @@ namespace API.Web.Models
         #endregion
     }
 
-    public class FJSX9 : Bralalia.Core.ModelBase
+    public class FJSX9 : Grady.Core.ModelBase
     {
         public string SXDM { get; set; }
 

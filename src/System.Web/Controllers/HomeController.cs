@@ -1,8 +1,8 @@
 using System;
 using System.Web;
 using System.Web.Mvc;
-using Bralalia.Utils;
-using Bralalia.Core; 
+using Grady.Utils;
+using Grady.Core; 
 
 namespace API.Web.Controllers
 {
@@ -17,8 +17,8 @@ namespace API.Web.Controllers
         /// <returns></returns>
         public ActionResult Index()
         {
-            ViewBag.IP = Bralalia.Utils.ZHttp.Host;
-            ViewBag.Port = Bralalia.Utils.ZHttp.Port;
+            ViewBag.IP = Grady.Utils.ZHttp.Host;
+            ViewBag.Port = Grady.Utils.ZHttp.Port;
             return View();
         }
 

@@ -1,6 +1,6 @@
 using API.Web.Models;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
@@ -42,7 +42,7 @@ namespace API.Web.Controllers
 
             var data = service.GetDynamicListWithPaging(paramQuery);
 
-            return Bralalia.Core.GenRet.Success("尺码(guige2)差异下载", data);
+            return Grady.Core.GenRet.Success("尺码(guige2)差异下载", data);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace API.Web.Controllers
                 row.Details = service.GetGPGG(row.GPDM);
             }
 
-            return Bralalia.Core.GenRet.Success("尺码组(Group2)差异下载", data);
+            return Grady.Core.GenRet.Success("尺码组(Group2)差异下载", data);
         }
 
 
