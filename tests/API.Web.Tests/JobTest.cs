@@ -53,6 +53,8 @@ namespace API.Web.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             string prefix = "http://127.0.0.1:" + port + "/";
+            // the stand-in loads the app's own tables from the web root's App_Data when it makes a database
+            AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(RepoRoot, "src", "API.Web", "App_Data"));
             IisHost.Server.Start(Path.Combine(RepoRoot, "src", "API.Web"), prefix);
             return prefix;
         }
@@ -60,6 +62,7 @@ namespace API.Web.Tests
         /// <summary>Runs SQL on this test's database (the stand-in creates its schema on first open)</summary>
         protected int Sql(string sql, params object[] args)
         {
+            Assert.NotNull(BaseUrl.Value);
             using (DbConnection conn = ErpDb.ErpDbFactory.Instance.CreateConnection())
             {
                 conn.ConnectionString = "Data Source=" + DbFile;
