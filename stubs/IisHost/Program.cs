@@ -43,7 +43,9 @@ namespace IisHost
 
         private Server(string webRoot, string prefix)
         {
-            app = (AppHost)ApplicationHost.CreateApplicationHost(typeof(AppHost), "/", Path.GetFullPath(webRoot));
+            // as under IIS, the application's base directory ends with a separator (the app appends "Config/…" to it)
+            string root = Path.GetFullPath(webRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            app = (AppHost)ApplicationHost.CreateApplicationHost(typeof(AppHost), "/", root);
             listener.Prefixes.Add(prefix);
             listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
