@@ -17,6 +17,7 @@ namespace API.Web
         {
             GlobalConfiguration.Configure(WebApiConfig.Register);
             RouteConfig.RegisterRoutes(RouteTable.Routes);
+            System.Web.Mvc.ModelBinders.Binders.Add(typeof(Newtonsoft.Json.Linq.JObject), new JObjectModelBinder());
         }
 
         /// <summary>

@@ -1,15 +1,13 @@
 using API.Web.Models;
-using Bralalia.Core;
-using Bralalia.Core.DataBase;
+using Grady.Core;
 using System;
 using System.Net.Http;
 using System.Transactions;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Filters;
-using Bralalia.Utils;
-using Bralalia.Pay;
-using Bralalia.Ioc;
+using Grady.Utils;
+using Grady.Pay;
 
 namespace API.Web.Controllers
 {

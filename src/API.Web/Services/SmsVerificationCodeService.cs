@@ -30,11 +30,11 @@ namespace API.Web.Models
             var khmc = request["khmc"];
 
 
-            string url = "https://open.ucpaas.com/ol/sms/sendsms";
-            string sid = "YOUR_ACCOUNT_SID";//账户ID
-            string token = "YOUR_AUTH_TOKEN";//认证Token
-            string appid = "YOUR_APP_ID";//应用ID
-            string templateid = "40795";//模板ID
+            string url = GetInfoFromXML("url");
+            string sid = GetInfoFromXML("sid");//账户ID
+            string token = GetInfoFromXML("token");//认证Token
+            string appid = GetInfoFromXML("appid");//应用ID
+            string templateid = GetInfoFromXML("templateid");//模板ID
             string mobile = request["mobile"].ToString();
             string validCode = GRandom.GenVerificationCode(4);
             var valuesAppend = ygmc + "," + validCode;

@@ -193,7 +193,7 @@ namespace API.Web.Controllers
             req.SetValue("transaction_id", transaction_id);
             WxPayData res = WxPayApi.OrderQuery(req, 6);
             if ((res.GetValue("return_code")).ToString() == "SUCCESS" &&
-                 (res.GetValue("result_code")).ToString() == "SUCCESS")
+                 (res.GetValue("result_code")).ToString() == "SUCCESS" && (res.GetValue("trade_state")).ToString() == "SUCCESS")
                 return true;
             return false;
         }

@@ -1,6 +1,6 @@
 using API.Web.Models;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -40,10 +40,11 @@ namespace API.Web.Controllers
             getTokenRequest.CookieContainer = new CookieContainer();
             getTokenRequest.Headers["Authorization"] = authorization;
             getTokenRequest.Headers["Timestamp"] = GET_TOKEN_TIMESTAMP;
-            var response = getTokenRequest.GetResponse();
+            WebResponse response = null;
+            try { response = getTokenRequest.GetResponse(); } catch (WebException) { }
             if (response == null)
             {
-                return Bralalia.Core.GenRet.Error("鉴权获取失败,请重新获取", "");
+                return Grady.Core.GenRet.Error("鉴权获取失败,请重新获取", "");
             }
             HttpWebResponse getTokenResponse = (HttpWebResponse)getTokenRequest.GetResponse();
             Stream myResponseStream = getTokenResponse.GetResponseStream();
@@ -56,7 +57,7 @@ namespace API.Web.Controllers
 
             var result= new Dictionary<string, string>();
             result.Add("token", token);
-            return Bralalia.Core.GenRet.Success("请求成功", result);
+            return Grady.Core.GenRet.Success("请求成功", result);
           
 
         }
