@@ -95,6 +95,18 @@ namespace API.Web.Tests
             return JObject.Parse(GetText(path));
         }
 
+        /// <summary>GET a path of the program, answer as bytes</summary>
+        protected static byte[] GetBytes(string path)
+        {
+            return Client.GetByteArrayAsync(BaseUrl.Value + path).Result;
+        }
+
+        /// <summary>POST a text body to a path of the program, answer as text</summary>
+        protected static string PostText(string path, string body)
+        {
+            return Client.PostAsync(BaseUrl.Value + path, new StringContent(body, Encoding.UTF8)).Result.Content.ReadAsStringAsync().Result;
+        }
+
         /// <summary>POST a JSON body to a path of the program, answer as JSON</summary>
         protected static JObject Post(string path, object body)
         {
