@@ -56,6 +56,14 @@ namespace IisHost
             return new Server(webRoot, prefix);
         }
 
+        /// <summary>
+        /// The web application's domain (tests reach the stand-ins that run in it)
+        /// </summary>
+        public AppDomain AppDomain
+        {
+            get { return app.Domain; }
+        }
+
         private void Listen()
         {
             while (listener.IsListening)
@@ -125,6 +133,11 @@ namespace IisHost
         public override object InitializeLifetimeService()
         {
             return null;
+        }
+
+        public AppDomain Domain
+        {
+            get { return AppDomain.CurrentDomain; }
         }
 
         public Answer Process(string verb, string path, string query, string[][] headers, byte[] body, string remoteAddress, int localPort)

@@ -2,8 +2,8 @@
 // not part of the product. It is compiled into the web app (API.Web.csproj), since WxPayController imports Grady.Pay.
 // A billing service, so a plain stand-in: BuildRequest checks the native-pay order and builds the prepay answer
 // (prepay_id, code_url) from it; OrderQuery answers every order unpaid (trade_state NOTPAY) except the transactions that
-// the environment variable WXPAY_PAID lists (comma-separated transaction ids), which only a test, or a person trying
-// the notify path by hand, sets. Nothing is sent anywhere and there are no merchant settings.
+// a test's own call has marked paid: the test sets the web application domain's data "WxPay.Paid" (comma-separated
+// transaction ids; no setting or start can). Nothing is sent anywhere and there are no merchant settings.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -161,7 +161,7 @@ namespace Grady.Pay
     public static class WxPayApi
     {
         /// <summary>
-        /// 查询订单 by transaction_id or out_trade_no: trade_state SUCCESS for a transaction listed in WXPAY_PAID, else NOTPAY
+        /// 查询订单 by transaction_id or out_trade_no: trade_state SUCCESS for a transaction that a test marked paid, else NOTPAY
         /// </summary>
         public static WxPayData OrderQuery(WxPayData inputObj, int timeOut)
         {
@@ -169,7 +169,7 @@ namespace Grady.Pay
             if (!inputObj.IsSet(key))
                 throw new WxPayException("订单查询接口中，out_trade_no、transaction_id至少填一个！");
             string id = inputObj.GetValue(key).ToString();
-            bool paid = (Environment.GetEnvironmentVariable("WXPAY_PAID") ?? "").Split(',').Contains(id);
+            bool paid = ((AppDomain.CurrentDomain.GetData("WxPay.Paid") as string) ?? "").Split(',').Contains(id);
             var answer = new WxPayData();
             answer.SetValue("return_code", "SUCCESS");
             answer.SetValue("return_msg", "OK");

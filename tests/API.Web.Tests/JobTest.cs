@@ -19,6 +19,7 @@ namespace API.Web.Tests
     public abstract class JobTest : IDisposable
     {
         private static readonly Lazy<string> BaseUrl = new Lazy<string>(StartProgram);
+        private static IisHost.Server server;
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
         protected readonly string DbFile;
 
@@ -55,8 +56,14 @@ namespace API.Web.Tests
             string prefix = "http://127.0.0.1:" + port + "/";
             // the stand-in loads the app's own tables from the web root's App_Data when it makes a database
             AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(RepoRoot, "src", "API.Web", "App_Data"));
-            IisHost.Server.Start(Path.Combine(RepoRoot, "src", "API.Web"), prefix);
+            server = IisHost.Server.Start(Path.Combine(RepoRoot, "src", "API.Web"), prefix);
             return prefix;
+        }
+
+        /// <summary>The web application's domain, where the in-app stand-ins run</summary>
+        protected static AppDomain AppDomainOfProgram
+        {
+            get { return BaseUrl.Value == null ? null : server.AppDomain; }
         }
 
         /// <summary>Runs SQL on this test's database (the stand-in creates its schema on first open)</summary>

@@ -9,7 +9,7 @@ using ZXing;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J36: a bill paid by WeChat Pay QR code (the Grady.Pay stand-in answers unpaid until WXPAY_PAID names the transaction)
+    /// J36: a bill paid by WeChat Pay QR code (the Grady.Pay stand-in answers unpaid until the test marks the transaction paid)
     /// </summary>
     public class WxPayTests : JobTest
     {
@@ -44,14 +44,14 @@ namespace API.Web.Tests
 
             Assert.Contains("订单查询失败", Notify(outTradeNo, "4200000001"));
             Assert.Null(TransactionOf(outTradeNo));
-            Environment.SetEnvironmentVariable("WXPAY_PAID", "4200000001");
+            AppDomainOfProgram.SetData("WxPay.Paid", "4200000001");
             try
             {
                 Assert.Contains("<return_code><![CDATA[SUCCESS]]>", Notify(outTradeNo, "4200000001"));
             }
             finally
             {
-                Environment.SetEnvironmentVariable("WXPAY_PAID", null);
+                AppDomainOfProgram.SetData("WxPay.Paid", null);
             }
             Assert.Equal("4200000001", TransactionOf(outTradeNo));
         }
