@@ -1,5 +1,5 @@
 using API.Web.Models;
-using Bralalia.Core;
+using Grady.Core;
 using System;
 using System.Web;
 using System.Web.Http;

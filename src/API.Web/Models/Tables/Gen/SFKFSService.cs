@@ -1,5 +1,5 @@
-using Bralalia.Core;
-using Bralalia.Data;
+using Grady.Core;
+using Grady.Data;
 
 namespace API.Web.Models
 {
