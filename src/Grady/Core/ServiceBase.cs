@@ -400,6 +400,32 @@ namespace Grady.Core
             return prefix + next.ToString("0000");
         }
 
+        /// <summary>
+        /// GB2312 一级汉字 (sorted by pinyin) where each initial starts, A … Z (no I, U, V)
+        /// </summary>
+        private static readonly int[] PinYinStarts = { 0xB0A1, 0xB0C5, 0xB2C1, 0xB4EE, 0xB6EA, 0xB7A2, 0xB8C1, 0xB9FE, 0xBBF7, 0xBFA6, 0xC0AC, 0xC2E8, 0xC4C3, 0xC5B6, 0xC5BE, 0xC6DA, 0xC8BB, 0xC8F6, 0xCBFA, 0xCDDA, 0xCEF4, 0xD1B9, 0xD4D1, 0xD7FA };
+        private const string PinYinInitials = "ABCDEFGHJKLMNOPQRSTWXYZ";
+
+        /// <summary>
+        /// 拼音首字母 (助记符 ZJF): the upper-case pinyin initial of each common Chinese character (GB2312 level 1),
+        /// letters upper-cased, other characters kept
+        /// </summary>
+        public string ConvertPinYin(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+                return text;
+            var gb2312 = System.Text.Encoding.GetEncoding(936);
+            var sb = new System.Text.StringBuilder();
+            foreach (char c in text)
+            {
+                byte[] bytes = gb2312.GetBytes(c.ToString());
+                int code = bytes.Length == 2 ? bytes[0] * 256 + bytes[1] : 0;
+                int index = Array.FindLastIndex(PinYinStarts, start => start <= code);
+                sb.Append(index >= 0 && index < PinYinInitials.Length ? PinYinInitials[index] : char.ToUpperInvariant(c));
+            }
+            return sb.ToString();
+        }
+
         #endregion
     }
 }
