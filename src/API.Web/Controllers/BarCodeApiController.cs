@@ -1,6 +1,6 @@
 using API.Web.Models;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System;
 using System.Web;
 using System.Web.Http;
@@ -24,6 +24,7 @@ namespace API.Web.Controllers
             var spdm = GConvert.To<int>(json.Success, 0) == 1 ? json.SPDM : string.Empty;
 
             request.SetRequestData("spdm", spdm);
+            request.SetRequestData("pricestyle", request["pricekind"]).SetRequestData("jcode", request["khdm"]);
 
             var data = new { Type = 0, Goods = new { SpuKcDm = json.SPDM, SkuKcDm = json.GG1DM, GGDM = json.GG2DM }, Details = new ShangPinService().GetPriceInfo(request) };
 

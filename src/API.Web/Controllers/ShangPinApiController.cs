@@ -240,7 +240,7 @@
             /// <returns>GenRet</returns>
             public object Edit(object request)
             {
-                return new ShangPinService().Edit(request);
+                return new ShangPinService().Edit(request as JObject);
             }
 
             /// <summary>
@@ -250,7 +250,7 @@
             /// <returns>GenRet</returns>
             public object VerifySPMC(object requst)
             {
-                return new ShangPinService().VerifyUniqueForSPMC(requst);
+                return new ShangPinService().VerifyUniqueForSPMC(requst as JObject);
             }
 
             /// <summary>
@@ -407,7 +407,7 @@
                 if (!t.Item1)
                     return GenRet.Error(t.Item2);
 
-                var updated = new ShangPinService().EditDeleteMulImages(request);
+                var updated = new ShangPinService().EditDeleteMulImages(request as JObject);
 
                 if (updated < 1)
                     return GenRet.Success("删除失败");

@@ -4,16 +4,13 @@ using System.Web;
 using System.Web.Http;
 using API.Web.Models;
 
-using Bralalia.Core;
-using Bralalia.Data;
-using Bralalia.Ioc;
-using Bralalia.Utils;
-using Bralalia.Pay;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using System.Web.Http.Controllers;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Bralalia.Core.DataBase;
 
 namespace API.Web.Controllers
 {

@@ -1,4 +1,4 @@
-using Bralalia.Core;
+using Grady.Core;
 
 namespace API.Web.Models
 {

@@ -95,6 +95,7 @@ namespace API.Web.Models
 
         private bool VerifyUniqueForInsert(EditEventArgs arg)
         {
+            if (!arg.formIsNew) return true;
             string pk = arg.form.Value<string>("GGDM");
             string sql = "SELECT TOP 1 1 FROM dbo.GuiGe2 WHERE GGDM = @0";
             int itemExists = arg.db.Sql(sql, pk).QuerySingle<int>(null);

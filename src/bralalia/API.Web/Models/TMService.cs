@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Dynamic;
 using Newtonsoft.Json.Linq;
-using Bralalia.Core;
-using Bralalia.Data;
+using Grady.Core;
+using Grady.Data;
 using API.Web.Models;
-using Bralalia.Utils;
+using Grady.Utils;
 
 
 namespace API.Web.Models
