@@ -2,8 +2,13 @@
 // A connection: one SQLite connection to the database file named by the connection string ("Data Source=<path>",
 // where <path> may contain |DataDirectory|) or, when set, by the environment variable ERPDB_FILE (read at every
 // Open, so that each test can use a fresh file). The first open of an empty file creates the schema (Schema.cs).
+// The connections that one thread (one web request) has open on a file share one SQLite connection: on SQL Server a
+// request's second connection may write while its first holds a transaction on other rows (e.g. a goods code counter
+// written by another service during the goods' save); SQLite locks the whole file, so two SQLite connections would wait
+// for each other until the busy timeout. Shared, the second connection's statements run in the first one's transaction.
 
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
@@ -25,6 +30,18 @@ namespace ErpDb
         /// How long a command waits for another connection's lock before it fails (milliseconds)
         /// </summary>
         private const int BusyTimeout = 10000;
+
+        /// <summary>
+        /// The SQLite connections open on this thread, by file, with their number of users
+        /// </summary>
+        [ThreadStatic]
+        private static Dictionary<string, Shared> shared;
+
+        private sealed class Shared
+        {
+            public SqliteConnection Connection;
+            public int Users;
+        }
 
         private string connectionString = string.Empty;
         private string path = string.Empty;
@@ -65,6 +82,15 @@ namespace ErpDb
             if (Inner != null)
                 throw new InvalidOperationException("The connection is already open.");
             path = ResolvePath(connectionString);
+            if (shared == null)
+                shared = new Dictionary<string, Shared>();
+            Shared open;
+            if (shared.TryGetValue(path, out open))
+            {
+                open.Users++;
+                Inner = open.Connection;
+                return;
+            }
             string folder = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(folder))
                 Directory.CreateDirectory(folder);
@@ -86,13 +112,24 @@ namespace ErpDb
                 throw;
             }
             Inner = inner;
+            shared[path] = new Shared { Connection = inner, Users = 1 };
         }
 
         public override void Close()
         {
             if (Inner == null)
                 return;
-            Inner.Dispose();
+            Shared open;
+            if (shared != null && shared.TryGetValue(path, out open) && open.Connection == Inner)
+            {
+                if (--open.Users == 0)
+                {
+                    shared.Remove(path);
+                    Inner.Dispose();
+                }
+            }
+            else
+                Inner.Dispose();
             Inner = null;
         }
 

@@ -20,11 +20,31 @@ namespace ErpDb
                 // warehouse, bin and goods; the 4th argument ('1') is unexplained and ignored.
                 { "fun_GetCommodityStocks", a => string.Format("(SELECT * FROM SPKCB WHERE CKDM = {0} AND KWDM = {1} AND SPDM = {2})", Arg(a, 0), Arg(a, 1), Arg(a, 2)) },
 
-                // Scalar functions (database.md section 2), later work; each gives a scalar subquery, e.g.
-                //   { "getcolorexists", a => string.Format("(SELECT COUNT(*) FROM … WHERE SPDM = {0} AND GG1DM = {1})", Arg(a, 0), Arg(a, 1)) },
-                // dbo.getshangpincolorsizeexists(@spdm, @gg1, @gg2): is the goods / colour / size used anywhere (count > 0)
-                // dbo.getcolorexists(@spdm, @gg1), dbo.getsizeexists(@spdm, @gg2): the same per colour or size
+                // dbo.getshangpincolorsizeexists(@spdm, @gg1, @gg2): how many bill lines hold the goods in this colour and size
+                // (> 0: in use); dbo.getcolorexists(@spdm, @gg1), dbo.getsizeexists(@spdm, @gg2): the same per colour or size
+                { "getshangpincolorsizeexists", a => Used(string.Format("SPDM = {0} AND GG1DM = {1} AND GG2DM = {2}", Arg(a, 0), Arg(a, 1), Arg(a, 2))) },
+                { "getcolorexists", a => Used(string.Format("SPDM = {0} AND GG1DM = {1}", Arg(a, 0), Arg(a, 1))) },
+                { "getsizeexists", a => Used(string.Format("SPDM = {0} AND GG2DM = {1}", Arg(a, 0), Arg(a, 1))) },
             };
+
+        /// <summary>
+        /// The bill detail tables whose lines hold goods, colour and size
+        /// </summary>
+        private static readonly string[] BillLines =
+        {
+            "DBJRDMX", "DLSHDMX", "DSENDMX", "DTSNDMX", "DTSQDMX", "FSENDMX", "FTSNDMX", "FTSQDMX", "JORDERMX", "JSENDMX", "JTSNDMX",
+            "JTSQDMX", "PFJRDMX", "PFTHDMX", "PFXHDMX", "PHJRDMX", "PSENDMX", "PTSNDMX", "PTSQDMX", "QDDBDMX", "QDTHDMX", "SDPHDMX",
+            "SDTHDMX", "SPJHDMX", "SPTHDMX", "SPYCDMX"
+        };
+
+        /// <summary>
+        /// A scalar subquery: the number of bill lines that meet the condition
+        /// </summary>
+        private static string Used(string condition)
+        {
+            return "(SELECT COUNT(*) FROM (" + string.Join(" UNION ALL ", Array.ConvertAll(BillLines, t => "SELECT SPDM, GG1DM, GG2DM FROM " + t))
+                + ") AS BILLLINES WHERE " + condition + ")";
+        }
 
         /// <summary>
         /// The SQLite text for a call of a known function

@@ -22,8 +22,9 @@ namespace ErpDb
         private static readonly Dictionary<string, Func<ProcedureCall, int>> registry =
             new Dictionary<string, Func<ProcedureCall, int>>(StringComparer.OrdinalIgnoreCase)
             {
-                // none yet: see database.md section 2 for the list, e.g.
-                //   { "P_UPDATESPKC_1", UpdateStock },
+                // see database.md section 2 for the list
+                { "P_ReadTmFromBarCode", ReadTmFromBarCode },
+                { "p_GetShangPinPriceInfo_PrineNex", GetShangPinPriceInfo },
             };
 
         /// <summary>
@@ -35,6 +36,42 @@ namespace ErpDb
             if (!registry.TryGetValue(call.Name, out procedure))
                 throw new ErpDbException("Could not find stored procedure '" + call.Name + "'.");
             return procedure(call);
+        }
+
+        /// <summary>
+        /// P_ReadTmFromBarCode @barcode: the barcode's row (Success = 1, SPDM, GG1DM, GG2DM) in the barcode table TMDZB;
+        /// no row for an unknown barcode
+        /// </summary>
+        private static int ReadTmFromBarCode(ProcedureCall call)
+        {
+            call.ReturnRows("SELECT 1 AS Success, SPDM, GG1DM, GG2DM FROM TMDZB WHERE SPTM = @0", call.Text(0, "barcode"));
+            return 0;
+        }
+
+        /// <summary>
+        /// The price columns of SHANGPIN by price style number (the clients' order; 3 = BZSJ)
+        /// </summary>
+        private static readonly string[] PriceColumns = { "BZJJ", "JJ1", "JJ2", "BZSJ", "BZSJ", "SJ1", "SJ2", "SJ3", "SJ4" };
+
+        /// <summary>
+        /// p_GetShangPinPriceInfo_PrineNex vSPDM, vJCode, iPriceStyle, fRebate, …, OUTPUT CKJ, DJ: CKJ = the goods' price
+        /// for the price style (a number, or a price column's name such as BZSJ); DJ = CKJ × the customer vJCode's
+        /// discount (KEHU.ZK), else × fRebate, else CKJ
+        /// </summary>
+        private static int GetShangPinPriceInfo(ProcedureCall call)
+        {
+            string style = call.Text(2, "iPriceStyle") ?? "";
+            int index;
+            string column = int.TryParse(style, out index) ? (index >= 0 && index < PriceColumns.Length ? PriceColumns[index] : "BZSJ")
+                : Array.IndexOf(PriceColumns, style.ToUpperInvariant()) >= 0 ? style.ToUpperInvariant() : "BZSJ";
+            decimal ckj = Convert.ToDecimal(call.Scalar("SELECT IFNULL(" + column + ", 0) FROM SHANGPIN WHERE SPDM = @0", call.Text(0, "vSPDM")) ?? 0m);
+            decimal zk = Convert.ToDecimal(call.Scalar("SELECT IFNULL(ZK, 0) FROM KEHU WHERE KHDM = @0", call.Text(1, "vJCode")) ?? 0m);
+            string rebate = call.Text(3, "fRebate");
+            if (zk <= 0 && !string.IsNullOrEmpty(rebate))
+                zk = call.Number(3, "fRebate");
+            call.SetOutput("CKJ", ckj);
+            call.SetOutput("DJ", zk > 0 ? ckj * zk : ckj);
+            return 0;
         }
 
         // e.g.
