@@ -102,5 +102,11 @@ namespace API.Web.Tests
             var response = Client.PostAsync(BaseUrl.Value + path, content).Result;
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }
+
+        /// <summary>POST a body (e.g. multipart files) to a path of the program, answer as text</summary>
+        protected static string PostText(string path, HttpContent content)
+        {
+            return Client.PostAsync(BaseUrl.Value + path, content).Result.Content.ReadAsStringAsync().Result;
+        }
     }
 }
