@@ -111,7 +111,7 @@ namespace API.Web.Tests
         /// <summary>POST a text body to a path of the program, answer as text</summary>
         protected static string PostText(string path, string body)
         {
-            return Client.PostAsync(BaseUrl.Value + path, new StringContent(body, Encoding.UTF8)).Result.Content.ReadAsStringAsync().Result;
+            return PostText(path, new StringContent(body, Encoding.UTF8));
         }
 
         /// <summary>POST a JSON body to a path of the program, answer as JSON</summary>
@@ -120,6 +120,12 @@ namespace API.Web.Tests
             var content = new StringContent(body is string ? (string)body : JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
             var response = Client.PostAsync(BaseUrl.Value + path, content).Result;
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>POST a body (e.g. multipart files) to a path of the program, answer as text</summary>
+        protected static string PostText(string path, HttpContent content)
+        {
+            return Client.PostAsync(BaseUrl.Value + path, content).Result.Content.ReadAsStringAsync().Result;
         }
     }
 }
