@@ -11,6 +11,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace ErpDb
 {
@@ -22,8 +23,26 @@ namespace ErpDb
         private static readonly Dictionary<string, Func<ProcedureCall, int>> registry =
             new Dictionary<string, Func<ProcedureCall, int>>(StringComparer.OrdinalIgnoreCase)
             {
-                // none yet: see database.md section 2 for the list, e.g.
-                //   { "P_UPDATESPKC_1", UpdateStock },
+                // stock (SPKCB) by a bill's detail lines
+                { "P_UPDATESPKC_1", c => MoveStock(c, "SL") },              // 更新商品库存
+                { "P_UPDATESPKC_2", c => MoveStock(c, "SL1") },             // notices: the reserved quantity (available = SL - SL1)
+                { "P_UPDATESPKC_3", c => MoveStock(c, "SL") },              // the receiving side of a transfer
+                // balances (YSYF) of a partner
+                { "P_UPDATEYSYF_1", c => MoveBalance(c, "JE") },            // 更新应收应付: the amount owed
+                { "P_UPDATEYSYF_2", c => MoveBalance(c, "JE1") },           // 回冲其它科目: the settled amount, not the original value
+                { "P_UPDATEYSYF_3", c => MoveBalance(c, null) },            // 借方投入: statistics the stand-in does not keep
+                // bills that the app selects by YDJH afterwards
+                { "P_CREATESPJHJSD", CreatePurchaseSettlement },           // 进货结算单 JHJSD
+                { "P_FTHTOYSTZD", CreateAdjustment },                       // 应付调整单 YFTZD / 应收调整单 YSTZD
+                // ERP bookkeeping that the app never reads back (current cost, style stock, acceptance, audit, bank and
+                // offset journals): nothing
+                { "P_UPDATESPKC_9", Nothing },
+                { "P_UPDATEPMKC_1", Nothing },
+                { "USP_SPJHD_YS", Nothing },
+                { "USP_SPJHD_YS_PM", Nothing },
+                { "P_SPTHD_SH", Nothing },
+                { "P_SFKMXTOYHZHD", Nothing },
+                { "P_UPDATEYFDJLSZ_DJCD", Nothing },
             };
 
         /// <summary>
@@ -37,12 +56,83 @@ namespace ErpDb
             return procedure(call);
         }
 
-        // e.g.
-        // private static int UpdateStock(ProcedureCall call)
-        // {
-        //     string ckdm = call.Text(0, "ckdm"), kwdm = call.Text(1, "kwdm"), table = call.Text(2, "table"), djbh = call.Text(3, "djbh");
-        //     decimal sign = call.Number(4, "sign");
-        //     return call.Execute("UPDATE SPKCB SET SL = SL + @0 … WHERE …", sign, …);
-        // }
+        private static int Nothing(ProcedureCall call)
+        {
+            return 0;
+        }
+
+        /// <summary>
+        /// (@ckdm, @kwdm, @detailTable, @djbh, @sign): adds sign × the bill's quantity per goods, colour and size to the
+        /// column of the warehouse's and bin's SPKCB rows (bin '000' when none is given), making the missing rows
+        /// </summary>
+        private static int MoveStock(ProcedureCall call, string column)
+        {
+            string ckdm = call.Text(0, "ckdm"), kwdm = call.Text(1, "kwdm"), table = Name(call.Text(2, "table")), djbh = call.Text(3, "djbh");
+            decimal sign = call.Number(4, "sign");
+            if (string.IsNullOrEmpty(kwdm))
+                kwdm = "000";
+            string line = "M.DJBH = @2 AND M.SPDM = SPKCB.SPDM AND M.GG1DM = SPKCB.GG1DM AND M.GG2DM = SPKCB.GG2DM";
+            call.Execute("INSERT INTO SPKCB (CKDM, KWDM, SPDM, GG1DM, GG2DM, SL, SL1, SL2) SELECT DISTINCT @0, @1, SPDM, GG1DM, GG2DM, 0, 0, 0 FROM "
+                + table + " M WHERE DJBH = @2 AND NOT EXISTS (SELECT 1 FROM SPKCB WHERE CKDM = @0 AND KWDM = @1 AND " + line + ")", ckdm, kwdm, djbh);
+            return call.Execute("UPDATE SPKCB SET " + column + " = ISNULL(" + column + ", 0) + @3 * (SELECT SUM(ISNULL(M.SL, 0)) FROM " + table + " M WHERE "
+                + line + ") WHERE CKDM = @0 AND KWDM = @1 AND EXISTS (SELECT 1 FROM " + table + " M WHERE " + line + ")", ckdm, kwdm, djbh, sign);
+        }
+
+        /// <summary>
+        /// (@KHDM, @SH, @JEX, @RWRS, @FZXX, @S, @GSDM): adds @JEX to the column of the partner's YSYF row for the kind
+        /// (@SH: '1' receivable, '0' payable) and group (@FZXX, '' when none), making the row when it is missing
+        /// </summary>
+        private static int MoveBalance(ProcedureCall call, string column)
+        {
+            string dm = call.Text(0, "KHDM"), sflx = call.Text(1, "SH"), fzxx = call.Text(4, "FZXX") ?? "";
+            return MoveBalance(call, dm, sflx, fzxx, column, call.Number(2, "JEX"));
+        }
+
+        private static int MoveBalance(ProcedureCall call, string dm, string sflx, string fzxx, string column, decimal amount)
+        {
+            call.Execute("INSERT INTO YSYF (DM, SFLX, FZXX, JE, JE1) SELECT @0, @1, @2, 0, 0 WHERE NOT EXISTS (SELECT 1 FROM YSYF WHERE DM = @0 AND SFLX = @1 AND FZXX = @2)",
+                dm, sflx, fzxx);
+            if (column == null)
+                return 0;
+            return call.Execute("UPDATE YSYF SET " + column + " = ISNULL(" + column + ", 0) + @3 WHERE DM = @0 AND SFLX = @1 AND FZXX = @2", dm, sflx, fzxx, amount);
+        }
+
+        /// <summary>
+        /// (@djbh, @billType 'SPJHD'/'SPTHD', @date, @user, …): the purchase settlement JHJSD 'JS' + @djbh of the bill's
+        /// amount (negative for the return SPTHD), with YDJH = @djbh
+        /// </summary>
+        private static int CreatePurchaseSettlement(ProcedureCall call)
+        {
+            string djbh = call.Text(0, "djbh"), table = Name(call.Text(1, "billType"));
+            decimal sign = table.Equals("SPTHD", StringComparison.OrdinalIgnoreCase) ? -1 : 1;
+            return call.Execute("INSERT INTO JHJSD (DJBH, RQ, YDJH, JE, JE_1, JZ, JS, BZ) SELECT @1, @2, DJBH, @3 * ISNULL(JE, 0), 0, '0', '0', '' FROM "
+                + table + " WHERE DJBH = @0", djbh, "JS" + djbh, call.Text(2, "date"), sign);
+        }
+
+        /// <summary>
+        /// (@djbh, @billType, @dm, @amount, @user, @date): the adjustment 'TZ' + @djbh of @amount with YDJH = @djbh, a
+        /// payable adjustment YFTZD for the purchase bills (SPJHD, SPTHD), else a receivable adjustment YSTZD, posted to
+        /// the partner's balance (YSYF.JE)
+        /// </summary>
+        private static int CreateAdjustment(ProcedureCall call)
+        {
+            string djbh = call.Text(0, "djbh"), billType = call.Text(1, "billType"), dm = call.Text(2, "dm");
+            decimal amount = call.Number(3, "amount");
+            bool purchase = string.Equals(billType, "SPJHD", StringComparison.OrdinalIgnoreCase) || string.Equals(billType, "SPTHD", StringComparison.OrdinalIgnoreCase);
+            int rows = call.Execute("INSERT INTO " + (purchase ? "YFTZD" : "YSTZD") + " (DJBH, RQ, YDJH, JE, JE_1, JS, BZ) VALUES (@0, @1, @2, @3, 0, '0', '')",
+                "TZ" + djbh, call.Text(5, "date"), djbh, amount);
+            MoveBalance(call, dm, purchase ? "0" : "1", "", "JE", amount);
+            return rows;
+        }
+
+        /// <summary>
+        /// A table name given as an argument, refused unless it is a plain name
+        /// </summary>
+        private static string Name(string table)
+        {
+            if (table == null || !Regex.IsMatch(table, "^[A-Za-z0-9_]+$"))
+                throw new ErpDbException("Invalid object name '" + table + "'.");
+            return table;
+        }
     }
 }

@@ -4,7 +4,9 @@
 //   2. PrineNex.sql from the DataDirectory folder, when it exists: the app's own tables, SQL Server DDL that goes
 //      through the T-SQL rewriter statement by statement (separated by ';' or by lines 'GO');
 //   3. for every table with a LastChanged column, the two triggers of database.md section 1.4 that emulate SQL
-//      Server's rowversion: each insert and each update takes the next value of one database-wide counter.
+//      Server's rowversion: each insert and each update takes the next value of one database-wide counter;
+//   4. for every table with an MXBH column (the _SK / _FY lines, XHJSDMP …, an IDENTITY on SQL Server), a trigger
+//      that gives a row inserted without MXBH the table's largest MXBH + 1.
 
 using System;
 using System.Collections.Generic;
@@ -47,6 +49,7 @@ namespace ErpDb
                             if (statement.Sql != null)
                                 Execute(conn, statement.Sql);
                     CreateRowVersionTriggers(conn);
+                    CreateIdentityTriggers(conn);
                 }
                 tx.Commit();
             }
@@ -56,33 +59,35 @@ namespace ErpDb
 
         private static void CreateRowVersionTriggers(SqliteConnection conn)
         {
+            foreach (string table in TablesWith(conn, "LastChanged"))
+            {
+                string body = " BEGIN UPDATE _rowversion SET v = v + 1; UPDATE " + Quote(table)
+                    + " SET LastChanged = (SELECT v FROM _rowversion) WHERE rowid = NEW.rowid; END";
+                Execute(conn, "CREATE TRIGGER " + Quote(table + "_rv_i") + " AFTER INSERT ON " + Quote(table) + body);
+                Execute(conn, "CREATE TRIGGER " + Quote(table + "_rv_u") + " AFTER UPDATE ON " + Quote(table)
+                    + " WHEN NEW.LastChanged IS OLD.LastChanged" + body);
+            }
+        }
+
+        private static void CreateIdentityTriggers(SqliteConnection conn)
+        {
+            foreach (string table in TablesWith(conn, "MXBH"))
+                Execute(conn, "CREATE TRIGGER " + Quote(table + "_mxbh") + " AFTER INSERT ON " + Quote(table) + " WHEN NEW.MXBH IS NULL BEGIN UPDATE "
+                    + Quote(table) + " SET MXBH = (SELECT IFNULL(MAX(MXBH), 0) + 1 FROM " + Quote(table) + ") WHERE rowid = NEW.rowid; END");
+        }
+
+        private static List<string> TablesWith(SqliteConnection conn, string column)
+        {
             var tables = new List<string>();
             using (var cmd = conn.CreateCommand())
             {
-                cmd.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' ORDER BY name";
+                cmd.CommandText = "SELECT m.name FROM sqlite_master m, pragma_table_info(m.name) c WHERE m.type = 'table' AND c.name = @column COLLATE NOCASE ORDER BY m.name";
+                cmd.Parameters.Add(new SqliteParameter("@column", column));
                 using (var reader = cmd.ExecuteReader())
                     while (reader.Read())
                         tables.Add(reader.GetString(0));
             }
-            foreach (string table in tables)
-            {
-                string column = null;
-                using (var cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = "PRAGMA table_info(" + Quote(table) + ")";
-                    using (var reader = cmd.ExecuteReader())
-                        while (reader.Read())
-                            if (string.Equals(reader.GetString(1), "LastChanged", StringComparison.OrdinalIgnoreCase))
-                                column = reader.GetString(1);
-                }
-                if (column == null)
-                    continue;
-                string body = " BEGIN UPDATE _rowversion SET v = v + 1; UPDATE " + Quote(table) + " SET " + Quote(column)
-                    + " = (SELECT v FROM _rowversion) WHERE rowid = NEW.rowid; END";
-                Execute(conn, "CREATE TRIGGER " + Quote(table + "_rv_i") + " AFTER INSERT ON " + Quote(table) + body);
-                Execute(conn, "CREATE TRIGGER " + Quote(table + "_rv_u") + " AFTER UPDATE ON " + Quote(table)
-                    + " WHEN NEW." + Quote(column) + " IS OLD." + Quote(column) + body);
-            }
+            return tables;
         }
 
         private static string ReadResource(string name)
