@@ -1,10 +1,8 @@
-using Bralalia.Core;
-using Bralalia.Ioc;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using API.Web.Models;
 using Newtonsoft.Json.Linq;
-using Bralalia.Data;
-using Bralalia.Pay;
+using Grady.Data;
 using System;
 using System.Web;
 using System.Web.Http;
@@ -282,7 +280,7 @@ namespace API.Web.Controllers
         }
 
         //批发
-        private object EditForJORDER(object request)
+        private object EditForJORDER(dynamic request)
         {
             JORDERService jorderService = new JORDERService();
             object result = jorderService.Edit(request);
@@ -290,7 +288,7 @@ namespace API.Web.Controllers
         }
 
         //退货
-        private object EditForJTSQD(object request)
+        private object EditForJTSQD(dynamic request)
         {
             JTSQDService jTSQDService = new JTSQDService();
             object result = jTSQDService.Edit(request);
@@ -314,7 +312,7 @@ namespace API.Web.Controllers
         }
 
         //批发
-        private object EditJSForJORDER(object request)
+        private object EditJSForJORDER(dynamic request)
         {
             JORDERService jorderService = new JORDERService();
             object result = jorderService.EditJS(request);
@@ -322,7 +320,7 @@ namespace API.Web.Controllers
         }
 
         //退货
-        private object EditJSForJTSQD(object request)
+        private object EditJSForJTSQD(dynamic request)
         {
             JTSQDService jTSQDService = new JTSQDService();
             object result = jTSQDService.EditJS(request);
@@ -346,7 +344,7 @@ namespace API.Web.Controllers
         }
 
         //批发
-        private object EditDeleteForJORDER(object request)
+        private object EditDeleteForJORDER(dynamic request)
         {
             int count = new JORDERService().EditDelete(request);
             if (count > 0) 
@@ -356,7 +354,7 @@ namespace API.Web.Controllers
         }
 
         //退货
-        private object EditDeleteForJTSQD(object request)
+        private object EditDeleteForJTSQD(dynamic request)
         {
             int count = new JTSQDService().EditDelete(request);
             if (count > 0)
@@ -379,7 +377,7 @@ namespace API.Web.Controllers
         }
 
         //批发
-        private object EditPrintForJORDER(object request)
+        private object EditPrintForJORDER(dynamic request)
         {
             JORDERService jorderService = new JORDERService();
              int count = jorderService.EditPrint(request);
@@ -388,7 +386,7 @@ namespace API.Web.Controllers
         }
 
         //退货
-        private object EditPrintForJTSQD(object request)
+        private object EditPrintForJTSQD(dynamic request)
         {
             JTSQDService jTSQDService = new JTSQDService();
             int count = jTSQDService.EditPrint(request);

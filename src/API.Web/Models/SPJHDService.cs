@@ -6,7 +6,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using Grady.Utils;
-using Grady.Utils.Mapper;
 using Newtonsoft.Json.Linq;
 
 namespace API.Web.Models

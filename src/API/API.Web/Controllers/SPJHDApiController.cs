@@ -4,11 +4,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using System.Text.RegularExpressions;
-using Bralalia.Core;
-using Bralalia.Utils;
-using Bralalia.Data;
+using Grady.Core;
+using Grady.Utils;
+using Grady.Data;
 using API.Web.Models;
-using Bralalia.Pay;
 using Newtonsoft.Json.Linq;
 
 namespace API.Web.Controllers
@@ -307,7 +306,7 @@ namespace API.Web.Controllers
 
             if (!ValidateHelper.IsNull(request["allareas"]) && request["allareas"] == "0")
             {
-                param.AndWhere("", "", cp => string.Format("Exists(select top 1 1 from USERQY where USERQY.USERID='{0}' and USERQY.QYDM=KEHU.QYDM)", EscapeSql(request["usercode"])));
+                param.AndWhere("", "", cp => string.Format("Exists(select top 1 1 from USERQY where USERQY.USERID='{0}' and USERQY.QYDM=GongHuoShang.QYDM)", EscapeSql(request["usercode"])));
             }
             if (!ValidateHelper.IsNull(request["qddm"]))
             {
@@ -342,6 +341,7 @@ namespace API.Web.Controllers
                            </select>
                             <from>
                                 VW_SPJHMX AS A WITH (NOLOCK) 
+                                INNER JOIN GongHuoShang ON GongHuoShang.GHSDM = A.DM1 
                                 INNER JOIN ShangPin ON ShangPin.SPDM = A.SPDM 
                                 INNER JOIN DanWei ON DanWei.DWMC = ShangPin.DWMC 
                             </from>
@@ -367,7 +367,7 @@ namespace API.Web.Controllers
             param.GetData().Select = param.GetData().Select.Replace("BZJJ", ckj);
             if (!ValidateHelper.IsNull(request["allareas"]) && request["allareas"] == "0")
             {
-                param.AndWhere("", "", cp => string.Format("Exists(select top 1 1 from USERQY where USERQY.USERID='{0}' and USERQY.QYDM=KEHU.QYDM)", EscapeSql(request["usercode"])));
+                param.AndWhere("", "", cp => string.Format("Exists(select top 1 1 from USERQY where USERQY.USERID='{0}' and USERQY.QYDM=GongHuoShang.QYDM)", EscapeSql(request["usercode"])));
             }
             if (!ValidateHelper.IsNull(request["qddm"]))
             {

@@ -6,7 +6,6 @@ namespace API.Web.Models
     using System.Linq;
     using Grady.Core;
     using Grady.Data;
-    using Grady.Pay;
     using Grady.Utils;
     using Newtonsoft.Json.Linq;
 
@@ -94,7 +93,7 @@ namespace API.Web.Models
             var username = data.Value<string>("username");
             dynamic spList = data.Value<dynamic>("spArr");            // 商品列表(结合处理类型[按商品退货与商品退货剩余]使用)
 
-            const string sql0 = @"SELECT DM1 FROM dbo.JORDER WHERE DJBH = @0";
+            const string sql0 = @"SELECT DM1 FROM dbo.JTSND WHERE DJBH = @0";
 
             var dm1 = db.Sql(sql0, djbh).QuerySingle<string>();
 
@@ -160,6 +159,7 @@ namespace API.Web.Models
                          BZJE=(SELECT ISNULL(SUM(BZJE), 0) FROM SPTHDMX WHERE DJBH = @0) 
                          WHERE DJBH = @0";
                 db.Sql(sql, spthdBillNo).Execute();
+                Msg.Set(MsgType.Success, "执行成功");
             }, e =>
             {
                 db.Rollback();

@@ -30,6 +30,7 @@ namespace API.Web.Models
       {
         JE = entity.JE - entity.JE1,
         JE1 = entity.JE1,
+        DebtMoney = entity.JE - entity.JE1,
       };
       return tdm;
     }

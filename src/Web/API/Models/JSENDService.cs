@@ -148,6 +148,7 @@ namespace API.Web.Models
                          BZJE=(SELECT ISNULL(SUM(BZJE), 0) FROM SPJHDMX WHERE DJBH = @0) 
                          WHERE DJBH = @0";
                     db.Sql(sql, spjhdBillNo).Execute();
+                    Msg.Set(MsgType.Success, "执行成功");
                }, (e) =>
                {
                     db.Rollback();

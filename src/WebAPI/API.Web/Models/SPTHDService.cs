@@ -1,5 +1,4 @@
 using Grady.Core;
-using Grady.Core.Extensions;
 using Grady.Data;
 using Grady.Utils;
 using Newtonsoft.Json.Linq;

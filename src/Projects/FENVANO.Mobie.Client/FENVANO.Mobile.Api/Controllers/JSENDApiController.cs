@@ -240,14 +240,14 @@ namespace API.Web.Controllers
                 return EditForJTSND(request);
         }
 
-        private object EditForJSEND(object request)
+        private object EditForJSEND(dynamic request)
         {
             var service = new JSENDService();
             var result = service.Edit(request);
             return result;
         }
 
-        private object EditForJTSND(object request)
+        private object EditForJTSND(dynamic request)
         {
             var service = new JTSNDService();
             var result = service.Edit(request);
@@ -266,14 +266,14 @@ namespace API.Web.Controllers
                 return EditJSForJTSND(request);
         }
 
-        private object EditJSForJSEND(object request)
+        private object EditJSForJSEND(dynamic request)
         {
             var service = new JSENDService();
             var result = service.EditJS(request);
             return result;
         }
 
-        private object EditJSForJTSND(object request)
+        private object EditJSForJTSND(dynamic request)
         {
             var service = new JTSNDService();
             var result = service.EditJS(request);
@@ -292,7 +292,7 @@ namespace API.Web.Controllers
                 return EditDeleteForJTSND(request);
         }
 
-        private object EditDeleteForJSEND(object request)
+        private object EditDeleteForJSEND(dynamic request)
         {
             var count = new JSENDService().EditDelete(request);
             if (count > 0)
@@ -301,7 +301,7 @@ namespace API.Web.Controllers
                 return GenRet.Error("删除失败");
         }
 
-        private object EditDeleteForJTSND(object request)
+        private object EditDeleteForJTSND(dynamic request)
         {
             var count = new JTSNDService().EditDelete(request);
             if (count > 0)
@@ -320,7 +320,7 @@ namespace API.Web.Controllers
                 return EditPrintForJTSND(request);
         }
 
-        private object EditPrintForJSEND(object request)
+        private object EditPrintForJSEND(dynamic request)
         {
             var service = new JSENDService();
             var result = service.EditPrint(request);
@@ -330,7 +330,7 @@ namespace API.Web.Controllers
                 return GenRet.Error("打印失败");
         }
 
-        private object EditPrintForJTSND(object request)
+        private object EditPrintForJTSND(dynamic request)
         {
             var service = new JTSNDService();
             var result = service.EditPrint(request);

@@ -4,9 +4,9 @@ using System.Linq;
 using System.Data;
 using System.Web;
 
-using Bralalia.Core;
-using Bralalia.Data;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using System.Dynamic;
 
 namespace API.Web.Models
