@@ -62,6 +62,17 @@ namespace API.Web.Tests
         /// <summary>Runs SQL on this test's database (the stand-in creates its schema on first open)</summary>
         protected int Sql(string sql, params object[] args)
         {
+            return Run(sql, args, cmd => cmd.ExecuteNonQuery());
+        }
+
+        /// <summary>The first column of the first row of a query on this test's database (null when none)</summary>
+        protected object Value(string sql, params object[] args)
+        {
+            return Run(sql, args, cmd => cmd.ExecuteScalar());
+        }
+
+        private T Run<T>(string sql, object[] args, Func<DbCommand, T> action)
+        {
             Assert.NotNull(BaseUrl.Value);
             using (DbConnection conn = ErpDb.ErpDbFactory.Instance.CreateConnection())
             {
@@ -77,7 +88,7 @@ namespace API.Web.Tests
                         p.Value = args[i] ?? DBNull.Value;
                         cmd.Parameters.Add(p);
                     }
-                    return cmd.ExecuteNonQuery();
+                    return action(cmd);
                 }
             }
         }

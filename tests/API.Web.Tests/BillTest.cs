@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace API.Web.Tests
+{
+    /// <summary>
+    /// Base of the bill tests: the master rows a bill needs (channel 000, vendor G01, warehouse C01, goods SP1 in
+    /// red 01 and sizes S / M, order and receipt type 01, clerk Y01), bill numbers of today, JSON helpers.
+    /// </summary>
+    public abstract class BillTest : JobTest
+    {
+        /// <summary>The serial part of today's n-th bill number</summary>
+        protected static string Today(int n)
+        {
+            return DateTime.Now.ToString("yyyyMMdd") + n.ToString("0000");
+        }
+
+        protected void SeedMasterRows()
+        {
+            Sql(@"INSERT INTO QUDAO (QDDM, QDMC, QYDM) VALUES ('000','总部','01');
+                  INSERT INTO GONGHUOSHANG (GHSDM, GHSMC, QYDM) VALUES ('G01','布料厂','01');
+                  INSERT INTO CANGKU (CKDM, CKMC) VALUES ('C01','总仓');
+                  INSERT INTO DDLX (LXDM, LXMC) VALUES ('01','普通订单');
+                  INSERT INTO RKLX (LXDM, LXMC) VALUES ('01','采购入库');
+                  INSERT INTO YUANGONG (YGDM, YGMC) VALUES ('Y01','张三');
+                  INSERT INTO DANWEI (DWDM, DWMC) VALUES ('J','件');
+                  INSERT INTO SHANGPIN (SPDM, SPMC, ZJF, DWMC, BZJJ, BZSJ) VALUES ('SP1','衬衫','CS','件',50,100);
+                  INSERT INTO GUIGE1 (GGDM, GGMC) VALUES ('01','红');
+                  INSERT INTO GUIGE2 (GGDM, GGMC, GGWZ1, GGWZ2) VALUES ('S','小码',1,1),('M','中码',1,2);
+                  INSERT INTO MAIN2 (ID, FLAG13) VALUES (3,'0');");
+        }
+
+        /// <summary>An Edit body: a new bill of the vendor into the warehouse, 10 × S and 5 × M at 50</summary>
+        protected static object NewBill(int billType)
+        {
+            return new
+            {
+                form = new { BillType = billType, DJBH = "", RQ = DateTime.Now.ToString("yyyy-MM-dd"), QDDM = "000", QYDM = "01", DM1 = "G01", DM2 = "C01", DM2_1 = "000", DM4 = "01", YGDM = "Y01", SL = 15, JE = 750 },
+                list = new
+                {
+                    inserted = new[]
+                    {
+                        new { SPDM = "SP1", GG1DM = "01", GG2DM = "S", SL = 10, SL_2 = 0, CKJ = 100, DJ = 50, JE = 500, SPMC = "衬衫" },
+                        new { SPDM = "SP1", GG1DM = "01", GG2DM = "M", SL = 5, SL_2 = 0, CKJ = 100, DJ = 50, JE = 250, SPMC = "衬衫" }
+                    }
+                }
+            };
+        }
+
+        /// <summary>An EditJS body: execute the whole bill (gentype 2: the quantities still open) for the listed sizes
+        /// of SP1 (an order lists each colour and size, a notice each goods once)</summary>
+        protected static object Execute(int billType, string djbh, params string[] sizes)
+        {
+            return new
+            {
+                billtype = billType, djbh, qddm = "000", ckdm = "C01", gentype = 2, username = "admin",
+                spArr = sizes.Select(size => new { SPDM = "SP1", GG1DM = "01", GG2DM = size })
+            };
+        }
+
+        /// <summary>A number read from this test's database</summary>
+        protected decimal Number(string sql, params object[] args)
+        {
+            return Convert.ToDecimal(Value(sql, args));
+        }
+
+        /// <summary>The answer's Data, after checking that it succeeded</summary>
+        protected static JToken Ok(JObject answer)
+        {
+            Assert.True((string)answer["RetType"] == "success", answer.ToString());
+            return answer["Data"];
+        }
+
+        protected static void Refused(JObject answer, string msg)
+        {
+            Assert.Equal("error", (string)answer["RetType"]);
+            Assert.Equal(msg, (string)answer["Msg"]);
+        }
+
+        /// <summary>The list query keys every bill list requires</summary>
+        protected const string ListKeys = "&billstatus=0&qddm=000&allrkstocks=1&allvendors=1&usercode=admin&rq=";
+
+        protected static string Date
+        {
+            get { return DateTime.Now.ToString("yyyy-MM-dd"); }
+        }
+    }
+}
