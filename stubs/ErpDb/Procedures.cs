@@ -46,6 +46,12 @@ namespace ErpDb
                 { "P_SPTHD_SH", Nothing },
                 { "P_SFKMXTOYHZHD", Nothing },
                 { "P_UPDATEYFDJLSZ_DJCD", Nothing },
+                { "P_UPDATEPMKC_2", Nothing },
+                { "P_UPDATEEXCHANGE_1", Nothing },
+                { "P_UPDATEEXCHANGE_FI", Nothing },
+                { "P_UPDATEDJLSZ_1", Nothing },
+                { "P_UPDATEDJLSZ_2", Nothing },
+                { "P_UPDATEDJLSZ_3", Nothing },
             };
 
         /// <summary>

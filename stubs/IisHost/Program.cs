@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -84,7 +85,10 @@ namespace IisHost
                 var body = new MemoryStream();
                 request.InputStream.CopyTo(body);
                 var headers = request.Headers.AllKeys.Select(k => new[] { k, request.Headers[k] }).ToArray();
-                var answer = app.Process(request.HttpMethod, request.Url.AbsolutePath, request.Url.Query.TrimStart('?'),
+                // the listener reads the request line as Latin-1: take its bytes back as the client's UTF-8
+                string rawUrl = Encoding.UTF8.GetString(Encoding.GetEncoding(28591).GetBytes(request.RawUrl));
+                string query = rawUrl.Contains("?") ? rawUrl.Substring(rawUrl.IndexOf('?') + 1) : string.Empty;
+                var answer = app.Process(request.HttpMethod, request.Url.AbsolutePath, query,
                     headers, body.ToArray(), request.RemoteEndPoint.Address.ToString(), request.LocalEndPoint.Port);
                 response.StatusCode = answer.Status;
                 foreach (var h in answer.Headers)
