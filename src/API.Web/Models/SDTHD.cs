@@ -718,28 +718,4 @@ namespace API.Web.Models
 
         #endregion
     }
-
-    /// <summary>
-    /// 配货单（一级）
-    /// </summary>
-    public class OrderFirst
-    {
-        public string SPDM { get; set; }
-        public string SPMC { get; set; }
-        /// <summary>
-        /// 数量
-        /// </summary>
-        public decimal? SL { get; set; }
-        /// <summary>
-        /// 金额
-        /// </summary>
-        public decimal? JE { get; set; }
-
-        /// <summary>
-        /// 助记符
-        /// </summary>
-        public string ZJF { get; set; }
-
-        public List<OrderDetails> Details { get; set; }
-    }
 }

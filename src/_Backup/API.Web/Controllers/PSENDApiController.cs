@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Web.Http;
-using Bralalia.Core;
+using Grady.Core;
 using API.Web.Models;
-using Bralalia.Utils;
+using Grady.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
