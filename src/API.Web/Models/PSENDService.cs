@@ -250,7 +250,7 @@ namespace API.Web.Models
                          BZJE=(SELECT ISNULL(SUM(BZJE), 0) FROM SDPHDMX WHERE DJBH = @0) 
                          WHERE DJBH = @0";
                 db.Sql(sql, SDPHDBillNo).Execute();
-
+                Msg.Set(MsgType.Success, "执行成功");
               
                 #endregion
 

@@ -516,7 +516,7 @@ namespace API.Web.Models
         {
             string cs = String.Format("由配货出库单{0}记账生成(iPad)", arg.form.Value<string>("DJBH"));
             string sql = "EXEC P_UPDATESPKC_1 @0,@1,@2,@3,@4";
-            db.Sql(sql, arg.form.Value<string>("DM2"), "000", "SDTHDMX", arg.form.Value<string>("DJBH"), -1).Execute();
+            db.Sql(sql, arg.form.Value<string>("DM2"), "000", "SDTHDMX", arg.form.Value<string>("DJBH"), 1).Execute();
             sql = @"update PTSNDMX set SL_2 = SD.SL+DD.SL_2 from SDTHD as SM, SDTHDMX as SD, PTSND as DM, PTSNDMX as DD  where SM.DJBH=@0 and SM.DJBH = SD.DJBH and SM.BYZD3=DM.DJBH and DM.DJBH=DD.DJBH and SD.SPDM=DD.SPDM and SD.GG1DM=DD.GG1DM and SD.GG2DM=DD.GG2DM;
                     update PTSND set SL_2 = isnull(SM.SL, 0)+isnull(DM.SL_2, 0) from SDTHD as SM, PTSND as DM where SM.DJBH=@0 and SM.BYZD3=DM.DJBH";
             db.Sql(sql, arg.form.Value<string>("DJBH")).Execute();

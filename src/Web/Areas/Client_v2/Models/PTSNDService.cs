@@ -199,6 +199,7 @@ namespace API.Web.Models
                          BZJE=(SELECT ISNULL(SUM(BZJE), 0) FROM SDTHDMX WHERE DJBH = @0) 
                          WHERE DJBH = @0";
                 db.Sql(sql, SDTHDBillNo).Execute();
+                Msg.Set(MsgType.Success, "执行成功");
             }, (e) =>
             {
                 db.Rollback();
