@@ -6,14 +6,12 @@ using System.Web.Http;
 using API.Web.Models;
 using ThoughtWorks.QRCode.Codec;
 using Newtonsoft.Json;
-using Bralalia.Utils;
-using Bralalia.Core;
-using Bralalia.Pay;
-using Bralalia.Data;
+using Grady.Utils;
+using Grady.Core;
+using Grady.Pay;
+using Grady.Data;
 using Newtonsoft.Json.Linq;
-using Bralalia.Data.Entities;
 using System.IO;
-using Bralalia.Ioc;
 
 namespace API.Web.Controllers
 {

@@ -2,9 +2,9 @@ using System;
 
 namespace API.Web.Models
 {
-    public class DTSND : Bralalia.Core.ModelBase
+    public class DTSND : Grady.Core.ModelBase
     {
-        [Bralalia.Core.PrimaryKey]
+        [Grady.Core.PrimaryKey]
         public string DJBH { get; set; }
 
         public DateTime? RQ { get; set; }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Bralalia.Data;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Data;
+using Grady.Core;
+using Grady.Utils;
 using Newtonsoft.Json.Linq;
 
 namespace API.Web.Models
@@ -27,7 +27,7 @@ namespace API.Web.Models
             RequestWrapper rqw = RequestWrapper.Instance().SetRequestData("khdm", data["dm1"]);
             rqw.SetRequestData("fzxx", data["fzxx"]);
             var jsonValue = yd.GetDebtMoney(rqw, 1);
-            debtMoney = Bralalia.Utils.GConvert.ToDecimal(jsonValue.DebtMoney);
+            debtMoney = Grady.Utils.GConvert.ToDecimal(jsonValue.DebtMoney);
             return debtMoney;
         }
 
@@ -168,7 +168,7 @@ namespace API.Web.Models
                 dynamic o = new System.Dynamic.ExpandoObject();
                 o.errorcode = "1002";
                 o.result = result.Item2;
-                return Bralalia.Core.GenRet.Error("存在负库存,不能保存", o);
+                return Grady.Core.GenRet.Error("存在负库存,不能保存", o);
             }
             else
             {
@@ -484,7 +484,7 @@ namespace API.Web.Models
             RequestWrapper rqw = RequestWrapper.Instance().SetRequestData("khdm", data["form"].Value<string>("QDDM"));
             rqw.SetRequestData("fzxx", data["form"].Value<string>("FZXX"));
             var jsonValue = yd.GetDebtMoney(rqw, 1);
-            debtMoney = Bralalia.Utils.GConvert.ToDecimal(jsonValue.DebtMoney);
+            debtMoney = Grady.Utils.GConvert.ToDecimal(jsonValue.DebtMoney);
             return debtMoney;
         }
         #endregion
@@ -589,7 +589,7 @@ namespace API.Web.Models
             }
             if (spkcblist == null)
             {
-                spkcblist = new SPKCBService().GetInventory(ckdm, spdm);
+                spkcblist = (List<SPKCB>)new SPKCBService().GetInventory(ckdm, spdm);
                 dicSPKCB[spdm] = spkcblist;
             }
 

@@ -5,12 +5,10 @@ using System.Dynamic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web;
-using Bralalia.Core;
-using Bralalia.Data;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using Newtonsoft.Json.Linq;
-using Config;
-using Bralalia.Data.Ext;
 
 namespace API.Web.Models
 {

@@ -374,7 +374,7 @@ namespace API.Web.Models
 
             if (dataSPKCB == null)
             {
-                dataSPKCB = new SPKCBService().GetInventory(ckdm, spdm);
+                dataSPKCB = (List<SPKCB>)new SPKCBService().GetInventory(ckdm, spdm);
                 dicSPKCB.Add(spdm, dataSPKCB);
             }
 

@@ -1,5 +1,5 @@
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using API.Web.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -269,14 +269,14 @@ namespace API.Web.Controllers
                 return EditForDTSND(request); // 渠道退货单
         }
 
-        private object EditForDSEND(object request)
+        private object EditForDSEND(dynamic request)
         {
             DSENDService service = new DSENDService();
             var data = service.Edit(request);
             return data;
         }
 
-        private object EditForDTSND(object request)
+        private object EditForDTSND(dynamic request)
         {
             DTSNDService service = new DTSNDService();
             var data = service.Edit(request);
@@ -302,14 +302,14 @@ namespace API.Web.Controllers
             }
         }
 
-        private object EditJSForDSEND(object request)
+        private object EditJSForDSEND(dynamic request)
         {
             DSENDService service = new DSENDService();
             var data = service.EditJS(request);
             return data;
         }
 
-        private object EditJSForDTSND(object request)
+        private object EditJSForDTSND(dynamic request)
         {
             DTSNDService service = new DTSNDService();
             var data = service.EditJS(request);
@@ -335,7 +335,7 @@ namespace API.Web.Controllers
             }
         }
 
-        private object EditDeleteForDSEND(object request)
+        private object EditDeleteForDSEND(dynamic request)
         {
             DSENDService service = new DSENDService();
             dynamic ret = service.EditDelete(request);
@@ -345,7 +345,7 @@ namespace API.Web.Controllers
                 return GenRet.Error("删除失败", "");
         }
 
-        private object EditDeleteForDTSND(object request)
+        private object EditDeleteForDTSND(dynamic request)
         {
             DTSNDService service = new DTSNDService();
             dynamic ret = service.EditDelete(request);
@@ -365,7 +365,7 @@ namespace API.Web.Controllers
                 return EditPrintForDTSND(request); // 渠道退货单
         }
 
-        private object EditPrintForDSEND(object request)
+        private object EditPrintForDSEND(dynamic request)
         {
             DSENDService service = new DSENDService();
             dynamic ret = service.EditPrint(request);
@@ -375,7 +375,7 @@ namespace API.Web.Controllers
                 return GenRet.Error("打印失败", "");
         }
 
-        private object EditPrintForDTSND(object request)
+        private object EditPrintForDTSND(dynamic request)
         {
             DTSNDService service = new DTSNDService();
             dynamic ret = service.EditPrint(request);
