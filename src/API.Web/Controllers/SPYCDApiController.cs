@@ -121,6 +121,7 @@ namespace API.Web.Controllers
 
             if (checkArgResult.Item1 == false)
                 return GenRet.Error(checkArgResult.Item2);
+            request.SetRequestData("pricestyle", request["pricekind"]).SetRequestData("jcode", request["khdm"]);
 
             var result = new { 便捷信息 = new ShangPinService().GetGoodsPic(request), 包含价格信息 = new ShangPinService().GetPriceInfo(request), 上次移仓价 = new SPYCDService().GetLatestPrice(request), 库存 = new SPKCBService().GetInventory(request) };
 

@@ -12,6 +12,7 @@ namespace API.Web.Models
 
     public class SPYCDService : ServiceBase<SPYCD>
     {
+        private int storedYS, storedSH; // 保存前的出库、入库状态
         public object GetDetails(RequestWrapper request)
         {
             List<OrderFirst> orderFirstList = new List<OrderFirst>();
@@ -105,7 +106,7 @@ namespace API.Web.Models
                 var id = data.Value<string>("djbh");
                 var count = data.Value<int>("count");
 
-                string spSQL = @"update SPYCD set BYZD9 = BYZD9 + @0 where DJBH = @1";
+                string spSQL = @"update SPYCD set BYZD9 = Isnull(BYZD9,0) + @0 where DJBH = @1";
 
                 ret = db.Sql(spSQL, count, id).Execute();
             });
@@ -164,6 +165,8 @@ namespace API.Web.Models
 
         protected override bool OnBeforEditMaster(EditEventArgs arg)
         {
+            storedYS = db.Sql("select isnull(YS, '0') as YS from SPYCD where DJBH= @0", arg.form.Value<string>("DJBH")).QuerySingle<int>();
+            storedSH = db.Sql("select isnull(SH, '0') as SH from SPYCD where DJBH= @0", arg.form.Value<string>("DJBH")).QuerySingle<int>();
             int YS = arg.form.Value<int>("YS");
             if (YS == 1)
             {
@@ -218,24 +221,18 @@ namespace API.Web.Models
         /// </summary>
         private Tuple<bool, string> EditOut(EditEventArgs arg)
         {
-            string sql = "select isnull(YS, '0') as YS from SPYCD where DJBH= @0";
+            if (storedYS == 1) return Tuple.Create(true, "");
 
-            int ys = db.Sql(sql, arg.form.Value<string>("DJBH")).QuerySingle<int>();
-            if (ys == 1) Tuple.Create(true, "");
-
-            sql = "EXEC Pro_UpdateSpKc @0,@1,@2,@3,@4";
+            string sql = "EXEC Pro_UpdateSpKc @0,@1,@2,@3,@4";
             db.Sql(sql, 0, 1, "SPYCDMX", arg.form.Value<string>("DJBH"), arg.form.Value<string>("DM1")).Execute();
             return Tuple.Create(true, "");
         }
 
         private Tuple<bool, string> EditIn(EditEventArgs arg)
         {
-            string sql = "select isnull(SH, '0') as SH from SPYCD where DJBH= @0";
-            
-            int ys = db.Sql(sql, arg.form.Value<string>("DJBH")).QuerySingle<int>();
-            if (ys == 1) Tuple.Create(true, "");
+            if (storedSH == 1) return Tuple.Create(true, "");
 
-            sql = "EXEC Pro_UpdateSpKc @0,@1,@2,@3,@4";
+            string sql = "EXEC Pro_UpdateSpKc @0,@1,@2,@3,@4";
             db.Sql(sql, 0, 0, "SPYCDMX", arg.form.Value<string>("DJBH"), arg.form.Value<string>("DM2")).Execute();
             return Tuple.Create(true, "");
         }

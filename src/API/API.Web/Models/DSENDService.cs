@@ -138,6 +138,7 @@ namespace API.Web.Models
                          BZJE=(SELECT ISNULL(SUM(BZJE), 0) FROM QDDBDMX WHERE DJBH = @0) 
                          WHERE DJBH = @0";
                 this.db.Sql(sql, QDDBDBillNo).Execute();
+                this.Msg.Set(MsgType.Success, "执行成功");
 
             }, e =>
             {

@@ -165,6 +165,7 @@ namespace API.Web.Models
                          WHERE DJBH = @0";
 
                 db.Sql(sql, QDTHDBillNo).Execute();
+                Msg.Set(MsgType.Success, "执行成功");
 
             },
             e =>

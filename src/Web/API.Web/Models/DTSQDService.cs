@@ -170,7 +170,7 @@ namespace API.Web.Models
 
         protected override bool OnBeforEditDetail(EditEventArgs arg)
         {
-            if (arg.type == OptType.Update)
+            if (arg.type == OptType.Insert)
             {
                 arg.row["DJBH"] = arg.form.Value<string>("DJBH");
             }
