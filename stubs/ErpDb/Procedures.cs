@@ -29,7 +29,7 @@ namespace ErpDb
                 // stock (SPKCB) by a bill's detail lines
                 { "P_UPDATESPKC_1", c => MoveStock(c, "SL") },              // 更新商品库存
                 { "P_UPDATESPKC_2", c => MoveStock(c, "SL1") },             // notices: the reserved quantity (available = SL - SL1)
-                { "P_UPDATESPKC_3", c => MoveStock(c, "SL") },              // the receiving side of a transfer
+                { "P_UPDATESPKC_3", c => MoveStock(c, "SL2") },             // a channel transfer's receiving side: in transit (SL2) until received
                 // balances (YSYF) of a partner
                 { "P_UPDATEYSYF_1", c => MoveBalance(c, "JE") },            // 更新应收应付: the amount owed
                 { "P_UPDATEYSYF_2", c => MoveBalance(c, "JE1") },           // 回冲其它科目: the settled amount, not the original value
@@ -52,6 +52,8 @@ namespace ErpDb
                 { "P_UPDATEDJLSZ_1", Nothing },
                 { "P_UPDATEDJLSZ_2", Nothing },
                 { "P_UPDATEDJLSZ_3", Nothing },
+                // a warehouse move (SPYCD): stock out of the sending and into the receiving warehouse
+                { "Pro_UpdateSpKc", UpdateSpKc },
             };
 
         /// <summary>
@@ -112,8 +114,21 @@ namespace ErpDb
         /// </summary>
         private static int MoveStock(ProcedureCall call, string column)
         {
-            string ckdm = call.Text(0, "ckdm"), kwdm = call.Text(1, "kwdm"), table = Name(call.Text(2, "table")), djbh = call.Text(3, "djbh");
-            decimal sign = call.Number(4, "sign");
+            return MoveStock(call, column, call.Text(0, "ckdm"), call.Text(1, "kwdm"), call.Text(2, "table"), call.Text(3, "djbh"), call.Number(4, "sign"));
+        }
+
+        /// <summary>
+        /// Pro_UpdateSpKc (0, @out: 1 out / 0 in, @detailTable, @djbh, @ckdm): the bill's lines leave or enter the
+        /// warehouse's stock (SPKCB.SL, bin '000'); the first argument (always 0) is unexplained and ignored
+        /// </summary>
+        private static int UpdateSpKc(ProcedureCall call)
+        {
+            return MoveStock(call, "SL", call.Text(4, "ckdm"), "000", call.Text(2, "table"), call.Text(3, "djbh"), call.Number(1, "out") == 1 ? -1 : 1);
+        }
+
+        private static int MoveStock(ProcedureCall call, string column, string ckdm, string kwdm, string table, string djbh, decimal sign)
+        {
+            table = Name(table);
             if (string.IsNullOrEmpty(kwdm))
                 kwdm = "000";
             string line = "M.DJBH = @2 AND M.SPDM = SPKCB.SPDM AND M.GG1DM = SPKCB.GG1DM AND M.GG2DM = SPKCB.GG2DM";
