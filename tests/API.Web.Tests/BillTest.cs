@@ -79,6 +79,27 @@ namespace API.Web.Tests
             Assert.Equal(msg, (string)answer["Msg"]);
         }
 
+        /// <summary>The master rows of a transfer: those of every bill, a shop warehouse C02 and the delivery type 01</summary>
+        protected void SeedTransferRows()
+        {
+            SeedMasterRows();
+            Sql("INSERT INTO CANGKU (CKDM, CKMC) VALUES ('C02','一号店'); INSERT INTO FHLX (LXDM, LXMC) VALUES ('01','普通发货');");
+        }
+
+        /// <summary>An Edit body of a transfer from warehouse C01 (DM2) to the shop warehouse C02 (DM1): NewBill's lines</summary>
+        protected static JObject NewTransfer(int billType)
+        {
+            var body = JObject.FromObject(NewBill(billType));
+            body["form"]["DM1"] = "C02";
+            return body;
+        }
+
+        /// <summary>SPKCB's column of warehouse C01 or C02, bin 000, SP1 red in the size</summary>
+        protected decimal Stock(string ckdm, string size, string column = "SL")
+        {
+            return Number("SELECT " + column + " FROM SPKCB WHERE CKDM = @0 AND KWDM = '000' AND GG2DM = @1", ckdm, size);
+        }
+
         /// <summary>The list query keys every bill list requires</summary>
         protected const string ListKeys = "&billstatus=0&qddm=000&allrkstocks=1&allvendors=1&usercode=admin&rq=";
 
