@@ -5,8 +5,8 @@ using System.Web.Http;
 using API.Web.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 
 namespace API.Web.Controllers
 {
@@ -137,7 +137,7 @@ namespace API.Web.Controllers
             var ret = service.RequestByzd(request);
             return GenRet.Success("获取成功", ret);
         }
-        private object QueryByzdForPFTHD(object request)
+        private object QueryByzdForPFTHD(dynamic request)
         {
             var service = new PFTHDService();
             var ret = service.RequestByzd(request);
@@ -170,7 +170,7 @@ namespace API.Web.Controllers
                 return GenRet.Success("保存成功", "");
             return GenRet.Error("保存失败", "");
         }
-        private object EditSaveForPFTHD(object request)
+        private object EditSaveForPFTHD(dynamic request)
         {
             var service = new PFTHDService();
             var retValue = service.SaveByzd(request);
@@ -476,7 +476,7 @@ namespace API.Web.Controllers
             return retValue;
         }
 
-        private object EditForPFTHD(object request)
+        private object EditForPFTHD(dynamic request)
         {
             var service = new PFTHDService();
             var retValue = service.Edit(request);
@@ -511,7 +511,7 @@ namespace API.Web.Controllers
             return GenRet.Error("删除失败", "");
         }
 
-        private object EditDeleteForPFTHD(object request)
+        private object EditDeleteForPFTHD(dynamic request)
         {
             var service = new PFTHDService();
             var retValue = service.EditDelete(request);
@@ -542,7 +542,7 @@ namespace API.Web.Controllers
             return GenRet.Error("打印失败", "");
         }
 
-        private object EditPrintForPFTHD(object request)
+        private object EditPrintForPFTHD(dynamic request)
         {
             var service = new PFTHDService();
             var retValue = service.EditPrint(request);

@@ -1,4 +1,4 @@
-using Bralalia.Core;
+using Grady.Core;
 using System;
 
 namespace API.Web.Models

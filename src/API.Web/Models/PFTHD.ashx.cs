@@ -2,81 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
-using Bralalia.Core;
-using Bralalia.Core.Ioc;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using Newtonsoft.Json.Linq;
 
 namespace API.Web.Models
 {
 
-     // 单据 首层信息,单据商品明细数据模型 
-    public class OrderDetails
-    {
-
-        public string SPDM { get; set; }
-
-        public string SPMC { get; set; }
-
-        public string ZJF { get; set; }
-
-        public string GG1DM { get; set; }
-
-        public string GG1MC { get; set; }
-
-        public string GG2DM { get; set; }
-
-        public string GG2MC { get; set; }
-
-        public string GGWZ2 { get; set; }
-
-        public decimal? SL { get; set; }
-
-        public decimal? SL_1 { get; set; }
-
-        public decimal? SL_2 { get; set; }
-
-        public decimal? CKJ { get; set; }
-
-        public decimal? ZK { get; set; }
-
-        public decimal? DJ { get; set; }
-
-        public decimal? DJ_1 { get; set; }
-
-        public decimal? DJ_2 { get; set; }
-
-        public decimal? DJ_3 { get; set; }
-
-        public decimal? JE { get; set; }
-
-        public decimal? BZJE { get; set; }
-
-        public decimal? ZK_1 { get; set; }
-
-        public string BZ { get; set; }
-
-        public string CreateDLSHD { get; set; }
-        
-        
-    }
-
-    //字段分组对象
-    public class OrderFirst
-    {
-        public string SPDM { get; set; }    
-
-        public string SPMC { get; set; }
-
-        public string ZJF { get; set; }
-
-        public decimal? SL { get; set; }
-
-        public decimal? JE { get; set; }
-
-        public List<OrderDetails> Details { get; set; }
-
-    }
 
     public class PFTHDService : ServiceBase<PFTHD>
     {

@@ -1,5 +1,5 @@
 using System;
-using Bralalia.Core;
+using Grady.Core;
 
 namespace API.Web.Models
 {

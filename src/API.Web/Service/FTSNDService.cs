@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using Newtonsoft.Json.Linq;
 
 namespace API.Web.Models
@@ -252,6 +252,7 @@ namespace API.Web.Models
                          BZJE=(SELECT ISNULL(SUM(BZJE), 0) FROM PFTHDMX WHERE DJBH = @0) 
                          WHERE DJBH = @0";
                     db.Sql(sql, PFTHDBillNo).Execute();
+                    Msg.Set(MsgType.Success, "执行成功");
                 }, (e) => {
                     db.Rollback();
                     Msg.Set(MsgType.ERROR, "执行失败");

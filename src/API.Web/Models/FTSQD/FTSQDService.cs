@@ -1,7 +1,6 @@
-using Bralalia.Core;
-using Bralalia.Data;
-using Bralalia.Pay;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -190,7 +189,7 @@ namespace API.Web.Models
             var tp = GetNewKey("FA4", "FTSQD");
             if (!tp.Item1)
             {
-                this.Msg.Set(Bralalia.Core.MsgType.Alert, tp.Item2);
+                this.Msg.Set(Grady.Core.MsgType.Alert, tp.Item2);
                 return false;
             }
 
@@ -226,7 +225,7 @@ namespace API.Web.Models
             int count = db.Sql(sql, arg.form.Value<string>("DJBH")).QuerySingle<int>();
             if (count > 0)
             {
-                this.Msg.Set(Bralalia.Core.MsgType.Alert, "对不起,该单据已审批不能重复操作");
+                this.Msg.Set(Grady.Core.MsgType.Alert, "对不起,该单据已审批不能重复操作");
                 return false;
             }
             return true;
@@ -433,11 +432,11 @@ namespace API.Web.Models
                          WHERE DJBH = @0";
                 db.Sql(sql, FTSNDBillNo).Execute();
                 db.Commit();
-                this.Msg.Set(Bralalia.Core.MsgType.Success, "执行成功");
+                this.Msg.Set(Grady.Core.MsgType.Success, "执行成功");
             }, delegate(Exception e)
             {
                 db.Rollback();
-                this.Msg.Set(Bralalia.Core.MsgType.Alert, "执行失败");
+                this.Msg.Set(Grady.Core.MsgType.Alert, "执行失败");
             });
             return GenRet.Msg(this.Msg, FTSNDBillNo);
         }

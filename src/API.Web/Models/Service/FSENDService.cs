@@ -4,11 +4,10 @@ namespace API.Web.Models
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Bralalia.Core;
-    using Bralalia.Data;
-    using Bralalia.Pay.Models;
+    using Grady.Core;
+    using Grady.Data;
 
-    using Bralalia.Utils;
+    using Grady.Utils;
     using Newtonsoft.Json.Linq;
     using System.Dynamic;
 
@@ -245,6 +244,7 @@ namespace API.Web.Models
                          BZJE=(SELECT ISNULL(SUM(BZJE), 0) FROM PFXHDMX WHERE DJBH = @0) 
                          WHERE DJBH = @0";
                 this.db.Sql(sql, pfdjbh).Execute();
+                Msg.Set(MsgType.Success, "执行成功");
             }, (e) =>
             {
                 db.Rollback();
@@ -404,7 +404,7 @@ namespace API.Web.Models
             }
             if (list == null)
             {
-                list = new SPKCBService().GetInventory(ckdm, spdm);
+                list = (List<SPKCB>)new SPKCBService().GetInventory(ckdm, spdm);
                 dicSPKCB.Add(spdm, list);
             }
             if (list == null)

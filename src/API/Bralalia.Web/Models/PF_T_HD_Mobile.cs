@@ -1,6 +1,6 @@
 using System;
 using System.Web;
-using Bralalia.Core;
+using Grady.Core;
 
 namespace API.Web.Models {
     public class PFTHD : ModelBase {

@@ -3,8 +3,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 
 using API.Web.Models;
 using Newtonsoft.Json.Linq;

@@ -1,9 +1,9 @@
-using Bralalia.Core;
+using Grady.Core;
 using System.Web;
 
 namespace API.Web.Models
 {
-    public class FTSND : Bralalia.Core.ModelBase
+    public class FTSND : Grady.Core.ModelBase
     {
         public FTSND()
         {
