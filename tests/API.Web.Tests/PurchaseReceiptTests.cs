@@ -11,8 +11,6 @@ namespace API.Web.Tests
     /// </summary>
     public class PurchaseReceiptTests : BillTest
     {
-        public const string Waiting = "SPJHDApiController joins the build with ShangPinService (J6-J12) and PFXHDService (J18-J20)";
-
         /// <summary>The bill made from a new order and its notice</summary>
         private string Receipt(int billType)
         {
@@ -28,7 +26,7 @@ namespace API.Web.Tests
             return Post("api/SPJHDApi/Edit", new { form, list = new { }, receipt, cost });
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void The_audit_of_a_receipt_moves_stock_and_payable_and_closes_its_order_and_notice()
         {
             string djbh = Receipt(0);
@@ -66,7 +64,7 @@ namespace API.Web.Tests
             Assert.Equal(0m, Number("SELECT COUNT(*) FROM SPJHD_SK"));
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void The_audit_of_a_return_takes_the_goods_out_of_stock_and_the_amount_off_the_payable()
         {
             string djbh = Receipt(1);

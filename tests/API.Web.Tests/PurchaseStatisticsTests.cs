@@ -8,7 +8,7 @@ namespace API.Web.Tests
     /// </summary>
     public class PurchaseStatisticsTests : BillTest
     {
-        [Fact(Skip = PurchaseReceiptTests.Waiting)]
+        [Fact]
         public void Statistics_by_line_and_by_goods_see_only_the_users_areas()
         {
             SeedMasterRows();
