@@ -32,6 +32,22 @@ namespace API.Web.Tests
                   INSERT INTO MAIN2 (ID, FLAG13) VALUES (3,'0');");
         }
 
+        /// <summary>The wholesale customer K01 (area 01) and delivery type 01, beside the master rows</summary>
+        protected void SeedCustomer()
+        {
+            SeedMasterRows();
+            Sql(@"INSERT INTO KEHU (KHDM, KHMC, QYDM) VALUES ('K01','华联商场','01');
+                  INSERT INTO FHLX (LXDM, LXMC) VALUES ('01','批发');");
+        }
+
+        /// <summary>A wholesale Edit body: NewBill for the customer K01</summary>
+        protected static JObject NewSale(int billType)
+        {
+            var bill = JObject.FromObject(NewBill(billType));
+            bill["form"]["DM1"] = "K01";
+            return bill;
+        }
+
         /// <summary>An Edit body: a new bill of the vendor into the warehouse, 10 × S and 5 × M at 50</summary>
         protected static object NewBill(int billType)
         {
@@ -81,6 +97,9 @@ namespace API.Web.Tests
 
         /// <summary>The list query keys every bill list requires</summary>
         protected const string ListKeys = "&billstatus=0&qddm=000&allrkstocks=1&allvendors=1&usercode=admin&rq=";
+
+        /// <summary>The list query keys every wholesale bill list requires</summary>
+        protected const string SaleListKeys = "&billstatus=0&qddm=000&allstocks=1&allcustomers=1&onlyeditselfbill=0&usercode=admin&rq=";
 
         protected static string Date
         {
