@@ -3,10 +3,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Web.Http;
-using Bralalia.Core;
-using Bralalia.Data;
-using Bralalia.Utils;
-using Bralalia.Ioc;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using API.Web.Models;
 
 namespace API.Web.Controllers
