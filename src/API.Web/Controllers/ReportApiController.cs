@@ -242,7 +242,7 @@ namespace API.Web.Controllers
             {
                 paramquery.AndWhere("", "",
                     cp =>
-                        $"Exists(select top 1 1 from USERTJCK where USERTJCK.USERID='{EscapeSql(request["usercode"])}' and USERTJCK.CKDM=A.DM2)");
+                        $"Exists(select top 1 1 from USERTJCK where USERTJCK.USERID='{EscapeSql(request["usercode"])}' and USERTJCK.CKDM=LSD.CKDM)");
             }
             paramquery.GroupBy("QuDao.QDMC,QuDao.QDDM,KeHu.KHDM,KeHu.KHMC");
             paramquery.Summary("Isnull(sum(SL), 0) as SL,Isnull(sum(JE), 0) as JE");

@@ -16,10 +16,12 @@ namespace API.Web.Models
             PurchasePlan head = this.GetLatest(request["UserCode"]);
             if (head == null)
                 return data;
-            data.Add(new { Name = "SKC", Label = "计划款色数", Plan = 20, Reality = 18, Complete = "90%" });
-            data.Add(new { Name = "GoodsCount", Label = "计划款数", Plan = 8, Reality = 10, Complete = "125%" });
-            data.Add(new { Name = "SL", Label = "计划数量", Plan = 400d, Reality = 380d, Complete = "95%" });
-            data.Add(new { Name = "JE", Label = "计划金额", Plan = 4000d, Reality = 3800d, Complete = "95%" });
+            var reality = this.GetRealityDetails(head, request["UserCode"]);
+            Func<string, string, decimal, decimal, object> item = (name, label, plan, real) => new { Name = name, Label = label, Plan = plan, Reality = real, Complete = (plan == 0 ? 0 : Math.Round(real * 100 / plan)) + "%" };
+            data.Add(item("SKC", "计划款色数", head.SKC, reality.Sum(f => f.SKC_Reality)));
+            data.Add(item("GoodsCount", "计划款数", head.GoodsCount, reality.Sum(f => f.GoodsCount_Reality)));
+            data.Add(item("SL", "计划数量", head.SL, reality.Sum(f => f.SL_Reality)));
+            data.Add(item("JE", "计划金额", head.JE, reality.Sum(f => f.JE_Reality)));
 
             return data;
         }
@@ -62,7 +64,7 @@ namespace API.Web.Models
             if (string.IsNullOrEmpty(purchasePlan.GHSX) || !Regex.IsMatch(purchasePlan.GHSX, @"^[A-Za-z0-9_]+$"))
                 return new List<PurchasePlanAnalyze>();
             string sql = @"SELECT SHANGPIN.{0} AS SXDM,COUNT(DISTINCT B.SPDM + B.GG1DM) AS SKC_Reality,COUNT(DISTINCT B.SPDM) AS GoodsCount_Reality, SUM(B.SL) AS SL_Reality,SUM(B.JE) AS JE_Reality FROM dbo.JORDER A 
-                        INNER JOIN dbo.JTSQDMX B ON A.DJBH = B.DJBH  
+                        INNER JOIN dbo.JORDERMX B ON A.DJBH = B.DJBH  
                         INNER JOIN dbo.SHANGPIN ON B.SPDM = dbo.SHANGPIN.SPDM
                         WHERE ISNULL(A.SP,'0') = '0' and (A.RQ BETWEEN @0 AND @1) and A.YGDM = @2 
                         GROUP BY SHANGPIN.{0}";

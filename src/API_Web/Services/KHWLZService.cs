@@ -125,7 +125,7 @@ namespace API.Web.Models
                 sqlParams.Add(request["fzxx"]);
             }
 
-            String sqlNoSummary = @"group by KEHU.KHDM, KEHU.KHMC, T.THJE, F.FHJE";
+            String sqlNoSummary = @" group by KEHU.KHDM, KEHU.KHMC, T.THJE, F.FHJE";
 
             #region---为了增加查询条件解决 合计是否前提问题
             db.Sql(sql + sqlNoSummary, sqlParams.ToArray()).Execute();
@@ -180,13 +180,13 @@ namespace API.Web.Models
             string sql = "EXEC P_REPTKHWLLSZ_ALL @0,@1,@2,@3,@4,@5,@6,@7,@8,@9,@10,@11";
             db.Sql(sql, request["khdm"], request["rq_s"], request["rq_e"], "0", "1", "1", "0", "1", "", "##PRO_1312A69991174A9F91A68", "0", keywords).Execute();
 
-            sql = string.Format("SELECT NOID,DJLX,RQ,DJBH,YDJH,SPMC AS DJMC,SL,JE_DEC,JE_ADD,JE_JYSK,ZJE,QMJE3 FROM {0} ORDER BY KHDM", "##PRO_1312A69991174A9F91A680");
+            sql = string.Format("SELECT NOID,DJLX,RQ,DJBH,YDJH,SPMC AS DJMC,SL,JE_DEC,JE_ADD,JE_JYSK,ZJE,QMJE3 FROM {0} ORDER BY KHDM", "##PRO_1312A69991174A9F91A68");
             var objs = db.Sql(sql).QueryMany<object>();
-            sql = string.Format("SELECT sum(SL) as SL,sum(JE_ADD) as JE_ADD,sum(ZJE) as ZJE FROM {0}", "##PRO_1312A69991174A9F91A680");
+            sql = string.Format("SELECT sum(SL) as SL,sum(JE_ADD) as JE_ADD,sum(ZJE) as ZJE FROM {0}", "##PRO_1312A69991174A9F91A68");
             var summary = db.Sql(sql).QuerySingle<object>();
             var ret = new { detail = objs, summary = summary };
             //---临时表仅仅是本次共享连接有效
-            sql = string.Format("IF (EXISTS(SELECT TOP 1 1 FROM tempdb.dbo.sysobjects WHERE name='{0}')) DROP TABLE {0}", "##PRO_1312A69991174A9F91A680");
+            sql = string.Format("IF (EXISTS(SELECT TOP 1 1 FROM tempdb.dbo.sysobjects WHERE name='{0}')) DROP TABLE {0}", "##PRO_1312A69991174A9F91A68");
 
             db.Sql(sql).Execute();
 
