@@ -54,6 +54,8 @@ namespace ErpDb
                 { "P_UPDATEDJLSZ_3", Nothing },
                 // a warehouse move (SPYCD): stock out of the sending and into the receiving warehouse
                 { "Pro_UpdateSpKc", UpdateSpKc },
+                // the customer's running ledger (客户往来流水账) into the temp table it is given
+                { "P_REPTKHWLLSZ_ALL", CustomerLedger },
             };
 
         /// <summary>
@@ -170,19 +172,46 @@ namespace ErpDb
         }
 
         /// <summary>
-        /// (@djbh, @billType, @dm, @amount, @user, @date): the adjustment 'TZ' + @djbh of @amount with YDJH = @djbh, a
-        /// payable adjustment YFTZD for the purchase bills (SPJHD, SPTHD), else a receivable adjustment YSTZD, posted to
-        /// the partner's balance (YSYF.JE)
+        /// (@djbh, @billType, @dm, @amount, @user, @date): the adjustment 'TZ' + @djbh of @amount to @dm (DM1, group
+        /// FZXX '') with YDJH = @djbh, a payable adjustment YFTZD for the purchase bills (SPJHD, SPTHD), else a receivable
+        /// adjustment YSTZD, posted to the partner's balance (YSYF.JE, group '')
         /// </summary>
         private static int CreateAdjustment(ProcedureCall call)
         {
             string djbh = call.Text(0, "djbh"), billType = call.Text(1, "billType"), dm = call.Text(2, "dm");
             decimal amount = call.Number(3, "amount");
             bool purchase = string.Equals(billType, "SPJHD", StringComparison.OrdinalIgnoreCase) || string.Equals(billType, "SPTHD", StringComparison.OrdinalIgnoreCase);
-            int rows = call.Execute("INSERT INTO " + (purchase ? "YFTZD" : "YSTZD") + " (DJBH, RQ, YDJH, JE, JE_1, JS, BZ) VALUES (@0, @1, @2, @3, 0, '0', '')",
-                "TZ" + djbh, call.Text(5, "date"), djbh, amount);
+            int rows = call.Execute("INSERT INTO " + (purchase ? "YFTZD" : "YSTZD") + " (DJBH, RQ, YDJH, DM1, FZXX, JE, JE_1, JS, BZ) VALUES (@0, @1, @2, @3, '', @4, 0, '0', '')",
+                "TZ" + djbh, call.Text(5, "date"), djbh, dm, amount);
             MoveBalance(call, dm, purchase ? "0" : "1", "", "JE", amount);
             return rows;
+        }
+
+        /// <summary>
+        /// (@khdm, @rq_s, @rq_e, 6 report options, @table, '0', @keywords): makes the temp table @table with the
+        /// customer's posted (JZ='1') settlements XHJSD (JE_ADD = JE, negative for returns), adjustments YSTZD and sales
+        /// costs XHFYD (JE_ADD) and receipts XHSKD (JE_DEC = SKJE, JE_JYSK = the part set against bills) from @rq_s to
+        /// @rq_e, in date order, NOID numbering them; ZJE = JE_ADD - JE_DEC, QMJE3 the balance after the row (opening
+        /// balance = the same rows before @rq_s). @keywords, when given, is a condition the app builds on the rows
+        /// (e.g. (FZXX='01'))
+        /// </summary>
+        private static int CustomerLedger(ProcedureCall call)
+        {
+            string khdm = call.Text(0, "khdm"), table = call.Text(9, "table"), keywords = call.Text(11, "keywords");
+            if (table == null || !Regex.IsMatch(table, "^##?[A-Za-z0-9_]+$"))
+                throw new ErpDbException("Invalid object name '" + table + "'.");
+            string and = string.IsNullOrEmpty(keywords) ? "" : " AND " + keywords;
+            string rows = "(SELECT 1 AS N, 'XHJSD' AS DJLX, RQ, DJBH, YDJH, '销货结算单' AS SPMC, ISNULL(SL, 0) AS SL, 0 AS JE_DEC, ISNULL(JE, 0) AS JE_ADD, 0 AS JE_JYSK FROM XHJSD WHERE DM1 = @0 AND JZ = '1'" + and
+                + " UNION ALL SELECT 2, 'YSTZD', RQ, DJBH, YDJH, '应收调整单', 0, 0, ISNULL(JE, 0), 0 FROM YSTZD WHERE DM1 = @0" + and
+                + " UNION ALL SELECT 3, 'XHFYD', RQ, DJBH, YDJH, '销货费用单', 0, 0, ISNULL(JE, 0), 0 FROM XHFYD WHERE DM2 = @0 AND JZ = '1'" + and
+                + " UNION ALL SELECT 4, 'XHSKD', RQ, DJBH, YDJH, '销货收款单', 0, ISNULL(SKJE, 0), 0, ISNULL(JE, 0) FROM XHSKD WHERE DM1 = @0 AND JZ = '1'" + and + ") L";
+            call.Execute("IF (EXISTS(SELECT TOP 1 1 FROM tempdb.dbo.sysobjects WHERE name='" + table + "')) DROP TABLE " + table);
+            call.Execute("CREATE TABLE " + table + " (NOID INTEGER PRIMARY KEY, DJLX TEXT, RQ TEXT, DJBH TEXT, YDJH TEXT, SPMC TEXT, SL REAL, JE_DEC REAL, JE_ADD REAL, JE_JYSK REAL, ZJE REAL, QMJE3 REAL, KHDM TEXT)");
+            int count = call.Execute("INSERT INTO " + table + " (DJLX, RQ, DJBH, YDJH, SPMC, SL, JE_DEC, JE_ADD, JE_JYSK, ZJE, KHDM) SELECT DJLX, RQ, DJBH, YDJH, SPMC, SL, JE_DEC, JE_ADD, JE_JYSK, JE_ADD - JE_DEC, @0 FROM "
+                + rows + " WHERE RQ >= @1 AND RQ <= @2 ORDER BY RQ, N, DJBH", khdm, call.Text(1, "rq_s"), call.Text(2, "rq_e"));
+            call.Execute("UPDATE " + table + " AS T SET QMJE3 = (SELECT ISNULL(SUM(JE_ADD - JE_DEC), 0) FROM " + rows + " WHERE RQ < @1) + (SELECT SUM(ZJE) FROM "
+                + table + " P WHERE P.NOID <= T.NOID)", khdm, call.Text(1, "rq_s"));
+            return count;
         }
 
         /// <summary>

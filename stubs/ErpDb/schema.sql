@@ -1,9 +1,10 @@
 -- schema.sql: a stand-in for the ERP's SQL Server database, for development and tests, not part of the product.
 --
--- The ERP tables, and the ERP views given as plain tables, that the application's code uses (from
--- the shared notes' erp-schema-draft.sql, which is derived from the code). ErpDb runs this file in one transaction on the
--- first open of an empty database file, then adds the LastChanged triggers (see Schema.cs). The app's own tables
--- (PrineNex_*) are not here: the app ships them as PrineNex.sql in App_Data, which ErpDb runs after this file.
+-- The ERP tables, and the ERP views (plain tables that tests fill; VW_PFXHMX a view over the bills), that the
+-- application's code uses (from the shared notes' erp-schema-draft.sql, which is derived from the code). ErpDb runs
+-- this file in one transaction on the first open of an empty database file, then adds the LastChanged triggers (see
+-- Schema.cs). The app's own tables (PrineNex_*) are not here: the app ships them as PrineNex.sql in App_Data, which
+-- ErpDb runs after this file.
 --
 -- Types (database.md section 3.2):
 --   varchar / nvarchar / char  -> TEXT COLLATE NOCASE   (the ERP's collation is case-insensitive)
@@ -3309,37 +3310,24 @@ CREATE TABLE VW_GHSYFMX (
 
 CREATE TABLE VW_KHYSMX_PM (
  DJXZ TEXT COLLATE NOCASE,
+ FZXX TEXT COLLATE NOCASE,
  JE1 REAL,
  JE2 REAL,
  KHDM TEXT COLLATE NOCASE,
  RQ TEXT
 );
 
-CREATE TABLE VW_PFXHMX (
- BZ TEXT COLLATE NOCASE,
- CKJ REAL,
- DJ REAL,
- DJBH TEXT COLLATE NOCASE,
- DJLX TEXT COLLATE NOCASE,
- DJXZ TEXT COLLATE NOCASE,
- DM1 TEXT COLLATE NOCASE,
- DM2 TEXT COLLATE NOCASE,
- GG1DM TEXT COLLATE NOCASE,
- GG2DM TEXT COLLATE NOCASE,
- JE REAL,
- JZ TEXT COLLATE NOCASE,
- QDDM TEXT COLLATE NOCASE,
- RQ TEXT,
- SH TEXT COLLATE NOCASE,
- SL REAL,
- SPDM TEXT COLLATE NOCASE,
- YGDM TEXT COLLATE NOCASE,
- YS TEXT COLLATE NOCASE,
- ZDR TEXT COLLATE NOCASE,
- ZK REAL,
- ZRJE REAL,
- ZY TEXT COLLATE NOCASE
-);
+-- The wholesale lines as a view over the bills: delivery bills PFXHD/PFXHDMX as DJLX '8', return bills PFTHD/PFTHDMX
+-- as DJLX '9' with quantity, amount and allowance negated (the reports sum both kinds and show -SL, -JE as returns).
+-- BZ is the line's memo, ZY the bill's; ZRJE is the bill's allowance shared out over its lines by amount.
+CREATE VIEW VW_PFXHMX AS
+SELECT D.BZ, D.CKJ, D.DJ, H.DJBH, '8' AS DJLX, H.DJXZ, H.DM1, H.DM2, D.GG1DM, D.GG2DM, D.JE, H.JZ, H.QDDM, H.RQ, H.SH,
+ D.SL, D.SPDM, H.YGDM, H.YS, H.ZDR, D.ZK, CASE WHEN H.JE <> 0 THEN IFNULL(H.ZRJE, 0) * D.JE / H.JE ELSE 0 END AS ZRJE, H.BZ AS ZY
+FROM PFXHD H INNER JOIN PFXHDMX D ON D.DJBH = H.DJBH
+UNION ALL
+SELECT D.BZ, D.CKJ, D.DJ, H.DJBH, '9' AS DJLX, H.DJXZ, H.DM1, H.DM2, D.GG1DM, D.GG2DM, -D.JE, H.JZ, H.QDDM, H.RQ, H.SH,
+ -D.SL, D.SPDM, H.YGDM, H.YS, H.ZDR, D.ZK, CASE WHEN H.JE <> 0 THEN -IFNULL(H.ZRJE, 0) * D.JE / H.JE ELSE 0 END AS ZRJE, H.BZ AS ZY
+FROM PFTHD H INNER JOIN PFTHDMX D ON D.DJBH = H.DJBH;
 
 CREATE TABLE VW_SPJHD (
  DJ REAL,
@@ -3538,6 +3526,8 @@ CREATE TABLE XHSKDSKMX (
 CREATE TABLE YFTZD (
  DJBH TEXT COLLATE NOCASE,
  BZ TEXT COLLATE NOCASE,
+ DM1 TEXT COLLATE NOCASE,
+ FZXX TEXT COLLATE NOCASE,
  JE REAL,
  JE_1 REAL,
  JS TEXT COLLATE NOCASE,
@@ -3560,6 +3550,8 @@ CREATE TABLE YHZH (
 CREATE TABLE YSTZD (
  DJBH TEXT COLLATE NOCASE,
  BZ TEXT COLLATE NOCASE,
+ DM1 TEXT COLLATE NOCASE,
+ FZXX TEXT COLLATE NOCASE,
  JE REAL,
  JE_1 REAL,
  JS TEXT COLLATE NOCASE,
