@@ -126,5 +126,19 @@ namespace API.Web.Tests
         {
             get { return DateTime.Now.ToString("yyyy-MM-dd"); }
         }
+
+        /// <summary>A wholesale bill of K01 from C01 (0 delivery PFXHD, 1 return PFTHD) of SP1 red, s × S and m × M at 50
+        /// (list price 100), dated and audited on the day through PFXHDApi/Edit, with its receipt lines (SKZH, SKJE), costs
+        /// and allowance: its number</summary>
+        protected string AuditedSale(int billType, string day, int s, int m, decimal fyje = 0, decimal zrje = 0, params object[] receipt)
+        {
+            var lines = new[] { Tuple.Create("S", s), Tuple.Create("M", m) }.Where(l => l.Item2 != 0)
+                .Select(l => new { SPDM = "SP1", GG1DM = "01", GG2DM = l.Item1, SL = l.Item2, CKJ = 100, DJ = 50, JE = 50 * l.Item2 });
+            var form = JObject.FromObject(new { BillType = billType, DJBH = "", RQ = day, QDDM = "000", QYDM = "01", DM1 = "K01", DM2 = "C01", DM2_1 = "000", DM4 = "01", YGDM = "Y01", SL = s + m, JE = 50 * (s + m) });
+            form["DJBH"] = (string)Ok(Post("api/PFXHDApi/Edit", new { form, list = new { inserted = lines } }))["DJBH"];
+            form.Merge(JObject.FromObject(new { SH = 1, SHR = "admin", SHRQ = day, SSJE = JArray.FromObject(receipt).Sum(r => (decimal)r["SKJE"]), FYJE = fyje, ZRJE = zrje, SFKFS = "01", FZXX = "" }));
+            Ok(Post("api/PFXHDApi/Edit", new { form, list = new { }, receipt, cost = new[] { new { KMDM = "K01", JE = fyje } }.Where(c => c.JE != 0) }));
+            return (string)form["DJBH"];
+        }
     }
 }

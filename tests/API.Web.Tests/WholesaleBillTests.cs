@@ -58,7 +58,6 @@ namespace API.Web.Tests
             var history = Ok(Get("api/PFXHDApi/GetHistorySale?qddm=000&ckdm=C01&khdm=K01&spdm=SP1"));
             Assert.Equal(25m, (decimal)history["Inventory"]["ckInventory"]);
             Assert.Equal(750m, (decimal)history["HistorySale"]["JE"]);
-            Sql("INSERT INTO VW_PFXHMX (DJBH, RQ, QDDM, DM1, SPDM, YGDM, DJ, SL, JE, YS) VALUES (@0, @1, '000', 'K01', 'SP1', 'Y01', 50, 15, 750, '1')", djbh, Date);
             Assert.Equal(750m, (decimal)Ok(Get("api/PFXHDApi/GetMoreHistorySale?qddm=000&khdm=K01&spdm=SP1"))["rows"].Single()["JE"]);
             Refused(Get("api/PFXHDApi/GetInventory?ckdm=C01"), "对不起,缺少参数spdm");
             Assert.Equal(2, Ok(Get("api/PFXHDApi/GetInventory?ckdm=C01&spdm=SP1"))["Inventory"].Count());
