@@ -1,6 +1,6 @@
 using API.Web.Models;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,7 +1,7 @@
 using System.Web;
 using System.Web.Http;
-using Bralalia.Core;
-using Bralalia.Data;
+using Grady.Core;
+using Grady.Data;
 using API.Web.Models;
 
 namespace API.Web.Controllers

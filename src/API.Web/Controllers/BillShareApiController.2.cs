@@ -2,22 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
-using Bralalia.Core;
+using Grady.Core;
 using API.Web.Models;
-using Bralalia.Core.Extensions;
-using Bralalia.Utils;
+using Grady.Utils;
 using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using ThoughtWorks.QRCode.Codec;
-using Bralalia.Core.CrossCutting;
 using System.Transactions;
-using Bralalia.Pay.Alipay;
-using Bralalia.Pay.Alipay.Model;
-using Bralalia.Pay.Wxpay;
-using Bralalia.Pay.Wxpay.Api;
-using Bralalia.Core.Security.Ras;
 using System.Data.Common;
 
 namespace API.Web.Controllers

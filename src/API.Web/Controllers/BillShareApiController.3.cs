@@ -5,8 +5,8 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using API.Web.Models;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using Newtonsoft.Json;
 
 namespace API.Web.Controllers

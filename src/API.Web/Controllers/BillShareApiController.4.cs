@@ -9,7 +9,6 @@ using Grady.Utils;
 using Grady.Pay;
 using API.Web.Models;
 using System.Data;
-using Grady.Core.DBRule;
 using System.Security.Cryptography;
 using System.Security;
 

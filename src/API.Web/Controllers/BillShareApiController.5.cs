@@ -9,7 +9,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using API.Web.Filters;
 using API.Web.Models;
 
 namespace API.Web.Controllers

@@ -3,12 +3,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
-using Bralalia.Core;
-using Bralalia.Data;
-using Bralalia.Utils;
-using Bralalia.Ioc;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using API.Web.Models;
-using Bralalia.Pay;
+using Grady.Pay;
 
 namespace API.Web.Controllers
 {

@@ -1,5 +1,5 @@
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System;
 using System.Web.Http;
 

@@ -7,16 +7,14 @@ using System.Web.UI;
 
 using System.Data.SqlClient;
 
-using Bralalia.Core;
+using Grady.Core;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Bralalia.Data;
+using Grady.Data;
 using System.Data.SqlTypes;
-using Bralalia.Ioc;
-using Bralalia.Pay;
+using Grady.Pay;
 using API.Web.Models;
-using Bralalia.Core.helpers;
 
 namespace API.Web.Controllers
 {

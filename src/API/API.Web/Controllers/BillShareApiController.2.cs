@@ -3,16 +3,12 @@ using System.Web;
 using System;
 using System.Web.Configuration;
 using System.Web.Http;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System.Collections.Generic;
-using Bralalia.Ioc;
-using Bralalia.Ioc.Core;
 using Newtonsoft.Json.Linq;
-using Bralalia.Data;
-using Bralalia.Data.Db;
+using Grady.Data;
 using Newtonsoft.Json;
-using ThoughtWorks.QRCode;
 using API.Web.Models;
 
 namespace API.Web.Controllers

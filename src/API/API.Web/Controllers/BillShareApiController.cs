@@ -3,13 +3,10 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using Bralalia.Core;
-using Bralalia.Core.Data;
-using Bralalia.Data;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using API.Web.Models;
-using API.Web.Models.QueryFilter;
-using Bralalia.Pay.Alipay;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using System.Linq;

@@ -1,7 +1,7 @@
-using Bralalia.Data;
+using Grady.Data;
 using API.Web.Models;
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

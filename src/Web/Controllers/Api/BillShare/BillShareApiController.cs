@@ -1,7 +1,6 @@
 using API.Web.Models;
 using Grady.Core;
 using Grady.Data;
-using Grady.Ioc;
 using Grady.Pay;
 using Grady.Utils;
 using System;

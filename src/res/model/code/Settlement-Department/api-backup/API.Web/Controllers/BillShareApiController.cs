@@ -7,12 +7,9 @@ using Grady.Core;
 using Grady.Utils;
 using Newtonsoft.Json;
 using API.Web.Models;
-using Grady.Core.Entity;
 using Newtonsoft.Json.Linq;
 using System.Data;
-using Grady.Pay.Wechatpay;
 using Grady.Pay;
-using Grady.Utils.Net;
 using ThoughtWorks.QRCode.Codec;
 
 namespace API.Web.Controllers
