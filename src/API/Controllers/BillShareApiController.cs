@@ -160,6 +160,10 @@ namespace API.Web.Controllers
                     return GetBillInfoForFTSQD(request);
                 }
             }
+            else if (table.Equals("spycd"))
+            {
+                return billType == 0 ? GetBillInfoForSPYCD(request) : GetBillInfoForSPYRD(request);
+            }
             return null;
         }
         #endregion

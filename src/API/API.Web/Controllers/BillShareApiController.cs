@@ -53,7 +53,6 @@ namespace API.Web.Controllers
                                     INNER JOIN SHANGPIN ON A.SPDM = SHANGPIN.SPDM 
                                     INNER JOIN dbo.GuiGe1 ON A.GG1DM = dbo.GuiGe1.GGDM 
                                     INNER JOIN dbo.GuiGe2 ON A.GG2DM = dbo.GuiGe2.GGDM 
-                                    LEFT JOIN SPTPK E ON A.SPDM = E.SPDM
                                 </from>
                                 <where>
                                     <field name='A.djbh' cp='equal'></field>

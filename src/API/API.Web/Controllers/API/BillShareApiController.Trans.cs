@@ -35,7 +35,7 @@ namespace API.Web.Controllers
                                     A.DJBH, A.RQ, A.DM2 AS CKDM, CANGKU.CKMC as CKMC, A.DM1 AS KHDM, KEHU.KHMC as KHMC, A.YGDM, YUANGONG.YGMC as YGMC, A.SL, A.JE, A.BZ, A.SCQKJE, 0.00 AS LJQKJE, '' AS SKFS
                                 </select>
                                 <from>
-                                    dbo.PTSND A 
+                                    dbo.FTSND A 
                                     inner join CANGKU on A.DM2 = CANGKU.CKDM 
                                     inner join KEHU on A.DM1 = KEHU.KHDM 
                                     left join YUANGONG  on A.YGDM = YUANGONG.YGDM 
@@ -52,7 +52,7 @@ namespace API.Web.Controllers
                                     A.CKJ, A.ZK, A.DJ, SUM(A.SL) AS SL, SUM(A.JE) AS JE, A.BZ
                                </select>
                                 <from>
-                                    PTSNDMX A
+                                    FTSNDMX A
                                     INNER JOIN SHANGPIN ON A.SPDM = SHANGPIN.SPDM 
                                     INNER JOIN dbo.GuiGe1 ON A.GG1DM = dbo.GuiGe1.GGDM 
                                     INNER JOIN dbo.GuiGe2 ON A.GG2DM = dbo.GuiGe2.GGDM 
