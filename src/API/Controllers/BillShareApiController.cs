@@ -1,5 +1,5 @@
-using Bralalia.Core;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Utils;
 using System;
 using System.Web.Http;
 
@@ -159,6 +159,10 @@ namespace API.Web.Controllers
                     request["table"] = "FTSQD";
                     return GetBillInfoForFTSQD(request);
                 }
+            }
+            else if (table.Equals("spycd"))
+            {
+                return billType == 0 ? GetBillInfoForSPYCD(request) : GetBillInfoForSPYRD(request);
             }
             return null;
         }

@@ -3,13 +3,10 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using Bralalia.Core;
-using Bralalia.Core.Data;
-using Bralalia.Data;
-using Bralalia.Utils;
+using Grady.Core;
+using Grady.Data;
+using Grady.Utils;
 using API.Web.Models;
-using API.Web.Models.QueryFilter;
-using Bralalia.Pay.Alipay;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using System.Linq;
@@ -56,7 +53,6 @@ namespace API.Web.Controllers
                                     INNER JOIN SHANGPIN ON A.SPDM = SHANGPIN.SPDM 
                                     INNER JOIN dbo.GuiGe1 ON A.GG1DM = dbo.GuiGe1.GGDM 
                                     INNER JOIN dbo.GuiGe2 ON A.GG2DM = dbo.GuiGe2.GGDM 
-                                    LEFT JOIN SPTPK E ON A.SPDM = E.SPDM
                                 </from>
                                 <where>
                                     <field name='A.djbh' cp='equal'></field>
