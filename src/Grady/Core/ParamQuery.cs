@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Grady.Data;
 
 namespace Grady.Core
 {
@@ -142,7 +143,7 @@ namespace Grady.Core
         /// </summary>
         public string WhereSql
         {
-            get { return Conditions.Count == 0 ? "1=1" : string.Join(" AND ", Conditions); }
+            get { return SqlWhere.And(Conditions); }
         }
 
         /// <summary>

@@ -99,12 +99,20 @@ namespace Grady.Core
         #region 查询
 
         /// <summary>
+        /// The query's SELECT (ordered, paged when asked) on this service's db
+        /// </summary>
+        private DbQuery Query(ParamQuery pq)
+        {
+            return db.Sql(pq.GetData().ToPagedSql(DefaultTable));
+        }
+
+        /// <summary>
         /// 分页查询: { rows, total } and summary when the query asks for one
         /// </summary>
         public dynamic GetDynamicListWithPaging(ParamQuery pq)
         {
             var data = pq.GetData();
-            var rows = db.Sql(data.ToPagedSql(DefaultTable)).QueryMany<dynamic>();
+            var rows = Query(pq).QueryMany<dynamic>();
             dynamic result = new ExpandoObject();
             result.rows = rows;
             result.total = data.Page > 0 && data.Rows > 0
@@ -120,7 +128,7 @@ namespace Grady.Core
         /// </summary>
         public List<dynamic> GetDynamicList(ParamQuery pq)
         {
-            return db.Sql(pq.GetData().ToPagedSql(DefaultTable)).QueryMany<dynamic>();
+            return Query(pq).QueryMany<dynamic>();
         }
 
         /// <summary>
@@ -128,7 +136,7 @@ namespace Grady.Core
         /// </summary>
         public dynamic GetDynamic(ParamQuery pq)
         {
-            return db.Sql(pq.GetData().ToPagedSql(DefaultTable)).QuerySingle();
+            return Query(pq).QuerySingle();
         }
 
         /// <summary>
@@ -136,7 +144,7 @@ namespace Grady.Core
         /// </summary>
         public List<T> GetModelList(ParamQuery pq)
         {
-            return db.Sql(pq.GetData().ToPagedSql(DefaultTable)).QueryMany<T>();
+            return Query(pq).QueryMany<T>();
         }
 
         /// <summary>
@@ -144,7 +152,7 @@ namespace Grady.Core
         /// </summary>
         public T GetModel(ParamQuery pq)
         {
-            return db.Sql(pq.GetData().ToPagedSql(DefaultTable)).QuerySingle<T>();
+            return Query(pq).QuerySingle<T>();
         }
 
         /// <summary>
@@ -152,7 +160,7 @@ namespace Grady.Core
         /// </summary>
         public TField GetField<TField>(ParamQuery pq)
         {
-            return db.Sql(pq.GetData().ToPagedSql(DefaultTable)).QuerySingle<TField>();
+            return Query(pq).QuerySingle<TField>();
         }
 
         #endregion
@@ -193,7 +201,7 @@ namespace Grady.Core
         protected ExecuteBuilder BuilderParse(ParamUpdate param)
         {
             var args = param.Columns.Select(c => c.Value).ToArray();
-            string where = param.Conditions.Count == 0 ? "1=1" : string.Join(" AND ", param.Conditions);
+            string where = SqlWhere.And(param.Conditions);
             string set = string.Join(",", param.Columns.Select((c, i) => c.Key + "=@" + i));
             if (param.Columns.Count == 0)
             {
@@ -209,8 +217,7 @@ namespace Grady.Core
         /// </summary>
         protected ExecuteBuilder BuilderParse(ParamDelete param)
         {
-            string sql = string.Format("DELETE FROM {0} WHERE {1}", param.Table,
-                param.Conditions.Count == 0 ? "1=1" : string.Join(" AND ", param.Conditions));
+            string sql = string.Format("DELETE FROM {0} WHERE {1}", param.Table, SqlWhere.And(param.Conditions));
             return new ExecuteBuilder(db, sql, new object[0]);
         }
 

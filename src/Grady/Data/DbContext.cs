@@ -230,6 +230,21 @@ namespace Grady.Data
     }
 
     /// <summary>
+    /// The body of a WHERE clause
+    /// </summary>
+    internal static class SqlWhere
+    {
+        /// <summary>
+        /// The conditions AND-ed; 1=1 when there is none
+        /// </summary>
+        public static string And(IEnumerable<string> conditions)
+        {
+            var list = conditions.ToList();
+            return list.Count == 0 ? "1=1" : string.Join(" AND ", list);
+        }
+    }
+
+    /// <summary>
     /// A parameter value waiting for its command
     /// </summary>
     internal class DbParameterValue
@@ -385,7 +400,7 @@ namespace Grady.Data
         {
             int i = 0;
             string set = string.Join(",", columns.Select(c => c.Key + "=@" + i++));
-            string cond = where.Count == 0 ? "1=1" : string.Join(" AND ", where.Select(c => c.Key + "=@" + i++));
+            string cond = SqlWhere.And(where.Select(c => c.Key + "=@" + i++));
             var args = columns.Concat(where).Select(c => c.Value).ToArray();
             return db.Sql(string.Format("UPDATE {0} SET {1} WHERE {2}", table, set, cond), args).Execute();
         }
@@ -421,7 +436,7 @@ namespace Grady.Data
         public int Execute()
         {
             int i = 0;
-            string cond = where.Count == 0 ? "1=1" : string.Join(" AND ", where.Select(c => c.Key + "=@" + i++));
+            string cond = SqlWhere.And(where.Select(c => c.Key + "=@" + i++));
             return db.Sql(string.Format("DELETE FROM {0} WHERE {1}", table, cond), where.Select(c => c.Value).ToArray()).Execute();
         }
     }
