@@ -510,8 +510,7 @@ namespace Grady.Data
             if (IsScalar(type))
                 return GConvert.To<T>(record.IsDBNull(0) ? null : record.GetValue(0));
             var entity = Activator.CreateInstance<T>();
-            var properties = type.GetProperties().Where(p => p.CanWrite)
-                .GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            var properties = Properties<T>.ByName;
             for (int i = 0; i < record.FieldCount; i++)
             {
                 System.Reflection.PropertyInfo property;
@@ -520,6 +519,15 @@ namespace Grady.Data
                 property.SetValue(entity, GConvert.ChangeType(record.GetValue(i), property.PropertyType));
             }
             return entity;
+        }
+
+        /// <summary>
+        /// The writable properties of an entity type by name (any case), found once per type
+        /// </summary>
+        private static class Properties<T>
+        {
+            public static readonly Dictionary<string, System.Reflection.PropertyInfo> ByName = typeof(T).GetProperties().Where(p => p.CanWrite)
+                .GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         }
 
         public static ExpandoObject ToExpando(IDataRecord record)
