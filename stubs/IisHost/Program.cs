@@ -227,20 +227,17 @@ namespace IisHost
         public override void SendResponseFromFile(string filename, long offset, long length)
         {
             using (var f = File.OpenRead(filename))
-                SendResponseFromFile(f.SafeFileHandle.DangerousGetHandle(), offset, length < 0 ? f.Length - offset : length, f);
+            {
+                f.Seek(offset, SeekOrigin.Begin);
+                var buffer = new byte[length < 0 ? f.Length - offset : length];
+                int read = f.Read(buffer, 0, buffer.Length);
+                Output.Write(buffer, 0, read);
+            }
         }
 
         public override void SendResponseFromFile(IntPtr handle, long offset, long length)
         {
             throw new NotSupportedException();
-        }
-
-        private void SendResponseFromFile(IntPtr handle, long offset, long length, FileStream f)
-        {
-            f.Seek(offset, SeekOrigin.Begin);
-            var buffer = new byte[length];
-            int read = f.Read(buffer, 0, buffer.Length);
-            Output.Write(buffer, 0, read);
         }
 
         public override void FlushResponse(bool finalFlush) { }
