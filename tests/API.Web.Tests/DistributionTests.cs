@@ -53,6 +53,10 @@ namespace API.Web.Tests
             Assert.Equal("PA2" + Today(1), (string)executed["Data"]);
             Assert.Equal(200m, Number("SELECT JE_2 FROM PSEND WHERE LXDJ = @0", djbh));
             Assert.Equal(10m, Number("SELECT SL FROM PSENDMX WHERE GG2DM = 'S'"));
+            string byGoods = "api/PHJRDApi/GetDetailsByGoods?billtype=0&ckdm=C01&djbh=" + djbh;
+            Assert.Equal(1m, (decimal)Ok(Get(byGoods))[0]["SLL"]);
+            Ok(Post("api/PSENDApi/Edit", new { form = new { BillType = 0, DJBH = (string)executed["Data"], DM2 = "C01", DM2_1 = "000", YS = 1, YSR = "admin", YSRQ = Date } }));
+            Assert.Equal(10m, (decimal)Ok(Get(byGoods)).Single(r => (string)r["GG2DM"] == "S")["SL_1N"]);
 
             Ok(Post("api/PHJRDApi/EditPrint", new { billtype = 0, djbh, count = 2 }));
             Assert.Equal(2m, Number("SELECT BYZD9 FROM PHJRD"));
@@ -116,6 +120,7 @@ namespace API.Web.Tests
             string djbh = ShopBill(1);
             Assert.Equal("PA6" + Today(1), djbh);
             Assert.Equal("PA5" + Today(1), (string)Ok(Get("api/PSENDApi/Get?billtype=1&allstocks=1" + ListKeys + Date))["rows"].Single()["DJBH"]);
+            Assert.Equal(1m, (decimal)Ok(Get("api/PHJRDApi/GetDetailsByGoods?billtype=1&ckdm=C01&djbh=" + Value("SELECT DJBH FROM PTSQD")))[0]["SLL"]);
             Assert.Equal(-550m, (decimal)Ok(Audit(1, djbh, 0, 0, 0))["DebtMoney"]);    // 200 - 750 returned
             Assert.Equal(new[] { 13m, 30m }, new[] { "M", "S" }.Select(s => Number("SELECT SL FROM SPKCB WHERE CKDM = 'C01' AND GG2DM = @0", s)));
             Assert.Equal(1m, Number("SELECT COUNT(*) FROM PTSQD WHERE JS = '1' AND SP = '1'"));

@@ -14,18 +14,21 @@ namespace API.Web.Tests
         public void A_notice_is_created_read_executed_into_a_receipt_printed_and_deleted()
         {
             SeedMasterRows();
-            Sql("INSERT INTO SPKCB (CKDM, KWDM, SPDM, GG1DM, GG2DM, SL, SL1) VALUES ('C01','000','SP1','01','S',7,2)");
+            Sql(@"INSERT INTO SPKCB (CKDM, KWDM, SPDM, GG1DM, GG2DM, SL, SL1) VALUES ('C01','000','SP1','01','S',7,2);
+                  INSERT INTO YSYF (DM, SFLX, FZXX, JE, JE1) VALUES ('G01','0','',500,100)");
             string djbh = (string)Ok(Post("api/JSENDApi/Edit", NewBill(0)))["key"];
             Assert.Equal("JA2" + Today(1), djbh);
             Assert.Equal(djbh, (string)Ok(Get("api/JSENDApi/Get?billtype=0" + ListKeys + Date))["rows"].Single()["DJBH"]);
-            Assert.Equal(750m, (decimal)Ok(Get("api/JSENDApi/GetDetails?billtype=0&djbh=" + djbh))["DetailsOfGoods"][0]["JE"]);
+            var details = Ok(Get("api/JSENDApi/GetDetails?billtype=0&dm1=G01&djbh=" + djbh));
+            Assert.Equal(750m, (decimal)details["DetailsOfGoods"][0]["JE"]);
+            Assert.Equal(400m, (decimal)details["MainInfo"]);
             var byGoods = Ok(Get("api/JSENDApi/GetDetailsByGoods?billtype=0&ckdm=C01&djbh=" + djbh)).Single();
             Assert.Equal(7m, (decimal)byGoods["SL_1"]);
             Assert.Equal(5m, (decimal)byGoods["SL_2"]);
 
             Assert.Equal("JA3" + Today(1), (string)Ok(Post("api/JSENDApi/EditJS", Execute(0, djbh, "S"))));
             Assert.Equal(djbh, (string)Value("SELECT BYZD3 FROM SPJHD"));
-            Assert.Equal(750m, Number("SELECT JE FROM SPJHD"));
+            Assert.Equal(new[] { 750m, 400m }, new[] { "JE", "JE_2" }.Select(c => Number("SELECT " + c + " FROM SPJHD")));
             Assert.Equal(2m, Number("SELECT COUNT(*) FROM SPJHDMX"));
 
             Ok(Post("api/JSENDApi/EditPrint", new { billtype = 0, djbh, count = 1 }));

@@ -42,7 +42,7 @@ namespace API.Web.Tests
                     ('G01','2024-05-07','1',-50,0,'1','TZ1','应付调整单',2),('G01','2024-05-09','0',999,0,'0','JS3','进货结算单',1);");
             const string range = "rq=2024-05-01到2024-05-31";
 
-            var statement = Ok(Get("api/ReportApi/GetWLZForGHS?" + range + "&allareas=1&allvendors=1")).Single();
+            var statement = Ok(Get("api/ReportApi/GetWLZForGHS?" + range + "&allareas=1&allvendors=1&dm1=G01")).Single();
             Assert.Equal(new[] { 1000m, 500m, -50m, 300m, 1150m }, new[] { "QCJE3", "JSJE", "TZJE", "FKJE", "QMJE3" }.Select(k => (decimal)statement[k]));
             var detail = Ok(Get("api/ReportApi/GetWLZMXForGHS?" + range + "&ghsdm=G01"));
             Assert.Equal("JS2 1500|FK1 1200|TZ1 1150", string.Join("|", detail.Select(r => r["DJBH"] + " " + r["QMJE3"])));

@@ -32,6 +32,7 @@ namespace API.Web.Tests
             Assert.Equal("DA2" + Today(1), (string)Post("api/DBJRDApi/EditJS", Execute(0, djbh, "S", "M"))["Data"]);
             Assert.Equal(200m, Number("SELECT JE_2 FROM DSEND WHERE LXDJ = @0 AND DM1 = 'C02' AND DM2 = 'C01'", djbh));
             Assert.Equal(15m, Number("SELECT SL FROM DSEND"));
+            Assert.Equal(1m, (decimal)Ok(Get("api/DBJRDApi/GetDetailsByGoods?billtype=0&ckdm=C01&djbh=" + djbh))[0]["SLL"]);
 
             Ok(Post("api/DBJRDApi/EditPrint", new { billtype = 0, djbh, count = 2 }));
             Assert.Equal(2m, Number("SELECT BYZD9 FROM DBJRD"));
@@ -51,6 +52,7 @@ namespace API.Web.Tests
 
             Assert.Equal("JA2" + Today(1), (string)Ok(Post("api/DBJRDApi/EditJS", Execute(1, djbh, "S", "M"))));
             Assert.Equal(15m, Number("SELECT SL FROM DTSND WHERE LXDJ = @0", djbh));
+            Assert.Equal(1m, (decimal)Ok(Get("api/DBJRDApi/GetDetailsByGoods?billtype=1&ckdm=C01&djbh=" + djbh))[0]["SLL"]);
             Ok(Post("api/DBJRDApi/EditPrint", new { billtype = 1, djbh, count = 1 }));
 
             Sql("UPDATE DTSQD SET JZ = '1'");

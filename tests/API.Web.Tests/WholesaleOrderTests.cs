@@ -28,6 +28,7 @@ namespace API.Web.Tests
 
             Refused(Post("api/PFJRDApi/EditJS", new { billtype = 0, djbh, gentype = 2, username = "admin" }), "对不起,缺少参数ckdm");
             Assert.Equal("FA2" + Today(1), (string)Ok(Post("api/PFJRDApi/EditJS", Execute(0, djbh, "S", "M"))));
+            Assert.Equal(1m, (decimal)Ok(Get("api/PFJRDApi/GetDetailsByGoods?billtype=0&ckdm=C01&djbh=" + djbh))[0]["SLL"]);
             Assert.Equal(new[] { 750m, 200m }, new[] { "JE", "JE_2" }.Select(c => Number("SELECT " + c + " FROM FSEND WHERE LXDJ = @0", djbh)));
 
             Ok(Post("api/PFJRDApi/EditPrint", new { billtype = 0, djbh, count = 2 }));
@@ -52,6 +53,7 @@ namespace API.Web.Tests
 
             Assert.Equal("FA5" + Today(1), (string)Ok(Post("api/PFJRDApi/EditJS", Execute(1, djbh, "S", "M"))));
             Assert.Equal(15m, Number("SELECT SL FROM FTSND WHERE LXDJ = @0", djbh));
+            Assert.Equal(1m, (decimal)Ok(Get("api/PFJRDApi/GetDetailsByGoods?billtype=1&ckdm=C01&djbh=" + djbh))[0]["SLL"]);
             Ok(Post("api/PFJRDApi/EditPrint", new { billtype = 1, djbh, count = 1 }));
 
             Sql("UPDATE FTSQD SET JZ = '1'");

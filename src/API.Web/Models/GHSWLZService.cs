@@ -36,7 +36,7 @@ namespace API.Web.Models
                         0 AS DJJE,0 AS CDJE,0 AS JYJE , GONGHUOSHANG.GHSBZJ FROM  VW_GHSYFMX RIGHT JOIN GONGHUOSHANG ON VW_GHSYFMX.GHSDM=GONGHUOSHANG.GHSDM 
                         WHERE VW_GHSYFMX.JZ='1'";
 
-            string groupby = "GROUP BY GONGHUOSHANG.GHSDM,GONGHUOSHANG.GHSMC,GONGHUOSHANG.GHSBZJ";
+            string groupby = " GROUP BY GONGHUOSHANG.GHSDM,GONGHUOSHANG.GHSMC,GONGHUOSHANG.GHSBZJ";
             var args = new List<object> { request["rq_s"], request["rq_e"] };
             if (!ValidateHelper.IsNull(request["dm1"]))
             {

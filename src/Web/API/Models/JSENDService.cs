@@ -276,7 +276,7 @@ namespace API.Web.Models
                decimal debtMoney = default(decimal);
                YSYFService ysyf = new YSYFService();
                RequestWrapper req = RequestWrapper.Instance().SetRequestData("khdm", data["dm1"]);
-               var result = ysyf.GetDebtMoney(req);
+               var result = ysyf.GetDebtMoney(req, 0);
                debtMoney = GConvert.ToDecimal(result.DebtMoney);
                return debtMoney;
           }
