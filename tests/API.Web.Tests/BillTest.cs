@@ -58,8 +58,8 @@ namespace API.Web.Tests
                 {
                     inserted = new[]
                     {
-                        new { SPDM = "SP1", GG1DM = "01", GG2DM = "S", SL = 10, SL_2 = 0, CKJ = 100, DJ = 50, JE = 500, SPMC = "衬衫" },
-                        new { SPDM = "SP1", GG1DM = "01", GG2DM = "M", SL = 5, SL_2 = 0, CKJ = 100, DJ = 50, JE = 250, SPMC = "衬衫" }
+                        new { SPDM = "SP1", GG1DM = "01", GG2DM = "S", SL = 10, CKJ = 100, DJ = 50, JE = 500, SPMC = "衬衫" },
+                        new { SPDM = "SP1", GG1DM = "01", GG2DM = "M", SL = 5, CKJ = 100, DJ = 50, JE = 250, SPMC = "衬衫" }
                     }
                 }
             };
