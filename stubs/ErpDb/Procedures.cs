@@ -27,7 +27,7 @@ namespace ErpDb
                 { "P_ReadTmFromBarCode", ReadTmFromBarCode },
                 { "p_GetShangPinPriceInfo_PrineNex", GetShangPinPriceInfo },
                 // stock (SPKCB) by a bill's detail lines
-                { "P_UPDATESPKC_1", c => MoveStock(c, "SL") },              // 更新商品库存
+                { "P_UPDATESPKC_1", PostStock },                            // 更新商品库存, releasing a delivered notice's reservation
                 { "P_UPDATESPKC_2", c => MoveStock(c, "SL1") },             // notices: the reserved quantity (available = SL - SL1)
                 { "P_UPDATESPKC_3", c => MoveStock(c, "SL2") },             // a channel transfer's receiving side: in transit (SL2) until received
                 // balances (YSYF) of a partner
@@ -117,6 +117,37 @@ namespace ErpDb
         private static int MoveStock(ProcedureCall call, string column)
         {
             return MoveStock(call, column, call.Text(0, "ckdm"), call.Text(1, "kwdm"), call.Text(2, "table"), call.Text(3, "djbh"), call.Number(4, "sign"));
+        }
+
+        /// <summary>
+        /// The notices whose audit reserves stock (P_UPDATESPKC_2 on their lines): wholesale FSEND, distribution PSEND,
+        /// transfer DSEND
+        /// </summary>
+        private static readonly string[] ReservingNotices = { "FSEND", "PSEND", "DSEND" };
+
+        /// <summary>
+        /// P_UPDATESPKC_1: MoveStock on SL. A bill that takes stock out (@sign &lt; 0) and was made from a reserved notice
+        /// (the header's BYZD3 names an audited FSEND, PSEND or DSEND of the same warehouse) first takes its posted
+        /// quantities off that notice's reservation (SL1), each line at most what the notice still holds (SL - SL_2: the
+        /// audits add the delivered quantities to the notice after this call)
+        /// </summary>
+        private static int PostStock(ProcedureCall call)
+        {
+            string ckdm = call.Text(0, "ckdm"), kwdm = call.Text(1, "kwdm"), table = Name(call.Text(2, "table")), djbh = call.Text(3, "djbh");
+            decimal sign = call.Number(4, "sign");
+            if (string.IsNullOrEmpty(kwdm))
+                kwdm = "000";
+            if (sign < 0 && table.EndsWith("MX", StringComparison.OrdinalIgnoreCase))
+                foreach (string notice in ReservingNotices)
+                {
+                    string lines = " FROM " + table + " M, " + table.Substring(0, table.Length - 2) + " H, " + notice + " NH, " + notice + "MX N WHERE M.DJBH = @2 AND H.DJBH = M.DJBH"
+                        + " AND NH.DJBH = H.BYZD3 AND ISNULL(NH.YS, '0') = '1' AND NH.DM2 = @0 AND N.DJBH = NH.DJBH AND N.SPDM = M.SPDM AND N.GG1DM = M.GG1DM AND N.GG2DM = M.GG2DM"
+                        + " AND M.SPDM = SPKCB.SPDM AND M.GG1DM = SPKCB.GG1DM AND M.GG2DM = SPKCB.GG2DM";
+                    call.Execute("UPDATE SPKCB SET SL1 = ISNULL(SL1, 0) - (SELECT SUM(CASE WHEN ISNULL(M.SL, 0) < ISNULL(N.SL, 0) - ISNULL(N.SL_2, 0) THEN ISNULL(M.SL, 0)"
+                        + " WHEN ISNULL(N.SL, 0) > ISNULL(N.SL_2, 0) THEN ISNULL(N.SL, 0) - ISNULL(N.SL_2, 0) ELSE 0 END)" + lines + ") WHERE CKDM = @0 AND KWDM = @1 AND EXISTS (SELECT 1"
+                        + lines + ")", ckdm, kwdm, djbh);
+                }
+            return MoveStock(call, "SL", ckdm, kwdm, table, djbh, sign);
         }
 
         /// <summary>

@@ -34,6 +34,9 @@ namespace API.Web.Tests
             Assert.Equal("PA3" + Today(1), (string)Ok(Post("api/FSENDAPI/EditJS", Execute(0, djbh, "S"))));
             Assert.Equal(new[] { djbh, order }, new[] { "BYZD3", "LXDJ" }.Select(c => (string)Value("SELECT " + c + " FROM PFXHD")));
             Assert.Equal(750m, Number("SELECT SUM(JE) FROM PFXHDMX"));
+            var delivered = new { BillType = 0, DJBH = "PA3" + Today(1), QDDM = "000", DM1 = "K01", DM2 = "C01", SL = 15, JE = 750, SH = 1, SHR = "admin", SHRQ = Date, SSJE = 0, FZXX = "" };
+            Ok(Post("api/PFXHDApi/Edit", new { form = delivered, list = new { } }));
+            Assert.Equal(new[] { 2m, 0m, 0m, 0m }, new[] { "SL", "SL1" }.SelectMany(c => new[] { "S", "M" }.Select(s => Number("SELECT " + c + " FROM SPKCB WHERE GG2DM = @0", s))));
 
             Ok(Post("api/FSENDAPI/EditSave", new { BillType = 0, DJBH = djbh, byzd2 = "加急" }));
             Assert.Equal("加急", (string)Ok(Post("api/FSENDAPI/EditByzd", new { BillType = 0, DJBH = djbh }))["BYZD2"]);
