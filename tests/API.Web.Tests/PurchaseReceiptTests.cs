@@ -55,7 +55,6 @@ namespace API.Web.Tests
             var history = Ok(Get("api/SPJHDApi/GetHistorySale?qddm=000&ckdm=C01&khdm=G01&spdm=SP1"));
             Assert.Equal(15m, (decimal)history["Inventorys"]["CKKC"]);
             Assert.Equal(djbh, (string)history["List"]["DJBH"]);
-            Sql("INSERT INTO VW_SPJHD (DJBH, RQ, QDDM, DM1, SPDM, YGDM, DJ, SL, JE, YS) VALUES (@0, @1, '000', 'G01', 'SP1', 'Y01', 50, 15, 750, '1')", djbh, Date);
             Assert.Equal(750m, (decimal)Ok(Get("api/SPJHDApi/GetMoreHistorySale?qddm=000&khdm=G01&spdm=SP1"))["rows"].Single()["JE"]);
 
             Ok(Post("api/SPJHDApi/EditPrint", new { billtype = 0, djbh, count = 1 }));

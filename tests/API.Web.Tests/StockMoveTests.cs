@@ -43,7 +43,6 @@ namespace API.Web.Tests
             var history = Ok(Get("api/SPYCDAPi/GetHistorySale?qddm=000&ckdm=C01&khdm=C02&spdm=SP1"));
             Assert.Equal(new[] { 34m, 40m }, new[] { "总库存", "可用" }.Select(k => (decimal)history["库存"][k]));
             Assert.Equal(djbh, (string)history["历史移仓记录"]["DJBH"]);
-            Sql("INSERT INTO VW_SPYCMX (DJBH, RQ, QDDM, DM1, DM2, SPDM, YGDM, DJ, SL, JE, YS) VALUES (@0, @1, '000', 'C01', 'C02', 'SP1', 'Y01', 50, 6, 300, '1')", djbh, Date);
             Assert.Equal(6m, (decimal)Ok(Get("api/SPYCDAPi/GetMoreHistorySale?qddm=000&ckdm=C01&khdm=C02&spdm=SP1&rq=" + Date))["rows"].Single()["SL"]);
 
             Ok(Post("api/SPYCDAPi/EditPrint", new { djbh, count = 2 }));
