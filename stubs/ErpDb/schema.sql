@@ -3295,28 +3295,35 @@ CREATE TABLE VW_CKJXCMX_XP (
  SPDM TEXT COLLATE NOCASE
 );
 
-CREATE TABLE VW_GHSYFMX (
- BZ TEXT COLLATE NOCASE,
- DJBH TEXT COLLATE NOCASE,
- DJMC TEXT COLLATE NOCASE,
- DJXH INTEGER,
- DJXZ TEXT COLLATE NOCASE,
- GHSDM TEXT COLLATE NOCASE,
- JE1 REAL,
- JE2 REAL,
- JZ TEXT COLLATE NOCASE,
- LXDJ TEXT COLLATE NOCASE,
- RQ TEXT
-);
+-- The vendors' payable postings as a view over the bills that the purchase audits write, one row per bill: DJXZ '0'
+-- settlements JHJSD (negative for returns; the vendor is DM1 of the receipt SPJHD or return SPTHD named by YDJH), '1'
+-- adjustments YFTZD (posted when made, JZ '1'), '2' costs JHFYD (DM2 the vendor), '3' payments JHFKD (negative for a
+-- return's refund). JE1 is the payable side, JE2 the advance side (YSYF.JE and JE1): a payment comes off the payable
+-- (JE1 = -FKJE) unless it is an advance (FKLX '1', JE2 = FKJE). DJXH orders a day's postings in that order, LXDJ is the
+-- purchase bill that made the posting.
+CREATE VIEW VW_GHSYFMX AS
+SELECT J.BZ, J.DJBH, '进货结算单' AS DJMC, 1 AS DJXH, '0' AS DJXZ, B.DM1 AS GHSDM, J.JE AS JE1, 0 AS JE2, J.JZ, J.YDJH AS LXDJ, J.RQ
+FROM JHJSD J INNER JOIN (SELECT DJBH, DM1 FROM SPJHD UNION ALL SELECT DJBH, DM1 FROM SPTHD) B ON B.DJBH = J.YDJH
+UNION ALL
+SELECT BZ, DJBH, '应付调整单', 2, '1', DM1, JE, 0, '1', YDJH, RQ FROM YFTZD
+UNION ALL
+SELECT BZ, DJBH, '进货费用单', 3, '2', DM2, JE, 0, JZ, YDJH, RQ FROM JHFYD
+UNION ALL
+SELECT BZ, DJBH, '进货付款单', 4, '3', DM1, CASE WHEN FKLX = '1' THEN 0 ELSE -FKJE END, CASE WHEN FKLX = '1' THEN FKJE ELSE 0 END, JZ, YDJH, RQ
+FROM JHFKD;
 
-CREATE TABLE VW_KHYSMX_PM (
- DJXZ TEXT COLLATE NOCASE,
- FZXX TEXT COLLATE NOCASE,
- JE1 REAL,
- JE2 REAL,
- KHDM TEXT COLLATE NOCASE,
- RQ TEXT
-);
+-- The customers' receivable postings as a view over the posted bills (JZ '1'; adjustments post when made), the rows
+-- that P_REPTKHWLLSZ_ALL reads: DJXZ '0' settlements XHJSD (negative for returns), '1' adjustments YSTZD, '2' costs
+-- XHFYD (DM2 the customer), '3' receipts XHSKD. JE1 is the receivable side, JE2 the advance side (YSYF.JE and JE1): a
+-- receipt comes off the receivable (JE1 = -SKJE) unless it is an advance (FKLX '1', JE2 = SKJE).
+CREATE VIEW VW_KHYSMX_PM AS
+SELECT '0' AS DJXZ, FZXX, JE AS JE1, 0 AS JE2, DM1 AS KHDM, RQ FROM XHJSD WHERE JZ = '1'
+UNION ALL
+SELECT '1', FZXX, JE, 0, DM1, RQ FROM YSTZD
+UNION ALL
+SELECT '2', FZXX, JE, 0, DM2, RQ FROM XHFYD WHERE JZ = '1'
+UNION ALL
+SELECT '3', FZXX, CASE WHEN FKLX = '1' THEN 0 ELSE -SKJE END, CASE WHEN FKLX = '1' THEN SKJE ELSE 0 END, DM1, RQ FROM XHSKD WHERE JZ = '1';
 
 -- The wholesale lines as a view over the bills: delivery bills PFXHD/PFXHDMX as DJLX '8', return bills PFTHD/PFTHDMX
 -- as DJLX '9' with quantity, amount and allowance negated (the reports sum both kinds and show -SL, -JE as returns).

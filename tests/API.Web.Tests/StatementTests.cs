@@ -5,8 +5,9 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J33: customer statements (VW_KHYSMX_PM, the sales settlements; the running ledger P_REPTKHWLLSZ_ALL over the posted
-    /// settlements, adjustments, costs and receipts) and vendor statements (VW_GHSYFMX), with detail
+    /// J33: customer statements (VW_KHYSMX_PM) and the running ledger (P_REPTKHWLLSZ_ALL) over the posted settlements,
+    /// adjustments, costs and receipts of audited wholesale bills, and vendor statements with detail (VW_GHSYFMX) over those
+    /// of audited purchase receipts and returns
     /// </summary>
     public class StatementTests : BillTest
     {
@@ -18,12 +19,12 @@ namespace API.Web.Tests
             string yesterday = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd"), range = "rq=" + yesterday + "到" + Date;
             AuditedSale(0, yesterday, 10, 5, 30, 20, new { SKZH = "Z01", SKJE = 500 });
             AuditedSale(1, Date, 2, 0);
-            Sql(@"INSERT INTO VW_KHYSMX_PM (KHDM, RQ, DJXZ, JE1, JE2) VALUES ('K01','2024-01-01','0',200,0),('K01','2024-01-02','3',0,50),
-                    ('K01',@0,'0',650,0),('K01',@0,'1',-20,0),('K01',@0,'2',30,0),('K01',@0,'3',0,500)", Date);
 
             var statement = Ok(Get("api/ReportApi/GetKHWLZ?" + range + "&qddm=000&allareas=1&allcustomers=1"))["rows"].Single();
-            Assert.Equal(new[] { 150m, 650m, 750m, -100m, 30m, -20m, 500m, 310m },
-                new[] { "QCQK", "JSJE", "FHJE", "THJE", "FYJE", "TZJE", "SKJE", "QMQK" }.Select(k => (decimal)statement[k]));
+            Assert.Equal(new[] { 0m, 650m, 750m, -100m, 30m, -20m, 500m, 500m, 160m },
+                new[] { "QCQK", "JSJE", "FHJE", "THJE", "FYJE", "TZJE", "YSSK", "SKJE", "QMQK" }.Select(k => (decimal)statement[k]));
+            statement = Ok(Get("api/ReportApi/GetKHWLZ?rq=" + Date + "到" + Date + "&qddm=000&allareas=1&allcustomers=1"))["rows"].Single();
+            Assert.Equal("260 -100 160", statement["QCQK"] + " " + statement["JSJE"] + " " + statement["QMQK"]);
             var ledger = Ok(Get("api/ReportApi/GetKHWLZMX?" + range + "&khdm=K01"));
             Assert.Equal("XHJSD 750 750|YSTZD -20 730|XHFYD 30 760|XHSKD -500 260|XHJSD -100 160",
                 string.Join("|", ledger["detail"].Select(r => r["DJLX"] + " " + r["ZJE"] + " " + r["QMJE3"])));
@@ -37,16 +38,28 @@ namespace API.Web.Tests
         public void The_vendor_statement_sums_the_posted_payables_and_runs_the_balance_in_the_detail()
         {
             SeedMasterRows();
-            Sql(@"INSERT INTO VW_GHSYFMX (GHSDM, RQ, DJXZ, JE1, JE2, JZ, DJBH, DJMC, DJXH) VALUES ('G01','2024-04-01','0',1000,0,'1','JS1','进货结算单',1),
-                    ('G01','2024-05-05','0',500,0,'1','JS2','进货结算单',1),('G01','2024-05-06','3',0,300,'1','FK1','进货付款单',3),
-                    ('G01','2024-05-07','1',-50,0,'1','TZ1','应付调整单',2),('G01','2024-05-09','0',999,0,'0','JS3','进货结算单',1);");
+            AuditedPurchase(0, "2024-04-01", 15, 100);                              // its payment is not posted (AutoJZForSKD 0)
+            Sql("UPDATE PrineNex_ParamSetting SET AutoJZForSKD = 1");
+            AuditedPurchase(0, "2024-05-05", 15, 300, 30, 50);
+            decimal debt = AuditedPurchase(1, "2024-05-07", 2);
             const string range = "rq=2024-05-01到2024-05-31";
 
             var statement = Ok(Get("api/ReportApi/GetWLZForGHS?" + range + "&allareas=1&allvendors=1&dm1=G01")).Single();
-            Assert.Equal(new[] { 1000m, 500m, -50m, 300m, 1150m }, new[] { "QCJE3", "JSJE", "TZJE", "FKJE", "QMJE3" }.Select(k => (decimal)statement[k]));
+            Assert.Equal(new[] { 750m, 650m, 30m, -50m, 300m, 1080m }, new[] { "QCJE3", "JSJE", "FYJE", "TZJE", "FKJE", "QMJE3" }.Select(k => (decimal)statement[k]));
+            Assert.Equal(debt, (decimal)statement["QMJE3"]);
             var detail = Ok(Get("api/ReportApi/GetWLZMXForGHS?" + range + "&ghsdm=G01"));
-            Assert.Equal("JS2 1500|FK1 1200|TZ1 1150", string.Join("|", detail.Select(r => r["DJBH"] + " " + r["QMJE3"])));
+            Assert.Equal("进货结算单 1180|应付调整单 1180|进货费用单 1180|进货付款单 1180|进货结算单 1080", string.Join("|", detail.Select(r => r["DJMC"] + " " + r["QMJE3"])));
             Assert.Empty(Ok(Get("api/ReportApi/GetWLZForGHS?" + range + "&allareas=1&allvendors=0&usercode=admin")));
+        }
+
+        /// <summary>A purchase bill of G01 into C01 (0 receipt SPJHD, 1 return SPTHD) of s × SP1 red S at 50, made and audited
+        /// on the day in one SPJHDApi/Edit, with its payment, costs and allowance: the vendor's debt after it</summary>
+        private decimal AuditedPurchase(int billType, string day, int s, decimal ssje = 0, decimal fyje = 0, decimal zrje = 0)
+        {
+            var form = new { BillType = billType, DJBH = "", RQ = day, QDDM = "000", DM1 = "G01", DM2 = "C01", DM2_1 = "000", DM4 = "01", YGDM = "Y01", SL = s, JE = 50 * s, SH = 1, SHR = "admin", SHRQ = day, SSJE = ssje, FYJE = fyje, ZRJE = zrje, SFKFS = "01", FZXX = "" };
+            var lines = new[] { new { SPDM = "SP1", GG1DM = "01", GG2DM = "S", SL = s, CKJ = 100, DJ = 50, JE = 50 * s } };
+            return (decimal)Post("api/SPJHDApi/Edit", new { form, list = new { inserted = lines }, receipt = new[] { new { SKZH = "Z01", SKJE = ssje } }.Where(r => r.SKJE != 0),
+                cost = new[] { new { KMDM = "K01", JE = fyje } }.Where(c => c.JE != 0) })["Data"]["DebtMoney"];
         }
     }
 }
