@@ -1,6 +1,6 @@
 // ErpDb: a stand-in for the ERP's SQL Server database, for development and tests, not part of the product.
 // Creates the schema on the first open of an empty database file, in one transaction:
-//   1. schema.sql (embedded): the ERP tables and views-as-tables that the app uses, and the rowversion counter;
+//   1. schema.sql (embedded): the ERP tables and views that the app uses, and the rowversion counter;
 //   2. PrineNex.sql from the DataDirectory folder, when it exists: the app's own tables, SQL Server DDL that goes
 //      through the T-SQL rewriter statement by statement (separated by ';' or by lines 'GO');
 //   3. for every table with a LastChanged column, the two triggers of database.md section 1.4 that emulate SQL

@@ -1,6 +1,7 @@
 -- schema.sql: a stand-in for the ERP's SQL Server database, for development and tests, not part of the product.
 --
--- The ERP tables, and the ERP views (plain tables that tests fill; VW_PFXHMX a view over the bills), that the
+-- The ERP tables, and the ERP views (views over the bills that the app writes; VW_CKJXCMX_XP, the shops' till sales
+-- that the app never writes, a plain table that tests fill), that the
 -- application's code uses (from the shared notes' erp-schema-draft.sql, which is derived from the code). ErpDb runs
 -- this file in one transaction on the first open of an empty database file, then adds the LastChanged triggers (see
 -- Schema.cs). The app's own tables (PrineNex_*) are not here: the app ships them as PrineNex.sql in App_Data, which
