@@ -140,5 +140,17 @@ namespace API.Web.Tests
             Ok(Post("api/PFXHDApi/Edit", new { form, list = new { }, receipt, cost = new[] { new { KMDM = "K01", JE = fyje } }.Where(c => c.JE != 0) }));
             return (string)form["DJBH"];
         }
+
+        /// <summary>A purchase bill of G01 into C01 (0 receipt SPJHD, 1 return SPTHD) of SP1 red, s × S and m × M at 50 (list
+        /// price 100), made and audited on the day in one SPJHDApi/Edit, with its payment, costs and allowance: the vendor's
+        /// debt after it (the save of a return answers info, not success)</summary>
+        protected decimal AuditedPurchase(int billType, string day, int s, int m, decimal ssje = 0, decimal fyje = 0, decimal zrje = 0)
+        {
+            var form = new { BillType = billType, DJBH = "", RQ = day, QDDM = "000", DM1 = "G01", DM2 = "C01", DM2_1 = "000", DM4 = "01", YGDM = "Y01", SL = s + m, JE = 50 * (s + m), SH = 1, SHR = "admin", SHRQ = day, SSJE = ssje, FYJE = fyje, ZRJE = zrje, SFKFS = "01", FZXX = "" };
+            var lines = new[] { Tuple.Create("S", s), Tuple.Create("M", m) }.Where(l => l.Item2 != 0)
+                .Select(l => new { SPDM = "SP1", GG1DM = "01", GG2DM = l.Item1, SL = l.Item2, CKJ = 100, DJ = 50, JE = 50 * l.Item2 });
+            return (decimal)Post("api/SPJHDApi/Edit", new { form, list = new { inserted = lines }, receipt = new[] { new { SKZH = "Z01", SKJE = ssje } }.Where(r => r.SKJE != 0),
+                cost = new[] { new { KMDM = "K01", JE = fyje } }.Where(c => c.JE != 0) })["Data"]["DebtMoney"];
+        }
     }
 }

@@ -38,10 +38,10 @@ namespace API.Web.Tests
         public void The_vendor_statement_sums_the_posted_payables_and_runs_the_balance_in_the_detail()
         {
             SeedMasterRows();
-            AuditedPurchase(0, "2024-04-01", 15, 100);                              // its payment is not posted (AutoJZForSKD 0)
+            AuditedPurchase(0, "2024-04-01", 15, 0, 100);                              // its payment is not posted (AutoJZForSKD 0)
             Sql("UPDATE PrineNex_ParamSetting SET AutoJZForSKD = 1");
-            AuditedPurchase(0, "2024-05-05", 15, 300, 30, 50);
-            decimal debt = AuditedPurchase(1, "2024-05-07", 2);
+            AuditedPurchase(0, "2024-05-05", 15, 0, 300, 30, 50);
+            decimal debt = AuditedPurchase(1, "2024-05-07", 2, 0);
             const string range = "rq=2024-05-01到2024-05-31";
 
             var statement = Ok(Get("api/ReportApi/GetWLZForGHS?" + range + "&allareas=1&allvendors=1&dm1=G01")).Single();
@@ -50,16 +50,6 @@ namespace API.Web.Tests
             var detail = Ok(Get("api/ReportApi/GetWLZMXForGHS?" + range + "&ghsdm=G01"));
             Assert.Equal("进货结算单 1180|应付调整单 1180|进货费用单 1180|进货付款单 1180|进货结算单 1080", string.Join("|", detail.Select(r => r["DJMC"] + " " + r["QMJE3"])));
             Assert.Empty(Ok(Get("api/ReportApi/GetWLZForGHS?" + range + "&allareas=1&allvendors=0&usercode=admin")));
-        }
-
-        /// <summary>A purchase bill of G01 into C01 (0 receipt SPJHD, 1 return SPTHD) of s × SP1 red S at 50, made and audited
-        /// on the day in one SPJHDApi/Edit, with its payment, costs and allowance: the vendor's debt after it</summary>
-        private decimal AuditedPurchase(int billType, string day, int s, decimal ssje = 0, decimal fyje = 0, decimal zrje = 0)
-        {
-            var form = new { BillType = billType, DJBH = "", RQ = day, QDDM = "000", DM1 = "G01", DM2 = "C01", DM2_1 = "000", DM4 = "01", YGDM = "Y01", SL = s, JE = 50 * s, SH = 1, SHR = "admin", SHRQ = day, SSJE = ssje, FYJE = fyje, ZRJE = zrje, SFKFS = "01", FZXX = "" };
-            var lines = new[] { new { SPDM = "SP1", GG1DM = "01", GG2DM = "S", SL = s, CKJ = 100, DJ = 50, JE = 50 * s } };
-            return (decimal)Post("api/SPJHDApi/Edit", new { form, list = new { inserted = lines }, receipt = new[] { new { SKZH = "Z01", SKJE = ssje } }.Where(r => r.SKJE != 0),
-                cost = new[] { new { KMDM = "K01", JE = fyje } }.Where(c => c.JE != 0) })["Data"]["DebtMoney"];
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace API.Web.Tests
@@ -17,12 +16,7 @@ namespace API.Web.Tests
                   UPDATE CANGKU SET QDDM='000';
                   INSERT INTO PINPAI (PPDM, PPMC) VALUES ('P1','自有'); INSERT INTO DALEI (DLDM, DLMC) VALUES ('D1','上衣');
                   INSERT INTO JIJIE (JJDM, JJMC) VALUES ('J1','冬'); INSERT INTO FJSX1 (SXDM, SXMC) VALUES ('F1','基本款');");
-            var receipt = JObject.FromObject(NewBill(0));                            // 10 × S and 5 × M in on 05-01
-            receipt["form"]["RQ"] = "2024-05-01";
-            receipt["form"]["DJBH"] = (string)Ok(Post("api/SPJHDApi/Edit", receipt))["DJBH"];
-            ((JObject)receipt["form"]).Merge(JObject.FromObject(new { SH = 1, SHR = "admin", SHRQ = "2024-05-01", SSJE = 0, SFKFS = "01", FZXX = "" }));
-            receipt["list"] = new JObject();
-            Ok(Post("api/SPJHDApi/Edit", receipt));
+            AuditedPurchase(0, "2024-05-01", 10, 5);                                // 10 × S and 5 × M in on 05-01
             AuditedSale(0, "2024-05-10", 4, 0);                                      // 4 × S out
             AuditedSale(0, "2024-05-20", 0, 2);                                      // after the date
             var open = NewSale(0);                                                   // not audited: 10 × S and 5 × M
