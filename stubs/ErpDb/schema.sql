@@ -3287,7 +3287,7 @@ CREATE TABLE USERTJCK (
 -- the callers' qr 1 asks the confirmed movements only (up to a date they sum to SPKCB.SL), and qr 0 means
 -- "确认并且未确认的数据" (confirmed and unconfirmed), so the unconfirmed movements belong to the data.
 CREATE VIEW VW_CKJXCMX AS
-SELECT H.DM2 AS CKDM, D.GG1DM, D.GG2DM, IFNULL(H.SH, '0') AS QR, IFNULL(H.SHRQ, H.RQ) AS QRRQ, D.SL, D.SPDM
+SELECT H.DM2 AS CKDM, D.GG1DM, D.GG2DM, CAST(IFNULL(H.SH, '0') AS TEXT) AS QR, IFNULL(H.SHRQ, H.RQ) AS QRRQ, D.SL, D.SPDM
 FROM SPJHD H INNER JOIN SPJHDMX D ON D.DJBH = H.DJBH
 UNION ALL
 SELECT H.DM2, D.GG1DM, D.GG2DM, IFNULL(H.SH, '0'), IFNULL(H.SHRQ, H.RQ), -D.SL, D.SPDM

@@ -26,8 +26,8 @@ namespace API.Web.Tests
 
             var confirmed = Ok(Get("api/ReportApi/GetSPKCHZTJ" + keys + "&qr=1"))["rows"].Single();
             Assert.Equal("总仓 自有 上衣 冬 2024 基本款 11", string.Join(" ", new[] { "CKMC", "PPMC", "DLMC", "JJMC", "SPNF", "SXMC1", "SL" }.Select(k => confirmed[k])));
-            Assert.Equal(-4m, (decimal)Ok(Get("api/ReportApi/GetSPKCHZTJ" + keys))["summary"]["SL"]);
-            var sizes = Ok(Get("api/ReportApi/GetSPKCHZTJOfKZ" + keys))["rows"].Single();
+            Assert.Equal(-4m, (decimal)Ok(Get("api/ReportApi/GetSPKCHZTJ" + keys + "&qr=0"))["summary"]["SL"]);
+            var sizes = Ok(Get("api/ReportApi/GetSPKCHZTJOfKZ" + keys + "&qr=0"))["rows"].Single();
             Assert.Equal(new[] { -4m, 0m, -4m }, new[] { "Col_1", "Col_2", "SL" }.Select(k => (decimal)sizes[k]));
             // with no date, the confirmed movements are SPKCB.SL (6 × S, 3 × M)
             var now = Ok(Get("api/ReportApi/GetSPKCHZTJOfKZ?qddm=000&usercode=admin&stocksbrowseanalyse=1&qr=1"))["rows"].Single();

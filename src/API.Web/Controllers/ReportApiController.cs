@@ -48,7 +48,7 @@ namespace API.Web.Controllers
                                 <field name='CANGKU.qddm' cp='equal'></field>
                                 <field name='A.ckdm' cp='equal'></field>
                                 <field name='A.qrrq' cp='lessequal'></field>
-                                <field name='A.qr' cp='equal'></field>
+                                <field name='A.qr' cp='greaterequal'></field>
                                 <field name='A.spdm' cp='equal'></field>
                             </where>
                         </settings>";
@@ -134,7 +134,7 @@ namespace API.Web.Controllers
                                 <field name='CANGKU.qddm' cp='equal'></field>
                                 <field name='A.ckdm' cp='equal'></field>
                                 <field name='A.qrrq' cp='lessequal'></field>
-                                <field name='A.qr' cp='equal'></field>
+                                <field name='A.qr' cp='greaterequal'></field>
                                 <field name='A.spdm' cp='equal'></field>
                             </where>
                         </settings>";
