@@ -281,10 +281,14 @@
                             Directory.CreateDirectory(folderForAll);
 
                         var folder = Path.Combine(folderForAll, spdm);
+                        if (!IsUnderFolder(folderForAll, folder))
+                            return GenRet.Error("对不起,参数spdm无效");
                         if (!Directory.Exists(folder))
                             Directory.CreateDirectory(folder);
 
                         var saveForOrigin = Path.Combine(folder, file.FileName);
+                        if (!IsUnderFolder(folder, saveForOrigin))
+                            return GenRet.Error("对不起,文件名无效");
                         HttpContext.Current.Request.Files[0].SaveAs(saveForOrigin);
 
                         ImageUtil.ResizeImage(spdm, file.FileName);
@@ -356,6 +360,8 @@
                         Directory.CreateDirectory(folderForAll);
 
                     var folder = Path.Combine(folderForAll, spdm);
+                    if (!IsUnderFolder(folderForAll, folder))
+                        return GenRet.Error("对不起,参数spdm无效");
                     if (!Directory.Exists(folder))
                         Directory.CreateDirectory(folder);
 
@@ -366,6 +372,8 @@
 
                         //保存到硬盘以后
                         var saveForOrigin = Path.Combine(folder, postedPhoto.FileName);
+                        if (!IsUnderFolder(folder, saveForOrigin))
+                            return GenRet.Error("对不起,文件名无效");
                         HttpContext.Current.Request.Files[i].SaveAs(saveForOrigin);
 
                         //Turn
@@ -419,6 +427,12 @@
                 //修改时间让客户端知道下载
                 this.ModifyTime(o.Value<string>("spdm"));
                 return GenRet.Success("删除成功");
+            }
+
+            private static bool IsUnderFolder(string root, string path)
+            {
+                var rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                return Path.GetFullPath(path).StartsWith(rootFull, StringComparison.OrdinalIgnoreCase);
             }
 
             private Tuple<bool, string> CheckParameterForPostSinglePicture(RequestWrapper request)
