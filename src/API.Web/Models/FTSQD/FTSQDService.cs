@@ -98,7 +98,7 @@ namespace API.Web.Models
             var list = GetDynamicList(param);
             if (list == null) list = new List<object>();
 
-            return list[0];
+            return list.Count > 0 ? list[0] : null;
         }
 
         public int SaveByzd(JObject data)
