@@ -53,6 +53,9 @@ namespace API.Web.Tests
             var saved = Post("api/ParamSettingApi/EditFunction", new { list = new { inserted = new[] { new { FuncCode = "010222" } } } });
             Assert.Equal("success", (string)saved["RetType"]);
             Assert.Equal(new[] { "010222" }, Column("SELECT FuncCode FROM PrineNex_Function"));
+            var repeated = Post("api/ParamSettingApi/EditFunction", new { list = new { inserted = new[] { new { FuncCode = "010163" }, new { FuncCode = "010163" } } } });
+            Assert.Equal("error", (string)repeated["RetType"]);
+            Assert.Equal(new[] { "010222" }, Column("SELECT FuncCode FROM PrineNex_Function"));
 
             Sql("INSERT INTO PrineNex_UIConfigure VALUES ('PFXHD','BZ','备注',1)");
             var failed = Post("api/UIConfigureApi/Edit", new { tablename = "PFXHD" });

@@ -26,8 +26,19 @@ namespace API.Web.Models
                           </settings>";
             var request = RequestWrapper.Instance().LoadSettingXmlString(settingXmlformat);
 
-            OnBeforeSave();
-            int effect = Edit(null, request, data);
+            Logger("Function保存", () =>
+            {
+                db.UseTransaction(true);
+                OnBeforeSave();
+                foreach (var item in data["list"]["inserted"].Children())
+                    BuilderParse(request.SetRequestData(item).ToParamInsert()).Execute();
+                db.Commit();
+                Msg.Set(MsgType.SUCCESS, APP.MSG_SAVE_SUCCESS);
+            }, ex =>
+            {
+                db.Rollback();
+                Msg.Set(MsgType.ERROR, APP.MSG_SAVE_ERROR);
+            });
 
             return GenRet.Msg(this.Msg, "");
         }
