@@ -884,7 +884,7 @@ namespace API.Web.Models
 
             var existingDetails = GetDetails(DJBH);
 
-            if (existingDetails == null || existingDetails.Count == 0)
+            if (existingDetails == null || existingDetails.Count == 0 || data["list"] == null)
             {
                 return Tuple.Create(true, failureDuplication);
             }
