@@ -281,7 +281,8 @@ namespace API.Web.Models
 
             if (ys == 1 && sh == 0)
             {
-                this.EditSettlement(arg);
+                var settled = this.EditSettlement(arg);
+                if (!settled.Item1) throw new Exception(settled.Item2);
             }
             if (sh == 1)
             {
