@@ -3,7 +3,7 @@ using Grady.Data;
 
 namespace API.Web.Models
 {
-    public class QuDaoService :ServiceBase<ModelBase>
+    public class QuDaoService :ServiceBase<QuDao>
     {
     }
 
