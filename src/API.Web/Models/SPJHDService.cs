@@ -360,7 +360,9 @@ namespace API.Web.Models
                 return;
 
             //---------编辑后完成  1.结算单据
-            this.EditSettlement(arg);
+            var settleRes = this.EditSettlement(arg);
+            if (!settleRes.Item1)
+                throw new Exception(settleRes.Item2);
 
         }
 
