@@ -274,7 +274,8 @@ namespace API.Web.Models
             var isRK = arg.form.Value<int>("SH");        //判断是否入库
             if (status == 1 && isRK == 0)
             {
-                this.EditSettlement(arg);
+                var settlement = this.EditSettlement(arg);
+                if (!settlement.Item1) throw new Exception(settlement.Item2);
             }
 
             if (isRK == 1)
