@@ -170,7 +170,8 @@ namespace API.Web.Models
             //=期内业务 >= start <=end
             //<期末业务 >end
 
-            //##PRO_1312A69991174A9F91A68 临时表名，需固定
+            //##PRO_ 前缀加随机串作为临时表名，每次请求唯一
+            string tmpTableName = String.Format("##PRO_{0}", Guid.NewGuid().ToString("N").Substring(0, 21).ToUpper());
             db.UseSharedConnection(true);
             string keywords = "";
             if (!ValidateHelper.IsNull(request["fzxx"]))
@@ -178,15 +179,15 @@ namespace API.Web.Models
                 keywords = String.Format("(FZXX='{0}')", request["fzxx"].Replace("'", "''"));
             }
             string sql = "EXEC P_REPTKHWLLSZ_ALL @0,@1,@2,@3,@4,@5,@6,@7,@8,@9,@10,@11";
-            db.Sql(sql, request["khdm"], request["rq_s"], request["rq_e"], "0", "1", "1", "0", "1", "", "##PRO_1312A69991174A9F91A68", "0", keywords).Execute();
+            db.Sql(sql, request["khdm"], request["rq_s"], request["rq_e"], "0", "1", "1", "0", "1", "", tmpTableName, "0", keywords).Execute();
 
-            sql = string.Format("SELECT NOID,DJLX,RQ,DJBH,YDJH,SPMC AS DJMC,SL,JE_DEC,JE_ADD,JE_JYSK,ZJE,QMJE3 FROM {0} ORDER BY KHDM", "##PRO_1312A69991174A9F91A68");
+            sql = string.Format("SELECT NOID,DJLX,RQ,DJBH,YDJH,SPMC AS DJMC,SL,JE_DEC,JE_ADD,JE_JYSK,ZJE,QMJE3 FROM {0} ORDER BY KHDM", tmpTableName);
             var objs = db.Sql(sql).QueryMany<object>();
-            sql = string.Format("SELECT sum(SL) as SL,sum(JE_ADD) as JE_ADD,sum(ZJE) as ZJE FROM {0}", "##PRO_1312A69991174A9F91A68");
+            sql = string.Format("SELECT sum(SL) as SL,sum(JE_ADD) as JE_ADD,sum(ZJE) as ZJE FROM {0}", tmpTableName);
             var summary = db.Sql(sql).QuerySingle<object>();
             var ret = new { detail = objs, summary = summary };
             //---临时表仅仅是本次共享连接有效
-            sql = string.Format("IF (EXISTS(SELECT TOP 1 1 FROM tempdb.dbo.sysobjects WHERE name='{0}')) DROP TABLE {0}", "##PRO_1312A69991174A9F91A68");
+            sql = string.Format("IF (EXISTS(SELECT TOP 1 1 FROM tempdb.dbo.sysobjects WHERE name='{0}')) DROP TABLE {0}", tmpTableName);
 
             db.Sql(sql).Execute();
 
