@@ -84,7 +84,7 @@ namespace API.Web.Models
             string result;
             try
             {
-                result = HttpUtility.UrlEncode(str).Replace("+", "%20").Replace("*", "%2A").Replace("%7E", "~");
+                result = Uri.EscapeDataString(str).Replace("!", "%21").Replace("'", "%27").Replace("(", "%28").Replace(")", "%29").Replace("*", "%2A");
             }
             catch (Exception ex)
             {
