@@ -52,6 +52,9 @@ namespace API.Web.Tests
             Assert.Equal(new[] { "01", "02" }, found["Color"].Select(c => (string)c["GGDM"]));
             Assert.Equal(2, Get("api/ShangPinApi/GetOfImageAssistant?goodsextend=TX")["Data"]["rows"].Count());
             Assert.Equal("M", (string)Get("api/ShangPinApi/GetSingle?goodsextend=SPP10002")["Data"]["Size"][0]["GGDM"]);
+            // no segment order given (XH all 0): the segments follow one another as listed
+            Sql("UPDATE SPBMSET SET XH1 = 0, XH2 = 0, XH14 = 0");
+            Assert.Equal("SPP10003", (string)Post("api/ShangPinApi/Edit", Goods("", 1, new[] { "01" }, new[] { "S" }, 1))["Data"]);
         }
 
         [Fact]

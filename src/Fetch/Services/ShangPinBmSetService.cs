@@ -18,7 +18,7 @@ namespace API.Web.Models
             string newKey = "";
             string sql = @"SELECT ID,QZF,SX1,SX2,SX3,SX4,LSH,L1,L2,L3,L4,L5,L6,D1,D2,D3,D4,D5,D6,
                                             BYZD1,BYZD2,BYZD3,BYZD4,BYZD5,BYZD6,BYZD7,BYZD8,BYZD9,BYZD10,
-                                            BYZD11,BYZD12,BYZD13,BYZD14,BYZD15,BYZD16,BYZD17,BYZD18,BYZD19,BYZD20,SX7,SX8,L7,L8,L9,L10,L11,L12,L13,L14,D7,D8,
+                                            BYZD11,BYZD12,BYZD13,BYZD14,BYZD15,BYZD16,BYZD17,BYZD18,BYZD19,BYZD20,SX7 AS SX5,SX8 AS SX6,L7,L8,L9,L10,L11,L12,L13,L14,D7,D8,
                                             XH1,XH2,XH3,XH4,XH5,XH6,XH7,XH8,XH9,XH10,XH11,XH12,XH13,XH14
                                             FROM SPBMSET WHERE ID= @0";
             var bmSet = db.Sql(sql, "0").QuerySingle<ShanpinBmSet>(null);
@@ -68,44 +68,45 @@ namespace API.Web.Models
             xhno[11] = bmSet.XH12;
             xhno[12] = bmSet.XH13;
             xhno[13] = bmSet.XH14;
+            bool allXhZero = bmSet.XH1 == 0 && bmSet.XH2 == 0 && bmSet.XH3 == 0 && bmSet.XH4 == 0 && bmSet.XH5 == 0 && bmSet.XH6 == 0 && bmSet.XH7 == 0 && bmSet.XH14 == 0;
 
             //第一级长度和小数位会因为前缀不足的情况下,填充特定位数的 0
-            if (bmSet.L1 > 0&&bmSet.XH1>0)
+            if (bmSet.L1 > 0&&(bmSet.XH1>0 || allXhZero))
             {
                 sp1 = SubAndPaddingString(bmSet.QZF, bmSet.L1, bmSet.D1);
                 xhvalues[0] = sp1;
             }
-            if (bmSet.L2 > 0 && bmSet.XH2 > 0)
+            if (bmSet.L2 > 0 && (bmSet.XH2 > 0 || allXhZero))
             {
                 x1 = outNumber(bmSet.SX1, data);
                 sp2 = SubAndPaddingString(x1, bmSet.L2, bmSet.D2);
                 xhvalues[1] = sp2;
             }
-            if (bmSet.L3 > 0 && bmSet.XH3 > 0)
+            if (bmSet.L3 > 0 && (bmSet.XH3 > 0 || allXhZero))
             {
                 x2 = outNumber(bmSet.SX2, data);
                 sp3 = SubAndPaddingString(x2, bmSet.L3, bmSet.D3);
                 xhvalues[2] = sp3;
             }
-            if (bmSet.L4 > 0 && bmSet.XH4 > 0)
+            if (bmSet.L4 > 0 && (bmSet.XH4 > 0 || allXhZero))
             {
                 x3 = outNumber(bmSet.SX3, data);
                 sp4 = SubAndPaddingString(x3, bmSet.L4, bmSet.D4);
                 xhvalues[3] = sp4;
             }
-            if (bmSet.L5 > 0 && bmSet.XH5 > 0)
+            if (bmSet.L5 > 0 && (bmSet.XH5 > 0 || allXhZero))
             {
                 x4 = outNumber(bmSet.SX4, data);
                 sp5 = SubAndPaddingString(x4, bmSet.L5, bmSet.D5);
                 xhvalues[4] = sp5;
             }
-            if (bmSet.L7 > 0 && bmSet.XH6 > 0)
+            if (bmSet.L7 > 0 && (bmSet.XH6 > 0 || allXhZero))
             {
                 x5 = outNumber(bmSet.SX5, data);
                 sp7 = SubAndPaddingString(x5, bmSet.L7, bmSet.D7);
                 xhvalues[5] = sp7;
             }
-            if (bmSet.L8 > 0 && bmSet.XH7 > 0)
+            if (bmSet.L8 > 0 && (bmSet.XH7 > 0 || allXhZero))
             {
                 x6 = outNumber(bmSet.SX6, data);
                 sp8 = SubAndPaddingString(x6, bmSet.L8, bmSet.D8);
@@ -141,7 +142,7 @@ namespace API.Web.Models
                 sp14 = SubAndPaddingString("0", bmSet.L14, bmSet.D14);
                 xhvalues[12] = sp14;
             }
-            if (bmSet.L6 > 0 && bmSet.XH14 > 0)
+            if (bmSet.L6 > 0 && (bmSet.XH14 > 0 || allXhZero))
             {
                 sql = "SELECT DJH FROM SPBHWH WHERE SX1 = @0 AND SX2 = @1 AND SX3 = @2 AND SX4 = @3 AND SX5 = @4 AND SX6 = @5";
                 var tmp1 = db.Sql(sql, x1, x2, x3, x4, x5, x6).QuerySingle<ShangPinBmDJH>(null);
