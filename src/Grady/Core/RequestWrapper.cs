@@ -117,7 +117,7 @@ namespace Grady.Core
             var keyNames = new HashSet<string>(settings.Fields.Select(f => f.Name.Trim()), StringComparer.OrdinalIgnoreCase);
             foreach (var key in DataColumns().Where(k => !keyNames.Contains(k)))
                 pu.Column(key, values[key]);
-            foreach (var condition in BuildConditions())
+            foreach (var condition in BuildKeyConditions())
                 pu.AndWhere(condition);
             return pu;
         }
@@ -128,9 +128,14 @@ namespace Grady.Core
         public ParamDelete ToParamDelete()
         {
             var pd = ParamDelete.Instance().From(settings.Table);
-            foreach (var condition in BuildConditions())
+            foreach (var condition in BuildKeyConditions())
                 pd.AndWhere(condition);
             return pd;
+        }
+
+        private IEnumerable<string> BuildKeyConditions()
+        {
+            return settings.Fields.Select(f => f.ToCondition(this[f.Variable] ?? string.Empty));
         }
 
         private IEnumerable<string> DataColumns()
