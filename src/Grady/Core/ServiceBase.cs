@@ -306,6 +306,7 @@ namespace Grady.Core
             }, e =>
             {
                 db.Rollback();
+                rowsAffected = 0;
                 Msg.Set(MsgType.Error, APP.MSG_SAVE_ERROR);
             });
             return rowsAffected;
