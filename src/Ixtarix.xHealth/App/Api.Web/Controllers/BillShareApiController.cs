@@ -77,7 +77,7 @@ namespace API.Web.Controllers
                 GroupString = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 OrderString = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
                 GroupString = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 OrderString = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
