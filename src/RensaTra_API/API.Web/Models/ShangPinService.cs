@@ -211,7 +211,7 @@ namespace API.Web.Models
 
         public int EditDeleteMulImages(JObject data)
         {
-            string SQL = @"delete from SPTPK WITH(NOLOCK) where SPDM = @0 and NAME = @1";
+            string SQL = @"delete from SPTPK where SPDM = @0 and NAME = @1";
             string pic = data.Value<string>("pic");
             int row = db.Sql(SQL, data.Value<string>("spdm"), pic.Replace(".jpg", "")).Execute();
             return row;
