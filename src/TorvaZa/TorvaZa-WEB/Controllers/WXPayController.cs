@@ -37,7 +37,8 @@ namespace API.Web.Controllers
             string notifyUrl = ZHttp.RootFullPath + "WxPay/ResultNotify";
             string hostAddress = ZHttp.Host;
             if (hostAddress.Equals("localhost")) hostAddress = "127.0.0.1";
-            string deviceInfo = request.Value<string>("token").Substring(0, 32);
+            string token = request.Value<string>("token");
+            string deviceInfo = token.Substring(0, Math.Min(32, token.Length));
             var order = new VirtualOrder
             {
                 OutTradeID = outTradeID,   
