@@ -30,6 +30,10 @@ namespace API.Web.Tests
             Assert.Equal(djbh, (string)Value("SELECT BYZD3 FROM SPJHD"));
             Assert.Equal(new[] { 750m, 400m }, new[] { "JE", "JE_2" }.Select(c => Number("SELECT " + c + " FROM SPJHD")));
             Assert.Equal(2m, Number("SELECT COUNT(*) FROM SPJHDMX"));
+            // executed again once 4 of the 10 × S are in: the receipt takes and prices only what is still open
+            Sql("UPDATE JSENDMX SET SL_2 = 4 WHERE GG2DM = 'S'");
+            string rest = (string)Ok(Post("api/JSENDApi/EditJS", Execute(0, djbh, "S")));
+            Assert.Equal(new[] { 11m, 550m }, new[] { "SL", "JE" }.Select(c => Number("SELECT " + c + " FROM SPJHD WHERE DJBH = @0", rest)));
 
             Ok(Post("api/JSENDApi/EditPrint", new { billtype = 0, djbh, count = 1 }));
             Sql("UPDATE JSEND SET YS = '1'");
