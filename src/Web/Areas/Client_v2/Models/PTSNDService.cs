@@ -187,8 +187,8 @@ namespace API.Web.Models
                     {
                         string spdm = obj.SPDM;
                         sql = @"INSERT INTO SDTHDMX(DJBH, MIBH, HH, BYZD1, SPDM, GG1DM, GG2DM, SL, SL_1, SL_2, BYZD12, CKJ, ZK, DJ, JE, BZJE, BZ)
-                            SELECT @0 AS DJBH, MIBH, HH, BYZD1, SPDM, GG1DM, GG2DM, IsNull(SL - SL_2, 0) AS SL, IsNull(SL, 0) AS SL_1, 0 AS SL_2,
-                            BYZD12, CKJ, ZK, DJ, (IsNull(SL, 0) * DJ) AS JE, (IsNull(SL, 0) * CKJ) AS BZJE, BZ FROM PTSNDMX WHERE DJBH = @1 AND SPDM = @2";
+                            SELECT @0 AS DJBH, MIBH, HH, BYZD1, SPDM, GG1DM, GG2DM, (IsNull(SL, 0) - IsNull(SL_2, 0)) AS SL, IsNull(SL, 0) AS SL_1, 0 AS SL_2,
+                            BYZD12, CKJ, ZK, DJ, ((IsNull(SL, 0) - IsNull(SL_2, 0)) * DJ) AS JE, ((IsNull(SL, 0) - IsNull(SL_2, 0)) * CKJ) AS BZJE, BZ FROM PTSNDMX WHERE DJBH = @1 AND SPDM = @2";
                         db.Sql(sql, SDTHDBillNo, djbh, spdm).Execute();
                     }
                 }
