@@ -290,7 +290,8 @@ namespace API.Web.Models
         {
             int status = arg.form.Value<int>("SH");
             if (status == 0) return;
-            EditSettlement(arg);
+            var settlement = EditSettlement(arg);
+            if (!settlement.Item1) throw new Exception(settlement.Item2);
         }
 
         private Tuple<bool, string> EditSettlement(EditEventArgs arg)
