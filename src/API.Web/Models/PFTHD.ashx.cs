@@ -94,7 +94,7 @@ namespace API.Web.Models
             var initlist = GetDynamicList(query);
             if (initlist == null) initlist = new System.Collections.Generic.List<object>();
 
-            return initlist[0];
+            return initlist.Count > 0 ? initlist[0] : null;
 
         }
 

@@ -89,7 +89,7 @@ namespace API.Web.Models
                   .From("FSEND")
                   .AndWhere("DJBH", data.Value<string>("DJBH"));
             var list = this.GetDynamicList(query) ?? new List<dynamic>();
-            return list[0];
+            return list.Count > 0 ? list[0] : null;
         }
 
         //保存批发票打印的数据
