@@ -71,7 +71,7 @@ namespace API.Web.Controllers
                 groupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderField = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
                 groupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderField = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
@@ -156,7 +156,7 @@ namespace API.Web.Controllers
                 groupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderField = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
                 groupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderField = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";

@@ -68,7 +68,7 @@ namespace API.Web.Controllers
                 field = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ ";
                 zb = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
                 field = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 zb = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";

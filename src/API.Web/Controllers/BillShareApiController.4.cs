@@ -65,7 +65,7 @@ namespace API.Web.Controllers
                     group = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                     order = "A.HH,A.SPDM,A.GG1DM";
                     break;
-                case "2":
+                default:
                     group = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                     order = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
                     break;
@@ -142,7 +142,7 @@ namespace API.Web.Controllers
                     group = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                     order = "A.HH,A.SPDM,A.GG1DM";
                     break;
-                case "2":
+                default:
                     group = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                     order = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
                     break;

@@ -70,7 +70,7 @@ namespace API.Web.Controllers
                 groupBySql = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBySql = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
                 groupBySql = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBySql = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
@@ -155,7 +155,7 @@ namespace API.Web.Controllers
                 groupBySql = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBySql = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
                 groupBySql = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBySql = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";

@@ -77,7 +77,7 @@ namespace API.Web.Controllers
                 grpby = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 order = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
                 grpby = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 order = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";

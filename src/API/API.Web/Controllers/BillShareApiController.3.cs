@@ -71,7 +71,7 @@ namespace API.Web.Controllers
                 groupby_level = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderby_level = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")//以SPDM,SGG1DM进行第二次明细分组
+            else//以SPDM,SGG1DM进行第二次明细分组
             {
                 groupby_level = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderby_level = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";

@@ -78,7 +78,7 @@ namespace API.Web.Controllers
                     group = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                     order = "A.HH,A.SPDM,A.GG1DM";
                     break;
-                case "2":
+                default:
                     group = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                     order = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
                     break;

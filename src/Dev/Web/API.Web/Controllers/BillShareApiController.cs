@@ -69,7 +69,7 @@ namespace API.Web.Controllers
                 otherGroupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 otherOrderBy = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (groupLevel == "2")
+            else
             {
                 // 不额外处理
                 otherGroupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
@@ -145,7 +145,7 @@ namespace API.Web.Controllers
                 otherGroupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 otherOrderBy = "A.HH,A.SPDM,A.GG1DM";
             }
-            else if (groupLevel == "2")
+            else
             {
                 // 不额外处理
                 otherGroupField = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";

@@ -55,7 +55,7 @@ public partial class BillShareApiController : ApiController {
                 settingXml2 = settingXml2.Replace("A.GG2DM, GuiGe2.GGMC AS GG2MC,", "");
                 groupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBy = "A.HH,A.SPDM,A.GG1DM";
-            } else if (level == "2") {
+            } else {
                 groupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBy = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
             }
@@ -125,7 +125,7 @@ public partial class BillShareApiController : ApiController {
                 settingXml2 = settingXml2.Replace("A.GG2DM, GuiGe2.GGMC AS GG2MC,", "");
                 groupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBy = "A.HH,A.SPDM,A.GG1DM";
-            } else if (level == "2") {
+            } else {
                 groupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
                 orderBy = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
             }

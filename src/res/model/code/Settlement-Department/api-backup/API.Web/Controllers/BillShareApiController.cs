@@ -68,7 +68,7 @@ namespace API.Web.Controllers
 
                 detailOrderBy = @"A.HH,A.SPDM,A.GG1DM";
             }
-            else if (level == "2")
+            else
             {
 
                 masterGroupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
