@@ -1,5 +1,5 @@
 // ErpDb: a stand-in for the ERP's SQL Server database, for development and tests, not part of the product.
-// The ERP's stored procedures, as the stand-in answers them (database.md section 2). Both call forms reach them:
+// The ERP's stored procedures, as the stand-in answers them. Both call forms reach them:
 //   EXEC P_UPDATESPKC_1 @0,@1,@2,@3,@4             positional: call.Arg(2, …) is the third argument
 //   CommandType.StoredProcedure with @name parameters named: call.Arg(…, "vSPDM"), output via call.SetOutput("DJ", …)
 // An unknown name fails as on SQL Server: "Could not find stored procedure 'X'."
@@ -23,7 +23,6 @@ namespace ErpDb
         private static readonly Dictionary<string, Func<ProcedureCall, int>> registry =
             new Dictionary<string, Func<ProcedureCall, int>>(StringComparer.OrdinalIgnoreCase)
             {
-                // see database.md section 2 for the list
                 { "P_ReadTmFromBarCode", ReadTmFromBarCode },
                 { "p_GetShangPinPriceInfo_PrineNex", GetShangPinPriceInfo },
                 // stock (SPKCB) by a bill's detail lines

@@ -3,7 +3,7 @@
 //   1. schema.sql (embedded): the ERP tables and views that the app uses, and the rowversion counter;
 //   2. PrineNex.sql from the DataDirectory folder, when it exists: the app's own tables, SQL Server DDL that goes
 //      through the T-SQL rewriter statement by statement (separated by ';' or by lines 'GO');
-//   3. for every table with a LastChanged column, the two triggers of database.md section 1.4 that emulate SQL
+//   3. for every table with a LastChanged column, the two triggers that emulate SQL
 //      Server's rowversion: each insert and each update takes the next value of one database-wide counter;
 //   4. for every table with an MXBH column (the _SK / _FY lines, XHJSDMP …, an IDENTITY on SQL Server), a trigger
 //      that gives a row inserted without MXBH the table's largest MXBH + 1.

@@ -1,5 +1,5 @@
 // ErpDb: a stand-in for the ERP's SQL Server database, for development and tests, not part of the product.
-// The T-SQL → SQLite rewriter (database.md section 3). Every command text goes through Rewrite() at execution time;
+// The T-SQL → SQLite rewriter. Every command text goes through Rewrite() at execution time;
 // the result is cached per distinct text.
 //
 // How it works: the text is cut into tokens (string literals, [quoted] and "quoted" names, words, @parameters,

@@ -2,12 +2,12 @@
 --
 -- The ERP tables, and the ERP views (views over the bills that the app writes; VW_CKJXCMX_XP, the shops' till sales
 -- that the app never writes, a plain table that tests fill), that the
--- application's code uses (from the shared notes' erp-schema-draft.sql, which is derived from the code). ErpDb runs
+-- application's code uses (derived from that code). ErpDb runs
 -- this file in one transaction on the first open of an empty database file, then adds the LastChanged triggers (see
 -- Schema.cs). The app's own tables (PrineNex_*) are not here: the app ships them as PrineNex.sql in App_Data, which
 -- ErpDb runs after this file.
 --
--- Types (database.md section 3.2):
+-- Types:
 --   varchar / nvarchar / char  -> TEXT COLLATE NOCASE   (the ERP's collation is case-insensitive)
 --   decimal (money, quantity, price, discount, the decimal spare fields) -> REAL
 --                                  (NUMERIC would store 100.0 as the integer 100, and SUM(SL*DJ)/SUM(SL*CKJ) would
@@ -17,12 +17,12 @@
 --   datetime -> TEXT           (pure dates are stored as 'yyyy-MM-dd', date-times as 'yyyy-MM-dd HH:mm:ss')
 -- Flag columns ('0' / '1') are TEXT; the rewriter makes both isnull(JZ,0)=0 and isnull(JZ,'0')='1' compare right.
 --
--- Keys: where the app's Edit settings or models name them; the others are guessed (see the draft's header).
+-- Keys: where the app's Edit settings or models name them; the others are guessed.
 -- Defaults: the bill tables' (those with DJBH) decimal columns start at 0, as the ERP's do: the app adds quantities and
 -- amounts that a client may leave out (SD.SL + DD.SL_2), and the audits insert a settlement without its settled part JE_1.
 -- No seed rows: every test fills its own database. The only row here is the rowversion counter's.
 
--- The database-wide rowversion counter behind every LastChanged column (database.md section 1.4)
+-- The database-wide rowversion counter behind every LastChanged column
 CREATE TABLE _rowversion (id INTEGER PRIMARY KEY CHECK (id = 1), v INTEGER NOT NULL);
 INSERT INTO _rowversion VALUES (1, 0);
 
