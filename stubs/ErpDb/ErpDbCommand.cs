@@ -179,7 +179,7 @@ namespace ErpDb
                     values.Add(argument.Value);
                     continue;
                 }
-                var parameter = (ErpDbParameter)parameters[argument.Parameter];
+                var parameter = parameters[argument.Parameter];
                 if (parameter == null)
                     throw new ErpDbException("Must declare the scalar variable \"" + argument.Parameter + "\".");
                 values.Add(parameter.Value is DBNull ? null : parameter.Value);

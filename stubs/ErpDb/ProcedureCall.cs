@@ -40,7 +40,7 @@ namespace ErpDb
         {
             if (positional != null)
                 return index < positional.Count ? positional[index] : null;
-            var parameter = (ErpDbParameter)command.Parameters[name];
+            var parameter = command.Parameters[name];
             return parameter == null || parameter.Value is DBNull ? null : parameter.Value;
         }
 
@@ -69,7 +69,7 @@ namespace ErpDb
         {
             if (positional != null)
                 return;
-            var parameter = (ErpDbParameter)command.Parameters[name];
+            var parameter = command.Parameters[name];
             if (parameter == null)
                 throw new ErpDbException("Procedure " + Name + " expects parameter '@" + name.TrimStart('@') + "', which was not supplied.");
             parameter.Value = value ?? DBNull.Value;
