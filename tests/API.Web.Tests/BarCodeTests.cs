@@ -3,7 +3,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J10: a scanned barcode gives goods, colour, size and the price for the customer
+    /// A scanned barcode gives goods, colour, size and the price for the customer
     /// </summary>
     public class BarCodeTests : JobTest
     {

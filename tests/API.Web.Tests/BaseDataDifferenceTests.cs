@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J4, J5: difference downloads of the base data (rows changed after the client's last stamp)
+    /// Difference downloads of the base data (rows changed after the client's last stamp)
     /// </summary>
     public class BaseDataDifferenceTests : JobTest
     {

@@ -5,8 +5,8 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J28: a bill shown by table, billtype and level (BillShareApi/GetBillInfo and the BillShare/Index page);
-    /// J29: a bill's header and lines by type (ReportApi/GetBillInfo). The bills are made through the chains' own APIs,
+    /// A bill shown by table, billtype and level (BillShareApi/GetBillInfo and the BillShare/Index page);
+    /// and a bill's header and lines by type (ReportApi/GetBillInfo). The bills are made through the chains' own APIs,
     /// one of each table, so a table's bill number is read back from it.
     /// </summary>
     public class BillShareTests : BillTest
@@ -49,7 +49,7 @@ namespace API.Web.Tests
         }
 
         [Fact]
-        public void J28_every_table_and_billtype_shows_its_bill_at_each_level()
+        public void Every_table_and_billtype_shows_its_bill_at_each_level()
         {
             MakeBills(0, 1, 2, 3);
             Ok(Post("api/SPYCDAPi/Edit", new { form = new { DJBH = "", RQ = Date, QDDM = "000", DM1 = "C01", DM2 = "C02", SL = 15, JE = 750 }, list = JObject.FromObject(NewBill(0))["list"] }));
@@ -74,7 +74,7 @@ namespace API.Web.Tests
         }
 
         [Fact]
-        public void J28_the_share_page_shows_the_bill_its_query_names()
+        public void The_share_page_shows_the_bill_its_query_names()
         {
             MakeBills(1);
             string query = "?table=pfjrd&billtype=1&level=2&djbh=" + Djbh("FTSQD");
@@ -83,7 +83,7 @@ namespace API.Web.Tests
         }
 
         [Fact]
-        public void J29_each_type_returns_its_bill()
+        public void Each_type_returns_its_bill()
         {
             MakeBills(0, 1, 2);
             foreach (var type in new[] { "8 PFXHD", "9 PFTHD", "0 SPJHD", "1 SPTHD", "4 SDPHD", "5 SDTHD" }.Select(s => s.Split(' ')))

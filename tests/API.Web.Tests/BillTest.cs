@@ -53,7 +53,7 @@ namespace API.Web.Tests
         {
             return new
             {
-                form = new { BillType = billType, DJBH = "", RQ = DateTime.Now.ToString("yyyy-MM-dd"), QDDM = "000", QYDM = "01", DM1 = "G01", DM2 = "C01", DM2_1 = "000", DM4 = "01", YGDM = "Y01", SL = 15, JE = 750 },
+                form = new { BillType = billType, DJBH = "", RQ = Date, QDDM = "000", QYDM = "01", DM1 = "G01", DM2 = "C01", DM2_1 = "000", DM4 = "01", YGDM = "Y01", SL = 15, JE = 750 },
                 list = new
                 {
                     inserted = new[]

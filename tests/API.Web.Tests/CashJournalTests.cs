@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J34: the cash journal: the receipts of the audited wholesale bills (XHSKD) per day, customer and way, one column per
+    /// The cash journal: the receipts of the audited wholesale bills (XHSKD) per day, customer and way, one column per
     /// bank account in use
     /// </summary>
     public class CashJournalTests : BillTest

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J26: channel transfer bills (QDDBD, billtype 0) and channel return bills (QDTHD, billtype 1) through QDDBDApi:
+    /// Channel transfer bills (QDDBD, billtype 0) and channel return bills (QDTHD, billtype 1) through QDDBDApi:
     /// ship out (YS: stock leaves, in transit to the receiver, receivable), receive in (SH), last price, print, delete
     /// </summary>
     public class ChannelTransferTests : BillTest

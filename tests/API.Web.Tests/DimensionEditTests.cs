@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J7: colours, sizes and the 16 goods attributes added and changed from the app
+    /// Colours, sizes and the 16 goods attributes added and changed from the app
     /// </summary>
     public class DimensionEditTests : JobTest
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J21-J23: the distribution to own shops, order (PHJRD) / return request (PTSQD) → notice (PSEND / PTSND) → shop
+    /// The distribution to own shops, order (PHJRD) / return request (PTSQD) → notice (PSEND / PTSND) → shop
     /// bill (SDPHD / SDTHD) and its audit. The shop is G01 (the bills' DM1): a customer and a warehouse of one code.
     /// </summary>
     public class DistributionTests : BillTest
@@ -37,7 +37,7 @@ namespace API.Web.Tests
         }
 
         [Fact]
-        public void J21_an_order_is_created_read_executed_into_a_notice_printed_and_deleted()
+        public void An_order_is_created_read_executed_into_a_notice_printed_and_deleted()
         {
             SeedShop();
             string djbh = (string)Ok(Post("api/PHJRDApi/Edit", NewBill(0)))["BillNo"];
@@ -66,7 +66,7 @@ namespace API.Web.Tests
         }
 
         [Fact]
-        public void J22_a_notice_is_listed_audited_into_reserved_stock_and_executed_into_a_shop_bill()
+        public void A_notice_is_listed_audited_into_reserved_stock_and_executed_into_a_shop_bill()
         {
             SeedShop();
             string djbh = (string)Ok(Post("api/PSENDApi/Edit", NewBill(0)))["orderNo"];
@@ -91,7 +91,7 @@ namespace API.Web.Tests
         }
 
         [Fact]
-        public void J23_the_audit_of_a_shop_bill_takes_stock_out_posts_the_receivable_and_closes_notice_and_order()
+        public void The_audit_of_a_shop_bill_takes_stock_out_posts_the_receivable_and_closes_notice_and_order()
         {
             string djbh = ShopBill(0);
             Assert.Equal("PA3" + Today(1), djbh);
@@ -115,7 +115,7 @@ namespace API.Web.Tests
         }
 
         [Fact]
-        public void J23_the_audit_of_a_shop_return_puts_the_goods_back_in_stock_and_takes_the_amount_off_the_receivable()
+        public void The_audit_of_a_shop_return_puts_the_goods_back_in_stock_and_takes_the_amount_off_the_receivable()
         {
             string djbh = ShopBill(1);
             Assert.Equal("PA6" + Today(1), djbh);

@@ -11,7 +11,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J8: browse, search and maintain goods; J9: their pictures
+    /// Browse, search and maintain goods, and their pictures
     /// </summary>
     public class GoodsTests : JobTest
     {

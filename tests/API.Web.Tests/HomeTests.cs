@@ -3,7 +3,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J38: landing page, API test page and the database check
+    /// Landing page, API test page and the database check
     /// </summary>
     public class HomeTests : JobTest
     {
@@ -19,7 +19,7 @@ namespace API.Web.Tests
         [Fact]
         public void Database_check_reports_a_database_that_cannot_be_opened()
         {
-            System.Environment.SetEnvironmentVariable("ERPDB_FILE", "/proc/no-such-dir/erp.db");
+            System.Environment.SetEnvironmentVariable(ErpDb.ErpDbConnection.FileVariable, "/proc/no-such-dir/erp.db");
             var answer = Get("Home/TestConnect");
             Assert.Equal("error", (string)answer["RetType"]);
             Assert.Equal("ERP数据库配置错误", (string)answer["Msg"]);

@@ -26,12 +26,12 @@ namespace API.Web.Tests
         protected JobTest()
         {
             DbFile = Path.Combine(Path.GetTempPath(), "erp-test-" + Guid.NewGuid().ToString("N") + ".db");
-            Environment.SetEnvironmentVariable("ERPDB_FILE", DbFile);
+            Environment.SetEnvironmentVariable(ErpDb.ErpDbConnection.FileVariable, DbFile);
         }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("ERPDB_FILE", null);
+            Environment.SetEnvironmentVariable(ErpDb.ErpDbConnection.FileVariable, null);
             File.Delete(DbFile);
         }
 

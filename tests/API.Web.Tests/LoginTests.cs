@@ -33,7 +33,7 @@ namespace API.Web.Tests
     }
 
     /// <summary>
-    /// J1: log in and load the user's context
+    /// Log in and load the user's context
     /// </summary>
     public class LoginTests : UserTest
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J37: an access token from the LORRARO service (its stand-in, on HostUrl of Config/LorraroConfig.xml)
+    /// An access token from the LORRARO service (its stand-in, on HostUrl of Config/LorraroConfig.xml)
     /// </summary>
     public class LorraroTests : JobTest
     {

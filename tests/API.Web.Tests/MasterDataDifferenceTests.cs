@@ -3,7 +3,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J6: difference downloads of goods (with colours, sizes, supplier and picture), suppliers, their brands and customers
+    /// Difference downloads of goods (with colours, sizes, supplier and picture), suppliers, their brands and customers
     /// </summary>
     public class MasterDataDifferenceTests : JobTest
     {

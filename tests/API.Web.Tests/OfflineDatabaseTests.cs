@@ -9,7 +9,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J3: the offline SQLite database of the base data, built in the background, downloaded from the URL that login hands out
+    /// The offline SQLite database of the base data, built in the background, downloaded from the URL that login hands out
     /// </summary>
     public class OfflineDatabaseTests : UserTest
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J2: app parameters, function list and UI captions
+    /// App parameters, function list and UI captions
     /// </summary>
     public class ParamSettingTests : UserTest
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J11: customers, J12: suppliers, browsed and maintained from the app
+    /// Customers and suppliers, browsed and maintained from the app
     /// </summary>
     public class PartnerTests : JobTest
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J15: delivery notices (JSEND, billtype 0) and return notices (JTSND, billtype 1): create, read, execute into a
+    /// Delivery notices (JSEND, billtype 0) and return notices (JTSND, billtype 1): create, read, execute into a
     /// receipt or return bill, print, delete
     /// </summary>
     public class PurchaseNoticeTests : BillTest

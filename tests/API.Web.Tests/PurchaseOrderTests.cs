@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J14: purchase orders (JORDER, billtype 0) and return requests (JTSQD, billtype 1): create, read, execute into a
+    /// Purchase orders (JORDER, billtype 0) and return requests (JTSQD, billtype 1): create, read, execute into a
     /// notice, print, delete
     /// </summary>
     public class PurchaseOrderTests : BillTest

@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J35: a buyer's purchase plan (PrineNex_PurchasePlan, by the goods attribute GHSX) against the open purchase orders
+    /// A buyer's purchase plan (PrineNex_PurchasePlan, by the goods attribute GHSX) against the open purchase orders
     /// made by the buyer from 2016-10-30 to 2016-12-30 (JORDER / JORDERMX)
     /// </summary>
     public class PurchasePlanTests : BillTest

@@ -6,7 +6,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J16: goods receipts (SPJHD, billtype 0) and returns to the vendor (SPTHD, billtype 1): the chain order → notice →
+    /// Goods receipts (SPJHD, billtype 0) and returns to the vendor (SPTHD, billtype 1): the chain order → notice →
     /// receipt, the audit that moves stock (SPKCB) and the payable (YSYF), price and stock help, print, delete
     /// </summary>
     public class PurchaseReceiptTests : BillTest

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J17: purchase statistics by line and by goods (VW_SPJHMX), restricted to the user's areas and statistics warehouses
+    /// Purchase statistics by line and by goods (VW_SPJHMX), restricted to the user's areas and statistics warehouses
     /// </summary>
     public class PurchaseStatisticsTests : BillTest
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J32: retail sales (VW_CKJXCMX_XP) by store and by goods, with the stock up to the period's end
+    /// Retail sales (VW_CKJXCMX_XP) by store and by goods, with the stock up to the period's end
     /// </summary>
     public class RetailReportTests : BillTest
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J30: wholesale reports over the delivery and return bills (VW_PFXHMX) by line, goods, customer, salesman and size
+    /// Wholesale reports over the delivery and return bills (VW_PFXHMX) by line, goods, customer, salesman and size
     /// </summary>
     public class SalesReportTests : BillTest
     {

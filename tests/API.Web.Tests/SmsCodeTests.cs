@@ -6,7 +6,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J13: an SMS verification code sent through the gateway (its stand-in, on the url of Config/SmsConfig.xml) and checked
+    /// An SMS verification code sent through the gateway (its stand-in, on the url of Config/SmsConfig.xml) and checked
     /// </summary>
     public class SmsCodeTests : JobTest
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J33: customer statements (VW_KHYSMX_PM) and the running ledger (P_REPTKHWLLSZ_ALL) over the posted settlements,
+    /// Customer statements (VW_KHYSMX_PM) and the running ledger (P_REPTKHWLLSZ_ALL) over the posted settlements,
     /// adjustments, costs and receipts of audited wholesale bills, and vendor statements with detail (VW_GHSYFMX) over those
     /// of audited purchase receipts and returns
     /// </summary>

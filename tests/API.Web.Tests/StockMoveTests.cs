@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J27: stock relocation (SPYCD) from warehouse C01 (DM1) to C02 (DM2): out (YS) and in (SH) through Pro_UpdateSpKc,
+    /// Stock relocation (SPYCD) from warehouse C01 (DM1) to C02 (DM2): out (YS) and in (SH) through Pro_UpdateSpKc,
     /// list, lines, price and history help, print, delete
     /// </summary>
     public class StockMoveTests : BillTest

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J31: stock summaries (VW_CKJXCMX) by goods and widened by size, up to a confirmation date
+    /// Stock summaries (VW_CKJXCMX) by goods and widened by size, up to a confirmation date
     /// </summary>
     public class StockReportTests : BillTest
     {

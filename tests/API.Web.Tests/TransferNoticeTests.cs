@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J25: transfer notices (DSEND, billtype 0) and transfer-return notices (DTSND, billtype 1): create, read, audit
+    /// Transfer notices (DSEND, billtype 0) and transfer-return notices (DTSND, billtype 1): create, read, audit
     /// (stock reserved in the sending warehouse), execute into a channel transfer or return bill (QDDBD / QDTHD), print, delete
     /// </summary>
     public class TransferNoticeTests : BillTest

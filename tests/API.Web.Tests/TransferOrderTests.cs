@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J24: transfer orders (DBJRD, billtype 0) and transfer-return requests (DTSQD, billtype 1): create, read, execute
+    /// Transfer orders (DBJRD, billtype 0) and transfer-return requests (DTSQD, billtype 1): create, read, execute
     /// into a transfer notice (DSEND / DTSND), print, delete
     /// </summary>
     public class TransferOrderTests : BillTest

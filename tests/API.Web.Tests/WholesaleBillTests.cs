@@ -5,7 +5,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J20: wholesale delivery bills (PFXHD, billtype 0) and wholesale return bills (PFTHD, billtype 1): the chain order →
+    /// Wholesale delivery bills (PFXHD, billtype 0) and wholesale return bills (PFTHD, billtype 1): the chain order →
     /// notice → bill, the audit that moves stock (SPKCB) and the receivable (YSYF) and settles, price and stock help,
     /// history, print memo, print, delete
     /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J19: wholesale delivery notices (FSEND, billtype 0) and return notices (FTSND, billtype 1): read, audit with the
+    /// Wholesale delivery notices (FSEND, billtype 0) and return notices (FTSND, billtype 1): read, audit with the
     /// stock check and the reservation, execute into a delivery or return bill, print memo, print, delete
     /// </summary>
     public class WholesaleNoticeTests : BillTest

@@ -4,7 +4,7 @@ using Xunit;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J18: wholesale orders (PFJRD, billtype 0) and wholesale return requests (FTSQD, billtype 1): create, read, print
+    /// Wholesale orders (PFJRD, billtype 0) and wholesale return requests (FTSQD, billtype 1): create, read, print
     /// memo, execute into a notice, print, delete
     /// </summary>
     public class WholesaleOrderTests : BillTest

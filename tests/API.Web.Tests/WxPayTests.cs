@@ -9,7 +9,7 @@ using ZXing;
 namespace API.Web.Tests
 {
     /// <summary>
-    /// J36: a bill paid by WeChat Pay QR code (the Grady.Pay stand-in answers unpaid until the test marks the transaction paid)
+    /// A bill paid by WeChat Pay QR code (the Grady.Pay stand-in answers unpaid until the test marks the transaction paid)
     /// </summary>
     public class WxPayTests : JobTest
     {
