@@ -55,23 +55,23 @@ namespace API.Web.Controllers
             string level = request["level"];
             var service = new PFTHDService();
             string field = "";
-            string zb = "";
+            string orderBy = "";
             if (level == "0")
             {
                 formsetting = formsetting.Replace("A.GG1DM, GuiGe1.GGMC AS GG1MC, A.GG2DM, GuiGe2.GGMC AS GG2MC,", "");
                 field = "A.HH,A.SPDM,SHANGPIN.SPMC,A.CKJ, A.ZK, A.DJ, A.BZ ";
-                zb = "A.HH,A.SPDM";
+                orderBy = "A.HH,A.SPDM";
             }
             else if (level == "1")
             {
                 formsetting = formsetting.Replace("A.GG2DM, GuiGe2.GGMC AS GG2MC,", "");
                 field = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ ";
-                zb = "A.HH,A.SPDM,A.GG1DM";
+                orderBy = "A.HH,A.SPDM,A.GG1DM";
             }
             else
             {
                 field = "A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
-                zb = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
+                orderBy = "A.HH,A.SPDM,A.GG1DM,A.GG2DM";
             }
 
             request.LoadSettingXmlString(xml);
@@ -80,7 +80,7 @@ namespace API.Web.Controllers
             request.LoadSettingXmlString(formsetting);
             q = request.ToParamQuery();
             q.GroupBy(field);
-            q.OrderBy(zb);
+            q.OrderBy(orderBy);
             List<dynamic> PFTHDMX = service.GetDynamicList(q);
             foreach (var item in PFTHDMX)
             {

@@ -100,10 +100,10 @@ namespace API.Web.Controllers
             List<object> detailsObj = _service.GetDynamicList(paramQuery);
             foreach (dynamic item in detailsObj)
             {
-                ShangPinService ShangPin = new ShangPinService();
+                ShangPinService shangPinService = new ShangPinService();
 
                 //IMG
-                item.IMG = ShangPin.GetGoodsPicFromMulImages(item.SPDM);
+                item.IMG = shangPinService.GetGoodsPicFromMulImages(item.SPDM);
             }
 
             // ================================== 收款信息 ==================================
@@ -119,14 +119,14 @@ namespace API.Web.Controllers
             // 累计欠款金额 = 上次欠款金额 + (应收金额 - 实收金额)
             masterObj.LJQKJE = GConvert.ToDecimal(masterObj.SCQKJE) + (GConvert.ToDecimal(masterObj.YSJE) - GConvert.ToDecimal(masterObj.SSJE));
 
-            var MM = new
+            var result = new
             {
                 masterObj,
                 detailsObj
             };
 
             // 返回
-            return GenRet.Success("商品进货单信息", MM);
+            return GenRet.Success("商品进货单信息", result);
         }
     }
 }

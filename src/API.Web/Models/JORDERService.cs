@@ -396,8 +396,8 @@ namespace API.Web.Models
             decimal debtMoney = 0;
             YSYFService ysyfService = new YSYFService();
             var form = RequestWrapper.Instance().SetRequestData("khdm", data["dm1"]);
-            var vs = ysyfService.GetDebtMoney(form, 0);
-            return debtMoney = GConvert.ToDecimal(vs.DebtMoney);
+            var retDebt = ysyfService.GetDebtMoney(form, 0);
+            return debtMoney = GConvert.ToDecimal(retDebt.DebtMoney);
         }
     }
 }

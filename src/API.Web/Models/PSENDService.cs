@@ -16,27 +16,27 @@ namespace API.Web.Models
     {
         public dynamic GetDetails(RequestWrapper request)
         {
-            dynamic memo = new System.Dynamic.ExpandoObject();
+            dynamic result = new System.Dynamic.ExpandoObject();
 
-            memo.MainInfo = GetDebtMoney(request);
-            memo.DetailsOfGoods = GetDetailsOfGoods(request);
-            memo.DetailsOfReceipt = null;
-            memo.DetailsOfCost = null;
+            result.MainInfo = GetDebtMoney(request);
+            result.DetailsOfGoods = GetDetailsOfGoods(request);
+            result.DetailsOfReceipt = null;
+            result.DetailsOfCost = null;
 
-            return memo;
+            return result;
         }
 
         private decimal GetDebtMoney(RequestWrapper data)
         {
-            decimal memo = 0;
+            decimal debtMoney = 0;
 
             YSYFService srv = new YSYFService();
 
             dynamic row = srv.GetDebtMoney(RequestWrapper.Instance().SetRequestData("khdm", data["dm1"]).SetRequestData("fzxx", data["fzxx"]),1);
 
-            memo = GConvert.ToDecimal(row.DebtMoney);
+            debtMoney = GConvert.ToDecimal(row.DebtMoney);
 
-            return memo;
+            return debtMoney;
         }
 
 

@@ -61,7 +61,7 @@ namespace API.Web.Models
 
             foreach (var row in query)
             {
-                var gor = new OrderFirst
+                var orderFirst = new OrderFirst
                 {
                     SPDM = row.SPDM,
                     SPMC = row.SPMC,
@@ -70,12 +70,12 @@ namespace API.Web.Models
                     ZJF = row.ZJF,
                 };
 
-                gor.Details = details.Where(detail => detail.SPDM.Equals(row.SPDM))
+                orderFirst.Details = details.Where(detail => detail.SPDM.Equals(row.SPDM))
                                      .OrderBy(detail => detail.GG1DM)
                                      .ThenBy(detail => detail.GG2DM)
                                      .ToList();
 
-                retList.Add(gor);
+                retList.Add(orderFirst);
             }
 
             return retList;

@@ -221,13 +221,13 @@ namespace API.Web.Models
                 RequestWrapper setWrapper4 = RequestWrapper.Instance().LoadSettingXmlString(entityJson4);
 
                 int row = this.Edit(setWrapper1, setWrapper2, setWrapper3, setWrapper4, data);
-                var test = new
+                var ret = new
                 {
                     djbh = data["form"].Value<string>("DJBH"),
                     debtMoney = GetDebtMoney(data)
                 };
 
-                return GenRet.Msg(base.Msg, test);
+                return GenRet.Msg(base.Msg, ret);
             }
         }
 

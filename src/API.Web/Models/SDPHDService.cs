@@ -72,9 +72,9 @@ namespace API.Web.Models
         {
             decimal ret = 0;
             YSYFService ysyfSrv = new YSYFService();
-            var galleryWp = RequestWrapper.Instance().SetRequestData("khdm", data["dm1"]);
-            galleryWp.SetRequestData("fzxx", data["fzxx"]);
-            var result = ysyfSrv.GetDebtMoney(galleryWp, 1);
+            var request = RequestWrapper.Instance().SetRequestData("khdm", data["dm1"]);
+            request.SetRequestData("fzxx", data["fzxx"]);
+            var result = ysyfSrv.GetDebtMoney(request, 1);
             ret = GConvert.ToDecimal(result.DebtMoney);
             return ret;
         }
@@ -298,8 +298,8 @@ namespace API.Web.Models
             var ys = arg.form.Value<int>("YS");
             if (ys == 0) return; // 未审核
 
-            var tpl = this.EditSettlement(arg);
-            if (!tpl.Item1) { throw new Exception(tpl.Item2); }
+            var settlement = this.EditSettlement(arg);
+            if (!settlement.Item1) { throw new Exception(settlement.Item2); }
         }
 
         /// <summary>
@@ -530,9 +530,9 @@ namespace API.Web.Models
         {
             decimal ret = 0;
             YSYFService ysyfSrv = new YSYFService();
-            var galleryWp = RequestWrapper.Instance().SetRequestData("khdm", data["form"].Value<string>("DM1"));
-            galleryWp.SetRequestData("fzxx", data["form"].Value<string>("FZXX"));
-            dynamic result = ysyfSrv.GetDebtMoney(galleryWp, 1);
+            var request = RequestWrapper.Instance().SetRequestData("khdm", data["form"].Value<string>("DM1"));
+            request.SetRequestData("fzxx", data["form"].Value<string>("FZXX"));
+            dynamic result = ysyfSrv.GetDebtMoney(request, 1);
             ret = GConvert.ToDecimal(result.DebtMoney);
             return ret;
         }

@@ -102,9 +102,9 @@ namespace API.Web.Models
 
             foreach (var row in query)
             {
-                OrderFirst subtemplet = new OrderFirst { SPDM = row.SPDM, SPMC = row.SPMC, SL = row.SL, JE = row.JE, ZJF = row.ZJF };
-                subtemplet.Details = details.Where(d => d.SPDM.Equals(row.SPDM)).OrderBy(d => d.GG1DM).ThenBy(d => d.GG2DM).ToList();
-                result.Add(subtemplet);
+                OrderFirst orderFirst = new OrderFirst { SPDM = row.SPDM, SPMC = row.SPMC, SL = row.SL, JE = row.JE, ZJF = row.ZJF };
+                orderFirst.Details = details.Where(d => d.SPDM.Equals(row.SPDM)).OrderBy(d => d.GG1DM).ThenBy(d => d.GG2DM).ToList();
+                result.Add(orderFirst);
             }
 
             return result;

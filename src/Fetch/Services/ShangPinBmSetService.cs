@@ -78,37 +78,37 @@ namespace API.Web.Models
             }
             if (bmSet.L2 > 0 && (bmSet.XH2 > 0 || allXhZero))
             {
-                x1 = outNumber(bmSet.SX1, data);
+                x1 = GetAttributeValue(bmSet.SX1, data);
                 sp2 = SubAndPaddingString(x1, bmSet.L2, bmSet.D2);
                 xhvalues[1] = sp2;
             }
             if (bmSet.L3 > 0 && (bmSet.XH3 > 0 || allXhZero))
             {
-                x2 = outNumber(bmSet.SX2, data);
+                x2 = GetAttributeValue(bmSet.SX2, data);
                 sp3 = SubAndPaddingString(x2, bmSet.L3, bmSet.D3);
                 xhvalues[2] = sp3;
             }
             if (bmSet.L4 > 0 && (bmSet.XH4 > 0 || allXhZero))
             {
-                x3 = outNumber(bmSet.SX3, data);
+                x3 = GetAttributeValue(bmSet.SX3, data);
                 sp4 = SubAndPaddingString(x3, bmSet.L4, bmSet.D4);
                 xhvalues[3] = sp4;
             }
             if (bmSet.L5 > 0 && (bmSet.XH5 > 0 || allXhZero))
             {
-                x4 = outNumber(bmSet.SX4, data);
+                x4 = GetAttributeValue(bmSet.SX4, data);
                 sp5 = SubAndPaddingString(x4, bmSet.L5, bmSet.D5);
                 xhvalues[4] = sp5;
             }
             if (bmSet.L7 > 0 && (bmSet.XH6 > 0 || allXhZero))
             {
-                x5 = outNumber(bmSet.SX5, data);
+                x5 = GetAttributeValue(bmSet.SX5, data);
                 sp7 = SubAndPaddingString(x5, bmSet.L7, bmSet.D7);
                 xhvalues[5] = sp7;
             }
             if (bmSet.L8 > 0 && (bmSet.XH7 > 0 || allXhZero))
             {
-                x6 = outNumber(bmSet.SX6, data);
+                x6 = GetAttributeValue(bmSet.SX6, data);
                 sp8 = SubAndPaddingString(x6, bmSet.L8, bmSet.D8);
                 xhvalues[6] = sp8;
             }
@@ -206,7 +206,7 @@ namespace API.Web.Models
             return _result;
         }
 
-        private string outNumber(int sx , JObject data)
+        private string GetAttributeValue(int sx , JObject data)
         {
             string temp = "";
             switch (sx)

@@ -101,8 +101,8 @@ namespace API.Web.Models
             int itemExists = arg.db.Sql(sql, pk).QuerySingle<int>(null);
             if (itemExists > 0)
             {
-                string my = string.Format("对不起,代码:{0} 已存在,请重新输入", pk);
-                Msg.Set(MsgType.Warning, my);
+                string msg = string.Format("对不起,代码:{0} 已存在,请重新输入", pk);
+                Msg.Set(MsgType.Warning, msg);
                 return false;
             }
 

@@ -61,7 +61,7 @@ namespace API.Web.Controllers
 
             //显示等级
             string lev = request["level"];
-            var my = new PFXHDService();
+            var service = new PFXHDService();
 
             string group = "";
             string order = "";
@@ -87,7 +87,7 @@ namespace API.Web.Controllers
             // 主档数据
             request.LoadSettingXmlString(master);
             var p = request.ToParamQuery();
-            dynamic masterInfo = my.GetDynamic(p);
+            dynamic masterInfo = service.GetDynamic(p);
 
             // 明细数据
             request.LoadSettingXmlString(detail);
@@ -95,7 +95,7 @@ namespace API.Web.Controllers
             p.GroupBy(group);
             p.OrderBy(order);
 
-            var billDetails = my.GetDynamicList(p);
+            var billDetails = service.GetDynamicList(p);
 
             foreach (dynamic detailInfo in billDetails)
             {

@@ -39,7 +39,7 @@ namespace API.Web.Models
         /// <returns></returns>
         private object GetDetailsOfGoods(RequestWrapper request)
         {
-            var top = new List<OrderFirst>();
+            var orderFirstList = new List<OrderFirst>();
             var sql = @"select DTSNDMX.DJBH, DTSNDMX.MIBH, Isnull(DTSNDMX.HH,0) as HH,DTSNDMX.SPDM, SHANGPIN.SPMC as SPMC, SHANGPIN.ZJF as ZJF,
                         DTSNDMX.GG1DM, dbo.GuiGe1.GGMC AS GG1MC, DTSNDMX.GG2DM, dbo.GuiGe2.GGMC AS GG2MC,GuiGe2.GGWZ2,
                         DTSNDMX.CKJ, DTSNDMX.ZK, DTSNDMX.DJ, DTSNDMX.DJ_1, DTSNDMX.DJ_2, DTSNDMX.DJ_3,
@@ -84,10 +84,10 @@ namespace API.Web.Models
                 element.Details = result.Where(details => details.SPDM.Equals(row.SPDM))
                                                .OrderBy(details => details.GG1DM).ThenBy(details => details.GG2DM).ToList();
 
-                top.Add(element);
+                orderFirstList.Add(element);
             }
 
-            return top;
+            return orderFirstList;
         }
         /// <summary>
         /// 按购进入库分配情况

@@ -330,15 +330,15 @@ namespace API.Web.Models
                     case 9: strSql = "SELECT SPDM,GG1DM,GG2DM,HH,SL,SL_1,SL_2," + sql_table_a + " AS SL_3,CKJ,ZK,DJ,DJ_1,DJ_2,DJ_3,JE,BYZD1,BYZD12,BYZD13,BYZD8,BZ"; break;
                 }
                 var delSql = @"DELETE FROM DTSNDMX WHERE DJBH = @0 AND ISNULL(SL, 0) <= 0";
-                var soql = "";
+                var rowSql = "";
                 foreach (var sp in spList)
                 {
                     string spdm = sp.SPDM;
                     string gg1dm = sp.GG1DM;
                     string gg2dm = sp.GG2DM;
 
-                    soql = strSql + " FROM DTSQDMX WHERE DJBH = @0 AND SPDM = @1 AND GG1DM = @2 AND GG2DM = @3";
-                    var row = db.Sql(soql, djbh, spdm, gg1dm, gg2dm, ckDm).QuerySingle<dynamic>();
+                    rowSql = strSql + " FROM DTSQDMX WHERE DJBH = @0 AND SPDM = @1 AND GG1DM = @2 AND GG2DM = @3";
+                    var row = db.Sql(rowSql, djbh, spdm, gg1dm, gg2dm, ckDm).QuerySingle<dynamic>();
 
                     decimal a = 0;
                     decimal c = 0, b = 0, d = 0;

@@ -20,8 +20,8 @@ namespace API.Web.Controllers
         public object GetSign(RequestWrapper requests)
         {
           
-            var RequestsInfo=  new LorraroService();
-            string URL = RequestsInfo.GetInfoFromXML("HostUrl") + RequestsInfo.GetInfoFromXML("TokenUrl");
+            var lorraroService=  new LorraroService();
+            string URL = lorraroService.GetInfoFromXML("HostUrl") + lorraroService.GetInfoFromXML("TokenUrl");
             TimeSpan ts = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
             string GET_TOKEN_TIMESTAMP = string.Empty;
             GET_TOKEN_TIMESTAMP = (Convert.ToInt64(ts.TotalSeconds) + 2592000).ToString();
@@ -32,8 +32,8 @@ namespace API.Web.Controllers
 
             ts = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
             GET_TOKEN_TIMESTAMP = Convert.ToInt64(ts.TotalSeconds).ToString();
-            string query_string = RequestsInfo.CreateQueryString(args);
-            string authorization = RequestsInfo.CreateAuthorization(GET_TOKEN_TIMESTAMP, query_string);
+            string query_string = lorraroService.CreateQueryString(args);
+            string authorization = lorraroService.CreateAuthorization(GET_TOKEN_TIMESTAMP, query_string);
             HttpWebRequest getTokenRequest = (HttpWebRequest)WebRequest.Create(URL + (query_string == "" ? "" : "?") + query_string);
             getTokenRequest.Method = "GET";
             getTokenRequest.ContentType = "application/x-www-form-urlencoded";

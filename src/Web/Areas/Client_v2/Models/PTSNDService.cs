@@ -14,12 +14,12 @@ namespace API.Web.Models
     {
         public dynamic GetDetails(RequestWrapper request)
         {
-            dynamic dynamic = new System.Dynamic.ExpandoObject();
-            dynamic.MainInfo = GetDebtMoney(request);
-            dynamic.DetailsOfGoods = GetDetailsOfGoods(request);
-            dynamic.DetailsOfReceipt = null;
-            dynamic.DetailsOfCost = null;
-            return dynamic;
+            dynamic result = new System.Dynamic.ExpandoObject();
+            result.MainInfo = GetDebtMoney(request);
+            result.DetailsOfGoods = GetDetailsOfGoods(request);
+            result.DetailsOfReceipt = null;
+            result.DetailsOfCost = null;
+            return result;
         }
         private decimal GetDebtMoney(RequestWrapper data)
         {
