@@ -27,9 +27,9 @@ namespace API.Web.Controllers
         /// <returns></returns>
         public object Get(RequestWrapper request)
         {
-            var gargCheckedData = CheckArgumentForGet(request);
-            if (!gargCheckedData.Item1)
-                return GenRet.Error(gargCheckedData.Item2);
+            var checkedData = CheckArgumentForGet(request);
+            if (!checkedData.Item1)
+                return GenRet.Error(checkedData.Item2);
             int billType = GConvert.To<int>(request["billtype"], 0);
             if (billType == 0)
                 return GetForDBJRD(request);

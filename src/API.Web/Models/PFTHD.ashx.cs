@@ -418,10 +418,10 @@ namespace API.Web.Models
                 return;
             }
 
-            var sh = "DL_" + arg.form.Value<string>("DJBH");
+            var dlshdBillNo = "DL_" + arg.form.Value<string>("DJBH");
             const string sqlstr = @"select top 1 1 from DLSHD where DJBH = @0";
 
-            var result = db.Sql(sqlstr, sh).QuerySingle<int>();
+            var result = db.Sql(sqlstr, dlshdBillNo).QuerySingle<int>();
 
             if (result != 0)
             {
@@ -434,13 +434,13 @@ namespace API.Web.Models
             var sql = @"INSERT INTO DLSHD (DJBH,RQ,YDJH,BYZD3,LXDJ,QDDM,QYDM,DM1,DM2,DM2_1,DM4,DM4_1,DM5,DM5_1,YGDM,BYZD1,BYZD12,SL,JE,YS,SH,JZ,TJ,XC,RQ_4,ZDR,BZ,LLR,BYZD11) 
                     SELECT @0, RQ, YDJH, BYZD3, @1, @2, QDDM, DM1, DM3, DM3_1, DM2, DM2_1, DM5, DM4, YGDM, BYZD1, BYZD12, SL, JE, '0', '0', '0', '0', '0', @3, @4, BZ, '0', BYZD11 FROM PFTHD WHERE DJBH = @1";
 
-            db.Sql(sql, sh, arg.form.Value<string>("DJBH"), jgsjk,
+            db.Sql(sql, dlshdBillNo, arg.form.Value<string>("DJBH"), jgsjk,
                     GDateTime.GetDate(), arg.form.Value<string>("ZDR")).Execute();
 
             sql = @"INSERT INTO DLSHDMX (DJBH,MIBH,SPDM,GG1DM,GG2DM,SL,CKJ,ZK,DJ,DJ_1,JE) 
                     SELECT @0, MIBH, SPDM, GG1DM, GG2DM, SL, CKJ, ZK, DJ, DJ_1, JE FROM PFTHDMX WHERE DJBH = @1";
 
-            db.Sql(sql, sh, arg.form.Value<string>("DJBH")).Execute();
+            db.Sql(sql, dlshdBillNo, arg.form.Value<string>("DJBH")).Execute();
         }
 
         private Tuple<bool, string> EditSettlement(EditEventArgs arg)

@@ -327,8 +327,8 @@ namespace API.Web.Models
         protected override void OnAfterEdit(EditEventArgs arg)
         {
             //是否结算
-            var jz = arg.form.Value<int>("YS");
-            if (jz == 0) return;
+            var ys = arg.form.Value<int>("YS");
+            if (ys == 0) return;
             var tuple = EditSettlement(arg);
             if (!tuple.Item1)
             {
@@ -361,8 +361,8 @@ namespace API.Web.Models
         {
             //检查单据是否结算
             var sql = "select count(1) from SDTHD where DJBH = @0 and Isnull(YS,'0')='1'";
-            var exit = db.Sql(sql, arg.form.Value<string>("DJBH")).QuerySingle<int>();
-            if (exit > 0)
+            var exist = db.Sql(sql, arg.form.Value<string>("DJBH")).QuerySingle<int>();
+            if (exist > 0)
             {
                 Msg.Set(MsgType.Error, "对不起,该单据已结算不能重复操作");
                 return false;

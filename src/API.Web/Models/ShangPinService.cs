@@ -223,8 +223,8 @@ namespace API.Web.Models
             if (int.Parse(data["goods"]["IsNew"].ToString()) == 0)
             {
                 //验证是否被占用
-                bool notVerify = VerifyUniqueForSPExist(data);
-                if (!notVerify) return GenRet.Msg(Msg);
+                bool verified = VerifyUniqueForSPExist(data);
+                if (!verified) return GenRet.Msg(Msg);
             }
 
             string goodsXml = @"<settings>
@@ -286,8 +286,8 @@ namespace API.Web.Models
             //验证唯一性
             if (isNew == 1)
             {
-                bool notVerify = VerifyUniqueForInsert(arg);
-                if (!notVerify) return false;
+                bool verified = VerifyUniqueForInsert(arg);
+                if (!verified) return false;
             }
 
             return base.OnBeforEditMaster(arg);

@@ -91,10 +91,10 @@ namespace API.Web.Models
                    .From("PrineNex_SmsVerificationCode")
                    .AndWhere("UserCode", userCode);
 
-            var tu = base.GetField<int>(pq);
+            var exist = base.GetField<int>(pq);
 
             //短信验证表不存在记录
-            if (tu == 0)
+            if (exist == 0)
             {
                 ParamInsert pi = ParamInsert.Instance()
                    .Insert("PrineNex_SmsVerificationCode")

@@ -210,12 +210,12 @@ namespace API.Web.Models
 
         private Tuple<bool, string> GetNewKey(string prefix, string tableName)
         {
-            var serceice = new BillCodingRuleService();
-            string key = serceice.GetNewKey(tableName);
+            var service = new BillCodingRuleService();
+            string key = service.GetNewKey(tableName);
             string ret = string.Format("{0}{1}", prefix, key);
             string sql = string.Format("select top 1 1 from {0} where DJBH = @0", tableName);
-            int exits = db.Sql(sql, ret).QuerySingle<int>();
-            if (exits == 0) return Tuple.Create(true, ret);
+            int exist = db.Sql(sql, ret).QuerySingle<int>();
+            if (exist == 0) return Tuple.Create(true, ret);
             return Tuple.Create(false, string.Format("单号:{0}重复", ret));
         }
 

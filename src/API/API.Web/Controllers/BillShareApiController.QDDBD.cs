@@ -87,11 +87,11 @@ namespace API.Web.Controllers
             paramQuery1.GroupBy(groupby_level);
             paramQuery1.OrderBy(orderby_level);
             List<object> billMXList = curService.GetDynamicList(paramQuery1);
-            foreach(dynamic dongmicBillMX in billMXList)
+            foreach(dynamic billMX in billMXList)
             {
                 //为明细list添加图片信息
                 var shangPinService = new ShangPinService();
-                dongmicBillMX.IMG = shangPinService.GetGoodsPicFromMulImages(dongmicBillMX.SPDM);
+                billMX.IMG = shangPinService.GetGoodsPicFromMulImages(billMX.SPDM);
             }
 
 

@@ -60,7 +60,7 @@ namespace API.Web.Controllers
 
             #endregion
 
-            SDTHDService sdthdraw = new SDTHDService();
+            SDTHDService sdthdService = new SDTHDService();
 
             #region 查询主表
             string grpby = "";
@@ -84,7 +84,7 @@ namespace API.Web.Controllers
             }
             request.LoadSettingXmlString(queryMainXml);
             ParamQuery paramQuery = request.ToParamQuery();
-            dynamic objMain = sdthdraw.GetDynamic(paramQuery);
+            dynamic objMain = sdthdService.GetDynamic(paramQuery);
 
             #endregion
 
@@ -93,7 +93,7 @@ namespace API.Web.Controllers
             paramQuery = request.ToParamQuery();
             paramQuery.GroupBy(grpby);
             paramQuery.OrderBy(order);
-            List<object> listDetails = sdthdraw.GetDynamicList(paramQuery);
+            List<object> listDetails = sdthdService.GetDynamicList(paramQuery);
 
             foreach (dynamic item in listDetails)
             {

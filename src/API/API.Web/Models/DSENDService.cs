@@ -423,8 +423,8 @@ namespace API.Web.Models
             string djbh = string.Format("{0}{1}", prefix, key);
 
             string sql = string.Format("select top 1 1 from {0} where DJBH = @0", tableName);
-            int isNew = this.db.Sql(sql, djbh).QuerySingle<int>();
-            if (isNew == 0)
+            int exist = this.db.Sql(sql, djbh).QuerySingle<int>();
+            if (exist == 0)
                 return Tuple.Create(true, djbh);
 
             return Tuple.Create(false, string.Format("单号:{0}重复", djbh));

@@ -329,8 +329,8 @@ namespace API.Web.Models
 
         protected override bool OnBeforEditMaster(EditEventArgs arg)
         {
-            var veriftStatusReault = VerifyStatus(arg);
-            if (!veriftStatusReault)
+            var verifyStatusResult = VerifyStatus(arg);
+            if (!verifyStatusResult)
                 return false;
             if (!arg.formIsNew)
                 return true;

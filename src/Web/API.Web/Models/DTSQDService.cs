@@ -399,10 +399,10 @@ namespace API.Web.Models
                             break;
                         case 7:
                             string sql2 = "SELECT  ISNULL(SUM(SPKCB.SL - SPKCB.SL1), 0) SL FROM dbo.fun_GetCommodityStocks(@0, '000', @1, '1') SPKCB WHERE SPKCB.GG1DM = @2 AND SPKCB.GG2DM = @3";
-                            var catcy = db.Sql(sql2, ckDm, spdm, gg1dm, gg2dm).QuerySingle<int>();
-                            if (c > catcy)
+                            var stock = db.Sql(sql2, ckDm, spdm, gg1dm, gg2dm).QuerySingle<int>();
+                            if (c > stock)
                             {
-                                db.Sql(sql, DTSNDBillNo, catcy, c, djbh, spdm, gg1dm, gg2dm).Execute();
+                                db.Sql(sql, DTSNDBillNo, stock, c, djbh, spdm, gg1dm, gg2dm).Execute();
                             }
                             else
                             {

@@ -49,29 +49,29 @@ namespace API.Web.Controllers
                                     <field name='A.djbh' cp='equal'></field>
                                 </where>
                         </settings>";
-            var shpthdService = new SPTHDService();
+            var spthdService = new SPTHDService();
             var level = request["level"];
-            var masterGroupBy = "";
+            var detailGroupBy = "";
             var detailOrderBy = "";
 
             if (level == "0")
             {
                 detailSettingSql = detailSettingSql.Replace(@"A.GG1DM, GuiGe1.GGMC AS GG1MC, A.GG2DM, GuiGe2.GGMC AS GG2MC,", "");
-                masterGroupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.CKJ, A.ZK, A.DJ, A.BZ ";
+                detailGroupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.CKJ, A.ZK, A.DJ, A.BZ ";
 
                 detailOrderBy = @"A.HH,A.SPDM";
             }
             else if (level == "1")
             {
                 detailSettingSql = detailSettingSql.Replace(@"A.GG2DM, GuiGe2.GGMC AS GG2MC,", "");
-                masterGroupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
+                detailGroupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
 
                 detailOrderBy = @"A.HH,A.SPDM,A.GG1DM";
             }
             else
             {
 
-                masterGroupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
+                detailGroupBy = "A.DJBH,A.HH,A.SPDM,SHANGPIN.SPMC,A.GG1DM,GuiGe1.GGMC,A.GG2DM,GuiGe2.GGMC,A.CKJ,A.ZK,A.DJ,A.BZ";
 
                 detailOrderBy = @"A.HH,A.SPDM,A.GG1DM,A.GG2DM";
             }
@@ -80,14 +80,14 @@ namespace API.Web.Controllers
             request.LoadSettingXmlString(masterSettingSql);
 
             var pq = request.ToParamQuery();
-            var masterInfo = shpthdService.GetDynamic(pq);
+            var masterInfo = spthdService.GetDynamic(pq);
 
 
             request.LoadSettingXmlString(detailSettingSql);
             pq = request.ToParamQuery();
-            pq.GroupBy(masterGroupBy);
+            pq.GroupBy(detailGroupBy);
             pq.OrderBy(detailOrderBy);
-            var detailList = shpthdService.GetDynamicList(pq);
+            var detailList = spthdService.GetDynamicList(pq);
             foreach (var detail in detailList)
             {
                 var shangPinService = new ShangPinService();
