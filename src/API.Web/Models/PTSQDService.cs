@@ -443,11 +443,11 @@ namespace API.Web.Models
                         case 8://按数量生成--拆行版
                             break;
                         case 1://按出库数量生成
-                            db.Sql(sql, PTSNDBillNo, sl_p.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                            db.Sql(sql, PTSNDBillNo, sl_p, sl_p1, djbh, spdm, gg1dm, gg2dm)
                             .Execute();
                             break;
                         case 2://按可用库存数量生成
-                            db.Sql(sql, PTSNDBillNo, sl_p1.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                            db.Sql(sql, PTSNDBillNo, sl_p1, sl_p1, djbh, spdm, gg1dm, gg2dm)
                             .Execute();
                             break;
                         case 3://库存数量生成
@@ -458,12 +458,12 @@ namespace API.Web.Models
                             }
                             if (sl_p1 > sl_sone)
                             {
-                                db.Sql(sql, PTSNDBillNo, sl_sone.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                                db.Sql(sql, PTSNDBillNo, sl_sone, sl_p1, djbh, spdm, gg1dm, gg2dm)
                             .Execute();
                             }
                             else
                             {
-                                db.Sql(sql, PTSNDBillNo, sl_p1.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                                db.Sql(sql, PTSNDBillNo, sl_p1, sl_p1, djbh, spdm, gg1dm, gg2dm)
                             .Execute();
                             }
                             break;
@@ -472,7 +472,7 @@ namespace API.Web.Models
                             {
                                 sl_sn = entity.SL_4;
                             }
-                            db.Sql(sql, PTSNDBillNo, sl_sn.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                            db.Sql(sql, PTSNDBillNo, sl_sn, sl_p1, djbh, spdm, gg1dm, gg2dm)
                             .Execute();
                             break;
                         case 6://可用库存未执行数量生成
@@ -486,12 +486,12 @@ namespace API.Web.Models
                             }
                             if (sl_sn > sl_sone)
                             {
-                                db.Sql(sql, PTSNDBillNo, sl_sone.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                                db.Sql(sql, PTSNDBillNo, sl_sone, sl_p1, djbh, spdm, gg1dm, gg2dm)
                             .Execute();
                             }
                             else
                             {
-                                db.Sql(sql, PTSNDBillNo, sl_sn.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                                db.Sql(sql, PTSNDBillNo, sl_sn, sl_p1, djbh, spdm, gg1dm, gg2dm)
                             .Execute();
                             }
                             break;
@@ -501,12 +501,12 @@ namespace API.Web.Models
                             int sl_A1 = db.Sql(sq, ckdm, spdm, gg1dm, gg2dm).QuerySingle<int>();
                             if (sl_p1 > sl_A1)
                             {
-                                db.Sql(sql, PTSNDBillNo, sl_A1, sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                                db.Sql(sql, PTSNDBillNo, sl_A1, sl_p1, djbh, spdm, gg1dm, gg2dm)
                                 .Execute();
                             }
                             else
                             {
-                                db.Sql(sql, PTSNDBillNo, sl_p1.ToDecimal(), sl_p1.ToDecimal(), djbh, spdm, gg1dm, gg2dm)
+                                db.Sql(sql, PTSNDBillNo, sl_p1, sl_p1, djbh, spdm, gg1dm, gg2dm)
                                 .Execute();
                             }
                             break;

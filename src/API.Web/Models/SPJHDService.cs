@@ -628,7 +628,7 @@ namespace API.Web.Models
                     this.OnAfterEditMaster(editArgs);
 
                     if (editArgs.formOld != null && editArgs.formOld.GetType() != typeof(JObject))
-                        EachHelper.EachObjectProperty((object)editArgs.formOld, (i, name, value) =>
+                        EachHelper.EachObjectProperty(editArgs.formOld, (i, name, value) =>
                         {
                             if (editArgs.form[name] == null)
                                 editArgs.form[name] = JToken.FromObject(value ?? string.Empty);

@@ -151,7 +151,7 @@ namespace API.Web.Models
         /// <returns></returns>
         private decimal GetKHDZK(string khdm, string spdm, string zklb)
         {
-            decimal zk = (decimal)0;
+            decimal zk = 0;
             if (string.IsNullOrEmpty(zklb)) return zk;
 
             string SQL = @"SELECT ISNULL(FLAG6,'0') AS QY,BINT1,BINT2 FROM dbo.MAIN2 WITH(NOLOCK) WHERE ID = '1'";
@@ -588,7 +588,7 @@ namespace API.Web.Models
                 ZJFCounter = db.Sql(SQL, data.Value<string>("SPMC"), data.Value<string>("SPDM")).QuerySingle<int>();
             }
             //选中级别的时候在进行唯一性判断
-            int jj = System.Convert.ToInt32(Math.Round((double)BYZD16));
+            int jj = BYZD16;
             if ((jj & 32) == 32) //校验款号
             {
                 if (ZJFCounter > 0)

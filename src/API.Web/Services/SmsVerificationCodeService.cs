@@ -35,7 +35,7 @@ namespace API.Web.Models
             string token = GetInfoFromXML("token");//认证Token
             string appid = GetInfoFromXML("appid");//应用ID
             string templateid = GetInfoFromXML("templateid");//模板ID
-            string mobile = request["mobile"].ToString();
+            string mobile = request["mobile"];
             string validCode = GRandom.GenVerificationCode(4);
             var valuesAppend = ygmc + "," + validCode;
             string values = valuesAppend;
@@ -67,7 +67,7 @@ namespace API.Web.Models
             }
 
             var data = JsonConvert.DeserializeObject<Dictionary<string, string>>(resultJson);
-            if (data["code"].ToString().Equals("000000"))
+            if (data["code"].Equals("000000"))
             {
                 var insertResult = SaveRecord(request["usercode"], request["mobile"], validCode);
                 if (insertResult > 0)
@@ -154,7 +154,7 @@ namespace API.Web.Models
         /// <returns></returns>
         private string GetInfoFromXML(string key)
         {
-            string xmlPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Config/SmsConfig.xml";
+            string xmlPath = AppDomain.CurrentDomain.BaseDirectory + "Config/SmsConfig.xml";
             XmlDocument xml = new XmlDocument();
             xml.XmlResolver = null;
             xml.Load(xmlPath);

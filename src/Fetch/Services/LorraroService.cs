@@ -45,7 +45,7 @@ namespace API.Web.Models
         /// <returns></returns>
         public string GetInfoFromXML(string key)
         {
-            string xmlPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Config/LorraroConfig.xml";
+            string xmlPath = AppDomain.CurrentDomain.BaseDirectory + "Config/LorraroConfig.xml";
             XmlDocument xml = new XmlDocument();
             xml.XmlResolver = null;
             xml.Load(xmlPath);

@@ -17,7 +17,7 @@ namespace API.Web.Models
         public dynamic GetDetails(RequestWrapper request)
         {
             dynamic result = new ExpandoObject();
-            result.MainInfo = new { debtmoney = (decimal)GetDebtMoney(request) };
+            result.MainInfo = new { debtmoney = GetDebtMoney(request) };
             result.DetailsOfGoods = this.GetDetailsOfGoods(request);
             result.DetailsOfReceipt = null;
             result.DetailsOfCost = null;

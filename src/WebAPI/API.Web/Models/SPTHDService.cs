@@ -597,7 +597,7 @@ namespace API.Web.Models
                     editArgs.executeValue = rowsAffected;
                     OnAfterEditMaster(editArgs);
 
-                    if (editArgs.formOld != null && editArgs.formOld.GetType() != typeof(JObject)) Grady.Utils.EachHelper.EachObjectProperty((object)editArgs.formOld, (i, name, value) => {
+                    if (editArgs.formOld != null && editArgs.formOld.GetType() != typeof(JObject)) Grady.Utils.EachHelper.EachObjectProperty(editArgs.formOld, (i, name, value) => {
                         if (editArgs.form[name] == null) editArgs.form[name] = JToken.FromObject(value ?? string.Empty);
                     });
                 }

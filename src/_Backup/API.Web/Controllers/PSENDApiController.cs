@@ -19,7 +19,7 @@ namespace API.Web.Controllers
             var checkResult = CheckArgumentForGet(request);
             if (!checkResult.Item1) return GenRet.Error(checkResult.Item2, "");
 
-            var billType = (int)request["billtype"].To<int>(0);
+            var billType = request["billtype"].To<int>(0);
 
             // 类型为配送
             if (billType == 0) return GetForPSEND(request);
@@ -203,7 +203,7 @@ namespace API.Web.Controllers
          **/
         public Object GetDetails(RequestWrapper request)
         {
-            var billType = (int)request["billtype"].To<int>(0);
+            var billType = request["billtype"].To<int>(0);
 
             // 类型为配送
             if (billType == 0) return GetDetailsForPSEND(request);
@@ -229,7 +229,7 @@ namespace API.Web.Controllers
         // 调拨退货申请单 - 商品汇总明细表
         public Object GetDetailsByGoods(RequestWrapper request)
         {
-            var billType = (int)request["billtype"].To<int>(0);
+            var billType = request["billtype"].To<int>(0);
 
             return billType == 0 ? GetDetailsByGoodsForPSEND(request) : GetDetailsByGoodsForPTSND(request);
         }
@@ -256,7 +256,7 @@ namespace API.Web.Controllers
             if (!checkResult.Item1) return GenRet.Error(checkResult.Item2, "");
 
             Newtonsoft.Json.Linq.JObject o = request as Newtonsoft.Json.Linq.JObject;
-            var billType = (int)o.Value<int>("billtype");
+            var billType = o.Value<int>("billtype");
 
             if (billType == 0) return EditJSForPSEND(request);
             else return EditJSForPTSND(request);
@@ -282,7 +282,7 @@ namespace API.Web.Controllers
         public Object Edit(dynamic request) {
             Newtonsoft.Json.Linq.JObject o = request as Newtonsoft.Json.Linq.JObject;
 
-            var billType = (int)o["form"].Value<int>("BillType");
+            var billType = o["form"].Value<int>("BillType");
 
             if (billType == 0) return EditForPSEND(request);
             else return EditForPTSND(request);
@@ -310,7 +310,7 @@ namespace API.Web.Controllers
             if (!checkResult.Item1) return GenRet.Error(checkResult.Item2, "");
 
             Newtonsoft.Json.Linq.JObject o = request as Newtonsoft.Json.Linq.JObject;
-            var billType = (int)o.Value<int>("billtype");
+            var billType = o.Value<int>("billtype");
 
             if (billType == 0) return EditDeleteForPSEND(request);
             else return EditDeleteForPTSND(request);
@@ -336,7 +336,7 @@ namespace API.Web.Controllers
 
         public Object EditPrint(dynamic request) {
             Newtonsoft.Json.Linq.JObject o = request as Newtonsoft.Json.Linq.JObject;
-            var billType = (int)o.Value<int>("billtype");
+            var billType = o.Value<int>("billtype");
 
             if (billType == 0) return EditPrintForPSEND(request);
             else return EditPrintForPTSND(request);
