@@ -490,7 +490,7 @@ namespace API.Web.Models
         }
         #endregion
 
-        #region [7.6单据审核判断]
+        #region [单据审核判断]
 
         /// <summary>
         /// [7.6单据审核判断]

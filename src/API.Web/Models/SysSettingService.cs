@@ -29,7 +29,7 @@ namespace API.Web.Models
 
       sysSetting.GoodsAttriName = GetAttriNameOfGoods();
       sysSetting.HomePageIndex = GetHomePage(userCode);
-      sysSetting.SQLiteUrl = GenSQLite.GetUrl("SQLiteDB");
+      sysSetting.SQLiteUrl = GenSQLite.GetUrl(GenSQLite.DBName);
       sysSetting.UseFZ = GetUseFZ();
       sysSetting.AutoCodeForShangPin = GetShangPinAutoCodeFlag();
       sysSetting.UseFJSXMore = GetFJSXControl();

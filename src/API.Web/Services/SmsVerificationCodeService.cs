@@ -37,8 +37,7 @@ namespace API.Web.Models
             string templateid = GetInfoFromXML("templateid");//模板ID
             string mobile = request["mobile"];
             string validCode = GRandom.GenVerificationCode(4);
-            var valuesAppend = ygmc + "," + validCode;
-            string values = valuesAppend;
+            string values = ygmc + "," + validCode;
 
             Dictionary<string, string> param = new Dictionary<string, string>();
             param["sid"] = sid;

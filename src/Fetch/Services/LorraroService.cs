@@ -104,8 +104,8 @@ namespace API.Web.Models
         {
             byte[] keyByte = UTF8Encoding.UTF8.GetBytes(secret);
             byte[] dataBytes = UTF8Encoding.UTF8.GetBytes(sigStr);
-            HMACSHA1 hmac = new HMACSHA1(UTF8Encoding.UTF8.GetBytes(secret));
-            byte[] computeHash = hmac.ComputeHash(UTF8Encoding.UTF8.GetBytes(sigStr));
+            HMACSHA1 hmac = new HMACSHA1(keyByte);
+            byte[] computeHash = hmac.ComputeHash(dataBytes);
             return computeHash;
         }
 

@@ -116,9 +116,8 @@ namespace API.Web.Controllers
         {
             var keHuService = new KeHuService();
             
-            var model = request;
 
-            var result = keHuService.Edit(model);
+            var result = keHuService.Edit(request);
 
 
             return result;
