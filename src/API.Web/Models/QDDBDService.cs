@@ -493,7 +493,7 @@ namespace API.Web.Models
         #region [单据审核判断]
 
         /// <summary>
-        /// [7.6单据审核判断]
+        /// [单据审核判断]
         /// </summary>
         private bool VerifyStatusForYS(EditEventArgs arg)
         {
@@ -511,7 +511,7 @@ namespace API.Web.Models
 
 
         /// <summary>
-        /// [7.6单据审核判断]
+        /// [单据审核判断]
         /// </summary>
         private bool VerifyStatusForSH(EditEventArgs arg)
         {
