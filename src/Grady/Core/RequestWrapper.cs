@@ -89,7 +89,7 @@ namespace Grady.Core
             var pq = ParamQuery.Instance().Select(settings.Select).From(settings.From ?? settings.Table ?? string.Empty);
             if (!string.IsNullOrWhiteSpace(settings.OrderBy))
                 pq.OrderBy(settings.OrderBy);
-            foreach (var condition in BuildConditions())
+            foreach (var condition in BuildConditions(settings.IgnoreEmpty))
                 pq.AndWhere("", "", data => condition);
             int page, rows;
             if (int.TryParse(this["page"], out page) && int.TryParse(this["rows"], out rows) && page > 0 && rows > 0)
@@ -117,7 +117,7 @@ namespace Grady.Core
             var keyNames = new HashSet<string>(settings.Fields.Select(f => f.Name.Trim()), StringComparer.OrdinalIgnoreCase);
             foreach (var key in DataColumns().Where(k => !keyNames.Contains(k)))
                 pu.Column(key, values[key]);
-            foreach (var condition in BuildKeyConditions())
+            foreach (var condition in BuildConditions(false))
                 pu.AndWhere(condition);
             return pu;
         }
@@ -128,14 +128,9 @@ namespace Grady.Core
         public ParamDelete ToParamDelete()
         {
             var pd = ParamDelete.Instance().From(settings.Table);
-            foreach (var condition in BuildKeyConditions())
+            foreach (var condition in BuildConditions(false))
                 pd.AndWhere(condition);
             return pd;
-        }
-
-        private IEnumerable<string> BuildKeyConditions()
-        {
-            return settings.Fields.Select(f => f.ToCondition(this[f.Variable] ?? string.Empty));
         }
 
         private IEnumerable<string> DataColumns()
@@ -143,12 +138,16 @@ namespace Grady.Core
             return keys.Where(k => !settings.IgnoreColumns.Contains(k));
         }
 
-        private IEnumerable<string> BuildConditions()
+        /// <summary>
+        /// One condition per where field; an empty value gives none when ignoreEmpty (queries), while an update or
+        /// delete always takes every key field
+        /// </summary>
+        private IEnumerable<string> BuildConditions(bool ignoreEmpty)
         {
             foreach (var field in settings.Fields)
             {
                 string value = this[field.Variable];
-                if (string.IsNullOrEmpty(value) && settings.IgnoreEmpty)
+                if (string.IsNullOrEmpty(value) && ignoreEmpty)
                     continue;
                 yield return field.ToCondition(value ?? string.Empty);
             }
