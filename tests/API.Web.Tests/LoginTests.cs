@@ -45,7 +45,7 @@ namespace API.Web.Tests
                   INSERT INTO FZXX (FZDM,FZMC) VALUES ('F1','一组'),('F2','二组'); INSERT INTO USERFZ VALUES ('F1','U01');
                   INSERT INTO YUANGONG VALUES ('Y1',NULL,'001','王五'),('Y2','1','001','停用'),('Y3','0','002','别店');
                   INSERT INTO BSUSER_GROUP VALUES ('G1','U01');
-                  INSERT INTO BSGROUP_QX2 VALUES ('1','G1','29','1001'),('2','G1','1','1000000');
+                  INSERT INTO BSGROUP_QX2 VALUES ('1','G1','29','1001'),('2','G1','1','1000000'),('3','G1','2','11000'),('3','G1','7','00001');
                   INSERT INTO PrineNex_HomePageConfig VALUES ('U01',2);");
             var answer = Login("U01", "abc123");
             Assert.Equal("success", (string)answer["RetType"]);
@@ -57,7 +57,9 @@ namespace API.Web.Tests
             Assert.Equal(JTokenType.Null, ac["UserStocks"].Type);
             Assert.Equal(new[] { "F1" }, ac["FZXX"].Select(f => (string)f["FZDM"]));
             Assert.Equal(new[] { "进价", "零售价" }, ac["UserPrice"].Where(p => (int)p["Enable"] == 1).Select(p => (string)p["Name"]));
-            Assert.Equal(new[] { "010163" }, ac["Functions"].Select(f => (string)f["FuncCode"]));
+            Assert.Equal(new[] { "010163", "010223" }, ac["Functions"].Select(f => (string)f["FuncCode"]));
+            var price = ac["SysSetting"]["PricePrivilege"];
+            Assert.Equal(new[] { 1, 1, 1 }, new[] { "BrowseForDSEND", "EditForDSEND", "EditMoneyForDSEND" }.Select(k => (int)price[k]));
             Assert.Equal(2, (int)ac["SysSetting"]["HomePageIndex"]);
             Assert.EndsWith("/SQLite/SQLiteDB.db", (string)ac["SysSetting"]["SQLiteUrl"]);
             Assert.Equal(1, (int)ac["ParamSetting"]["ID"]);

@@ -56,11 +56,11 @@ namespace API.Web.Models
             //销售送货单
             strPricePrivilege = GetByUserCode("3", "2", userCode);
             privilege.BrowseMoneyForDSEND = CheckEnable(strPricePrivilege, 4);
+            privilege.BrowseForDSEND = CheckEnable(strPricePrivilege, 0);
+            privilege.EditForDSEND = CheckEnable(strPricePrivilege, 1);
             //销售改价
             strPricePrivilege = GetByUserCode("3", "7", userCode);
             privilege.EditMoneyForDSEND = CheckEnable(strPricePrivilege, 4);
-            privilege.BrowseForDSEND = CheckEnable(strPricePrivilege, 0);
-            privilege.EditForDSEND = CheckEnable(strPricePrivilege, 1);
             //订单退送
             strPricePrivilege = GetByUserCode("3", "5", userCode);
             privilege.BrowseMoneyForDTSND = CheckEnable(strPricePrivilege, 4);
